@@ -164,11 +164,11 @@ internal class AppHost
             // and return a proxy to our AppInstance
             var handler = (AppInstance)appdomain.CreateInstanceAndUnwrap(oAppType.Assembly.FullName, oAppType.FullName);
 
-            // Initialize instance appdomain
-            handler.Initialize(instanceUrl, scriptPath);
+            // Initialize instance appdomain; the name "WEB" hosts a service module, any other a routed one
+            handler.Initialize(instanceName, scriptPath);
 
-            // Start the instance appdomain
-            handler.Start(instanceName, nvInstanceConfigSection);
+            // Start the instance appdomain on its url
+            handler.Start(instanceUrl, nvInstanceConfigSection);
             // A slot is filled only after Start returns. If an earlier instance throws, the
             // remaining slots stay null.
             oAppInstances[i] = handler;

@@ -62,9 +62,10 @@ internal class RouteAppHost : IAppHostHandler
             xr.XmlResolver = null;
             doc.Load(xr);
         }
-        var xpathRoot = doc.SelectSingleNode("/appHandlers");
+        // The table stands at the root or inside <configuration>, where appSettings live beside it.
+        var xpathRoot = doc.SelectSingleNode("//appHandlers");
         if (xpathRoot == null) {
-            xpathRoot = doc.SelectSingleNode("/AppHandlers");
+            xpathRoot = doc.SelectSingleNode("//AppHandlers");
         }
         var handlerNodes = xpathRoot.SelectNodes("appHandler");
         this._handlersDictionary = new Dictionary<string, IHttpHandler>(StringComparer.OrdinalIgnoreCase);
@@ -107,13 +108,28 @@ internal class RouteAppHost : IAppHostHandler
                 var ctx = this._listener.GetContext();
                 if (_shutdown)
                     break;
-                Task.Run(() => this.ProcessRequest(ctx));
+                Task.Run(() => this.AnswerRequest(ctx));
             }
         }
         catch (HttpListenerException ex) {
-            if (ex.ErrorCode != 995) {
+            // Stopping the listener ends GetContext with an error code that differs by platform.
+            if (ex.ErrorCode != 995 && !_shutdown) {
                 throw;
             }
+        }
+    }
+
+    private void AnswerRequest(HttpListenerContext httpContext)
+    {
+        try
+        {
+            this.ProcessRequest(httpContext);
+        }
+        catch
+        {
+            // A failed request is answered rather than left open.
+            try { httpContext.Response.StatusCode = 500; } catch { }
+            try { httpContext.Response.Close(); } catch { httpContext.Response.Abort(); }
         }
     }
 
@@ -131,7 +147,12 @@ internal class RouteAppHost : IAppHostHandler
         if (appContextUrl.EndsWith(".ashx", StringComparison.OrdinalIgnoreCase))
         {
             appContextUrl = appContextUrl.Substring(0, appContextUrl.Length - 5).ToLowerInvariant();
-            var handler = _handlersDictionary[appContextUrl];
+            if (!_handlersDictionary.TryGetValue(appContextUrl, out var handler))
+            {
+                httpContext.Response.StatusCode = 404;
+                httpContext.Response.Close();
+                return;
+            }
             handler.ProcessRequest(null);
             if (httpContext.Response.Cookies.Count > 1)
             {

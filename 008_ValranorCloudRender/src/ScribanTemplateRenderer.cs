@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Valranor.Cloud.AppBase;
+using AppContext = Valranor.Cloud.AppBase.AppContext;
 
 namespace Valranor.Cloud.Render
 {

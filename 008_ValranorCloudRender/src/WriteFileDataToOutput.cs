@@ -1,4 +1,5 @@
 using Valranor.Cloud.AppBase;
+using AppContext = Valranor.Cloud.AppBase.AppContext;
 using System;
 using System.IO;
 
