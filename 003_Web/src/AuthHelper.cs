@@ -55,11 +55,11 @@ internal static class AuthHelper {
   private static readonly TimeSpan ResourceCacheLifetime;
 
   static AuthHelper() {
-    LogFilePath = Valranor.Cloud.Web.Handlers.File.AttachmentPath + @"\Log" + Path.DirectorySeparatorChar + "auth.log";
+    LogFilePath = Valranor.Cloud.Web.Handlers.File.AttachmentPath + "Log" + Path.DirectorySeparatorChar + "auth.log";
 
     EnableUserCache = "true".Equals(ConfigurationManager.AppSettings["EnableUserCache"], StringComparison.OrdinalIgnoreCase);
     if (EnableUserCache) {
-      ResourceCacheDirectory = Valranor.Cloud.Web.Handlers.File.AttachmentPath + @"\Cache" + Path.DirectorySeparatorChar;
+      ResourceCacheDirectory = Valranor.Cloud.Web.Handlers.File.AttachmentPath + "Cache" + Path.DirectorySeparatorChar;
       Int32 lifetime;
       Int32.TryParse(ConfigurationManager.AppSettings["ResourceCacheLifetimeInSecond"], out lifetime);
       ResourceCacheLifetime = new TimeSpan(0, 0, lifetime);

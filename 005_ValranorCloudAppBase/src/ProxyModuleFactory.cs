@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +9,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.Configuration;
 using System.Xml;
 using Valranor.Cloud.AppBase;
 
@@ -54,6 +56,14 @@ internal class RouteAppHost : IAppHostHandler
 
     public void Initialize(object proxiedNetModule, Assembly proxiedModuleAssembly)
     {
+        // On Mono, System.Web's first reading of its own settings (a cache insert does it) points
+        // ConfigurationManager at web.config; that reading is done here and undone, so the module
+        // keeps reading this domain's configuration file.
+        var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+        var domainConfig = configSystem?.GetValue(null);
+        WebConfigurationManager.GetSection("system.web/caching/cache");
+        if (domainConfig != null) configSystem.SetValue(null, domainConfig);
+
         _netModule = (IAppRouteModule)proxiedNetModule;
         var doc = new XmlDocument();
         using (var xr = new XmlTextReader(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile))
@@ -78,7 +88,17 @@ internal class RouteAppHost : IAppHostHandler
             var typeName = handlerNode.Attributes["type"].Value;
             typeName = typeName.Substring(0, typeName.IndexOf(','));
             var t = proxiedModuleAssembly.GetType(typeName);
-            var httpHandler = (IHttpHandler)Activator.CreateInstance(t);
+            IHttpHandler httpHandler;
+            try
+            {
+                httpHandler = (IHttpHandler)Activator.CreateInstance(t);
+            }
+            catch (TargetInvocationException ex)
+            {
+                // A handler that cannot be created is left out; the others still serve.
+                Console.WriteLine(path + ".ashx: " + ex.GetBaseException().Message);
+                continue;
+            }
             this._handlersDictionary.Add(path, httpHandler);
         }
     }
@@ -125,9 +145,10 @@ internal class RouteAppHost : IAppHostHandler
         {
             this.ProcessRequest(httpContext);
         }
-        catch
+        catch (Exception ex)
         {
-            // A failed request is answered rather than left open.
+            // A failed request is answered rather than left open, and its cause shown.
+            Console.WriteLine(httpContext.Request.RawUrl + ": " + ex.GetBaseException().Message);
             try { httpContext.Response.StatusCode = 500; } catch { }
             try { httpContext.Response.Close(); } catch { httpContext.Response.Abort(); }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,34 +13,6 @@ using AppContext = Valranor.Cloud.AppBase.AppContext;
 
 namespace Valranor.Cloud.Tests
 {
-    /// <summary>
-    /// One routed instance, started in its own domain the way the host starts one.
-    /// </summary>
-    public sealed class HostInstance : IDisposable
-    {
-        public readonly AppInstance Instance;
-        public readonly string Url;
-
-        public HostInstance()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-            listener.Stop();
-            var configFile = Path.GetTempFileName();
-            File.WriteAllText(configFile, "<configuration><configSections><section name=\"appHandlers\" type=\"System.Configuration.IgnoreSection\"/></configSections>"
-                + "<appHandlers><appHandler path=\"Echo.ashx\" type=\"Valranor.Cloud.Tests.EchoHandler, Valranor.Cloud.Tests\"/>"
-                + "<appHandler path=\"Fail.ashx\" type=\"Valranor.Cloud.Tests.FailHandler, Valranor.Cloud.Tests\"/></appHandlers></configuration>");
-            var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile };
-            var domain = AppDomain.CreateDomain("test", null, setup);
-            Instance = (AppInstance)domain.CreateInstanceAndUnwrap(typeof(AppInstance).Assembly.FullName, typeof(AppInstance).FullName);
-            Instance.Initialize("NET", typeof(EchoModule).FullName + ", Valranor.Cloud.Tests");
-            Instance.Start(Url, new System.Collections.Specialized.NameValueCollection { { ".txt", "text/plain" } });
-        }
-
-        public void Dispose() => Instance.Stop();
-    }
-
     public class EchoModule : IAppRouteModule
     {
         public bool RouteRequest(AppContext context)
@@ -57,11 +30,12 @@ namespace Valranor.Cloud.Tests
         public void ProcessRequest(HttpContext unused)
         {
             var request = AppContext.Current.Request;
+            AppContext.Current.Cache.Insert("seen", request.RawUrl);
             var files = Enumerable.Range(0, request.Files.Count)
                 .Select(i => request.Files.AllKeys[i] + ":" + request.Files[i].FileName + ":" + new StreamReader(request.Files[i].InputStream).ReadToEnd());
-            AppContext.Current.Response.Write("q={0};form={1};files={2};cookie={3}",
+            AppContext.Current.Response.Write("q={0};form={1};files={2};cookie={3};setting={4}",
                 request.QueryString["q"], request.Form["a"] + "," + request.Form["b"], string.Join("|", files),
-                request.Cookies.Count + ":" + request.Cookies["two"]?.Value);
+                request.Cookies.Count + ":" + request.Cookies["two"]?.Value, ConfigurationManager.AppSettings["echo"]);
         }
     }
 
@@ -72,12 +46,32 @@ namespace Valranor.Cloud.Tests
         public void ProcessRequest(HttpContext unused) => throw new InvalidOperationException();
     }
 
-    public class HostTests : IClassFixture<HostInstance>
+    /// <summary>
+    /// A routed instance of the test assembly's own module, whose handlers echo what the host parsed.
+    /// </summary>
+    public sealed class EchoInstance : HostInstance
+    {
+        public EchoInstance() : base("NET", AppDomain.CurrentDomain.BaseDirectory, WriteConfig(), typeof(EchoModule).FullName + ", Valranor.Cloud.Tests")
+        {
+        }
+
+        private static string WriteConfig()
+        {
+            var configFile = Path.GetTempFileName();
+            File.WriteAllText(configFile, "<configuration><configSections><section name=\"appHandlers\" type=\"System.Configuration.IgnoreSection\"/></configSections>"
+                + "<appHandlers><appHandler path=\"Echo.ashx\" type=\"Valranor.Cloud.Tests.EchoHandler, Valranor.Cloud.Tests\"/>"
+                + "<appHandler path=\"Fail.ashx\" type=\"Valranor.Cloud.Tests.FailHandler, Valranor.Cloud.Tests\"/></appHandlers>"
+                + "<appSettings><add key=\"echo\" value=\"configured\"/></appSettings></configuration>");
+            return configFile;
+        }
+    }
+
+    public class HostTests : IClassFixture<EchoInstance>
     {
         private readonly HostInstance host;
-        private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        private static readonly HttpClient Client = HostInstance.Client;
 
-        public HostTests(HostInstance host) => this.host = host;
+        public HostTests(EchoInstance host) => this.host = host;
 
         private string Send(HttpRequestMessage message, out HttpStatusCode status)
         {
@@ -92,7 +86,7 @@ namespace Valranor.Cloud.Tests
             var message = new HttpRequestMessage(HttpMethod.Post, host.Url + "echo?q=x%20y");
             message.Headers.Add("Cookie", "one=1; two=2");
             message.Content = new StringContent("a=1%262&b", Encoding.UTF8, "application/x-www-form-urlencoded");
-            Assert.Equal("q=x y;form=1&2,;files=;cookie=2:2", Send(message, out _));
+            Assert.Equal("q=x y;form=1&2,;files=;cookie=2:2;setting=configured", Send(message, out _));
 
             var body = "--XyZ\r\nContent-Disposition: form-data; name=\"a\"\r\n\r\nfirst\r\n"
                 + "--XyZ\r\nContent-Disposition: form-data; name=\"upload\"; filename=\"n.txt\"\r\nContent-Type: text/plain\r\n\r\nline 1\r\nline 2\r\n"
@@ -100,7 +94,7 @@ namespace Valranor.Cloud.Tests
             message = new HttpRequestMessage(HttpMethod.Post, host.Url + "Echo.ashx");
             message.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(body));
             message.Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=XyZ");
-            Assert.Equal("q=;form=first,;files=upload:n.txt:line 1\r\nline 2;cookie=0:", Send(message, out _));
+            Assert.Equal("q=;form=first,;files=upload:n.txt:line 1\r\nline 2;cookie=0:;setting=configured", Send(message, out _));
         }
 
         [Fact]

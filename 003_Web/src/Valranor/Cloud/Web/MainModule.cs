@@ -73,8 +73,8 @@ namespace Valranor.Cloud.Web
             if (string.IsNullOrEmpty(template))
                 return false;
 
-            // Later stages read the resolved template from the request items.
-            context.Items["template"] = template;
+            // Later stages read the resolved domain from the request items.
+            context.Items["DomainName"] = template;
 
             return true;
         }

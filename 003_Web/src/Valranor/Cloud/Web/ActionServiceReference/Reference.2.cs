@@ -441,54 +441,6 @@ namespace Valranor.Cloud.Web.ActionServiceReference {
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
     [System.SerializableAttribute()]
-    [System.Runtime.Serialization.DataContractAttribute(Name="ConditionServerValue", Namespace="http://valranor.com")]
-    public enum ConditionServerValue : int {
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        None = 0,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        CurrentUser = 1,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        CurrentTeams = 2,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        UserPrivilegeScope = 3,
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.SerializableAttribute()]
-    [System.Runtime.Serialization.DataContractAttribute(Name="ConditionOperator", Namespace="http://valranor.com")]
-    public enum ConditionOperator : int {
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        Equal = 1,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        LessThan = 2,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        GreaterThan = 3,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        Contains = 4,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        StartsWith = 5,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        EndsWith = 6,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        In = 7,
-        
-        [System.Runtime.Serialization.EnumMemberAttribute()]
-        NotIn = 8,
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.SerializableAttribute()]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.Runtime.Serialization.DataContractAttribute(Name="Join", Namespace="http://valranor.com")]
     public class Join : object, System.Runtime.Serialization.IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
@@ -643,8 +595,6 @@ namespace Valranor.Cloud.Web.ActionServiceReference {
         Or = 2,
     }
     
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.SerializableAttribute()]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(ActionRequest))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(ActionResponse))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(Condition))]
@@ -665,73 +615,9 @@ namespace Valranor.Cloud.Web.ActionServiceReference {
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(object[]))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(string[]))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(string[][]))]
-    [System.Runtime.Serialization.DataContractAttribute(Name="Record", Namespace="http://valranor.com")]
     public partial class Record : object, System.Runtime.Serialization.IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
-        
-        [System.NonSerializedAttribute()]
-        private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
-        
-        [System.Runtime.Serialization.OptionalFieldAttribute()]
-        private Field[] FieldsField;
-        
-        private global::System.ComponentModel.PropertyChangedEventHandler propertyChangedField;
-        
-        [global::System.ComponentModel.BrowsableAttribute(false)]
-        public System.Runtime.Serialization.ExtensionDataObject ExtensionData {
-            get {
-                return this.extensionDataField;
-            }
-            set {
-                this.extensionDataField = value;
-            }
-        }
-        
-        [System.Runtime.Serialization.DataMemberAttribute()]
-        public Field[] Fields {
-            get {
-                return this.FieldsField;
-            }
-            set {
-                if ((object.ReferenceEquals(this.FieldsField, value) != true)) {
-                    this.FieldsField = value;
-                    this.RaisePropertyChanged("Fields");
-                }
-            }
-        }
-        
-        public event global::System.ComponentModel.PropertyChangedEventHandler PropertyChanged {
-            add {
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.propertyChangedField;
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged2;
-                do {
-                    propertyChanged2 = propertyChanged;
-                    global::System.ComponentModel.PropertyChangedEventHandler propertyChanged3 = (global::System.ComponentModel.PropertyChangedEventHandler)global::System.Delegate.Combine(propertyChanged2, value);
-                    propertyChanged = global::System.Threading.Interlocked.CompareExchange<global::System.ComponentModel.PropertyChangedEventHandler>(ref this.propertyChangedField, propertyChanged3, propertyChanged2);
-                }
-                while ((object)propertyChanged != propertyChanged2);
-            }
-            remove {
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.propertyChangedField;
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged2;
-                do {
-                    propertyChanged2 = propertyChanged;
-                    global::System.ComponentModel.PropertyChangedEventHandler propertyChanged3 = (global::System.ComponentModel.PropertyChangedEventHandler)global::System.Delegate.Remove(propertyChanged2, value);
-                    propertyChanged = global::System.Threading.Interlocked.CompareExchange<global::System.ComponentModel.PropertyChangedEventHandler>(ref this.propertyChangedField, propertyChanged3, propertyChanged2);
-                }
-                while ((object)propertyChanged != propertyChanged2);
-            }
-        }
-        
-        protected void RaisePropertyChanged(string propertyName) {
-            global::System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.propertyChangedField;
-            if ((propertyChanged != null)) {
-                propertyChanged(this, new global::System.ComponentModel.PropertyChangedEventArgs(propertyName));
-            }
-        }
     }
     
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.SerializableAttribute()]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(ActionRequest))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(ActionResponse))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(Condition))]
@@ -751,43 +637,11 @@ namespace Valranor.Cloud.Web.ActionServiceReference {
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(Record[]))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(string[]))]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(string[][]))]
-    [System.Runtime.Serialization.DataContractAttribute(Name="Actionrequest", Namespace="http://valranor.com")]
     [System.Runtime.Serialization.KnownTypeAttribute(typeof(object[]))]
     public partial class ActionRequest : object, System.Runtime.Serialization.IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
-        
-        [System.NonSerializedAttribute()]
-        private System.Runtime.Serialization.ExtensionDataObject extensionDataField;
-        
-        [System.Runtime.Serialization.OptionalFieldAttribute()]
-        private object InputField;
-        
+
         [System.Runtime.Serialization.OptionalFieldAttribute()]
         private string ProviderTagField;
-        
-        private global::System.ComponentModel.PropertyChangedEventHandler propertyChangedField;
-        
-        [global::System.ComponentModel.BrowsableAttribute(false)]
-        public System.Runtime.Serialization.ExtensionDataObject ExtensionData {
-            get {
-                return this.extensionDataField;
-            }
-            set {
-                this.extensionDataField = value;
-            }
-        }
-        
-        [System.Runtime.Serialization.DataMemberAttribute()]
-        public object Input {
-            get {
-                return this.InputField;
-            }
-            set {
-                if ((object.ReferenceEquals(this.InputField, value) != true)) {
-                    this.InputField = value;
-                    this.RaisePropertyChanged("Input");
-                }
-            }
-        }
         
         [System.Runtime.Serialization.DataMemberAttribute()]
         public string ProviderTag {
@@ -799,36 +653,6 @@ namespace Valranor.Cloud.Web.ActionServiceReference {
                     this.ProviderTagField = value;
                     this.RaisePropertyChanged("ProviderTag");
                 }
-            }
-        }
-        
-        public event global::System.ComponentModel.PropertyChangedEventHandler PropertyChanged {
-            add {
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.propertyChangedField;
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged2;
-                do {
-                    propertyChanged2 = propertyChanged;
-                    global::System.ComponentModel.PropertyChangedEventHandler propertyChanged3 = (global::System.ComponentModel.PropertyChangedEventHandler)global::System.Delegate.Combine(propertyChanged2, value);
-                    propertyChanged = global::System.Threading.Interlocked.CompareExchange<global::System.ComponentModel.PropertyChangedEventHandler>(ref this.propertyChangedField, propertyChanged3, propertyChanged2);
-                }
-                while ((object)propertyChanged != propertyChanged2);
-            }
-            remove {
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.propertyChangedField;
-                global::System.ComponentModel.PropertyChangedEventHandler propertyChanged2;
-                do {
-                    propertyChanged2 = propertyChanged;
-                    global::System.ComponentModel.PropertyChangedEventHandler propertyChanged3 = (global::System.ComponentModel.PropertyChangedEventHandler)global::System.Delegate.Remove(propertyChanged2, value);
-                    propertyChanged = global::System.Threading.Interlocked.CompareExchange<global::System.ComponentModel.PropertyChangedEventHandler>(ref this.propertyChangedField, propertyChanged3, propertyChanged2);
-                }
-                while ((object)propertyChanged != propertyChanged2);
-            }
-        }
-        
-        protected void RaisePropertyChanged(string propertyName) {
-            global::System.ComponentModel.PropertyChangedEventHandler propertyChanged = this.propertyChangedField;
-            if ((propertyChanged != null)) {
-                propertyChanged(this, new global::System.ComponentModel.PropertyChangedEventArgs(propertyName));
             }
         }
     }
@@ -934,14 +758,6 @@ namespace Valranor.Cloud.Web.ActionServiceReference {
                 propertyChanged(this, new global::System.ComponentModel.PropertyChangedEventArgs(propertyName));
             }
         }
-    }
-    
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
-    [System.ServiceModel.ServiceContractAttribute(ConfigurationName="Valranor.Cloud.Web.ActionServiceReference.IActionService")]
-    public interface IActionService {
-        
-        [System.ServiceModel.OperationContractAttribute(Action="http://valranor.com/IActionService/Perform", ReplyAction="http://valranor.com/IActionService/PerformResponse")]
-        Valranor.Cloud.Web.ActionServiceReference.ActionResponse Perform(Valranor.Cloud.Web.ActionServiceReference.ActionRequest request);
     }
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]

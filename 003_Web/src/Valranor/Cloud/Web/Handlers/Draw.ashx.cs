@@ -64,7 +64,7 @@ namespace Valranor.Cloud.Web.Handlers
                 {
                     if (!string.IsNullOrEmpty(text))
                     {
-                        string bgFile = File.AttachmentPath + "\\DrawBg.png";
+                        string bgFile = File.AttachmentPath + "DrawBg.png";
                         DrawText(g, text, @size, bgFile);
                     }
                     else if (!string.IsNullOrEmpty(image))
@@ -73,7 +73,7 @@ namespace Valranor.Cloud.Web.Handlers
                     }
                     else if (!string.IsNullOrEmpty(turing))
                     {
-                        if (!"TuringCaptchaValidate".Equals(context.Request.QueryString["mode"], StringComparison.OrdinalIgnoreCase))
+                        if ("TuringCaptchaValidate".Equals(context.Request.QueryString["mode"], StringComparison.OrdinalIgnoreCase))
                         {
                             context.Response.Clear();
                             context.Response.ContentType = "text/plain";
@@ -139,12 +139,12 @@ namespace Valranor.Cloud.Web.Handlers
                 g.FillEllipse(Brushes.White, factor * 8, factor * 8, factor * 112, factor * 112);
                 g.DrawEllipse(penLine, factor * 8, factor * 8, factor * 112, factor * 112);
 
-                if (upperName == "comment")
+                if (upperName == "COMMENT")
                 {
                     DrawCommentShape(g, penBg, factor, false);
                     g.DrawBezier(penBg, factor * 36, factor * 30, factor * 56, factor * 36, factor * 72, factor * 36, factor * 80, factor * 30);
                 }
-                else if (upperName == "comment_mirror")
+                else if (upperName == "COMMENT_MIRROR")
                 {
                     using (Matrix matrix = new Matrix())
                     {
@@ -157,7 +157,7 @@ namespace Valranor.Cloud.Web.Handlers
                         g.ResetTransform();
                     }
                 }
-                else if (upperName == "comment_wechat")
+                else if (upperName == "COMMENT_WECHAT")
                 {
                     using (Matrix matrix = new Matrix())
                     {
@@ -206,7 +206,7 @@ namespace Valranor.Cloud.Web.Handlers
         {
             //Letter color
             string newText = text.ToUpperInvariant();
-            Brush brush = GetBrush(newText);
+            Brush brush = GetBrush(text);
             if (newText.Length > 4)
             {
                 newText = newText.Substring(0, 3) + "..";
@@ -481,7 +481,9 @@ namespace Valranor.Cloud.Web.Handlers
                 };
 
                 m.Translate(0f, 0f);
-                path.Warp(sourcePoints, r, m, WarpMode.Perspective, 0f);
+                // Mono's libgdiplus does not implement warping and would empty the path.
+                if (Type.GetType("Mono.Runtime") == null)
+                    path.Warp(sourcePoints, r, m, WarpMode.Perspective, 0f);
                 using (HatchBrush p = new HatchBrush(HatchStyle.Percent10, Color.Black, Color.SkyBlue))
                 {
                     g.FillPath(p, path);

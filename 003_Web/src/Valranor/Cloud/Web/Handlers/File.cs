@@ -70,7 +70,7 @@ namespace Valranor.Cloud.Web.Handlers
                 {
                     if(line.Length > 0)
                     {
-                        line = line.Replace("<e v=\"", "");
+                        line = line.Replace("<e v=\"", "").Replace("\"/>", "");
 
                         int index = line.IndexOf('=');
 

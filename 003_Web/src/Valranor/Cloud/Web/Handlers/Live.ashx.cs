@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Valranor.Cloud.AppBase;
+using AppContext = Valranor.Cloud.AppBase.AppContext;
 using Valranor.Cloud.Render;
 using Valranor.Cloud.Web.Properties;
 using System.Drawing.Drawing2D;
@@ -13,6 +14,8 @@ using Valranor.Cloud.Web.Utilities;
 
 namespace Valranor.Cloud.Web.Handlers
 {
+    using Resources = Valranor.Cloud.Web.Properties.Resources;
+
     public class Live : IHttpHandler
     {
         public bool IsReusable

@@ -1,5 +1,6 @@
 using Valranor.Cloud.Web.ActionServiceReference;
 using Valranor.Cloud.AppBase;
+using AppContext = Valranor.Cloud.AppBase.AppContext;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,5 @@
 using Valranor.Cloud.AppBase;
+using AppContext = Valranor.Cloud.AppBase.AppContext;
 using Valranor.Cloud.Render;
 using Valranor.Cloud.Web.ActionServiceReference;
 using Valranor.Cloud.Web.Utilities;

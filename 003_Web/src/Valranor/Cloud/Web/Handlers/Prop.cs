@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using Valranor.Cloud.AppBase;
+using AppContext = Valranor.Cloud.AppBase.AppContext;
 
 namespace Valranor.Cloud.Web.Handlers
 {

@@ -27,7 +27,7 @@ namespace Valranor.Cloud.Web.Utilities
                 if (rendererName.Equals("default", StringComparison.Ordinal)
                     || rendererName.Equals("scriban", StringComparison.Ordinal))
                 {
-                    templateExtension = "_tmpl" + rendererName;
+                    templateExtension = "._tmpl" + rendererName;
                     IsTemplateFile = IsTemplateFileInternal;
                     RenderCustomWebPage = RenderCustomWebPageInternal;
                     renderer = new ScribanTemplateRenderer();

@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Valranor.Cloud.Web.ActionServiceReference;
+using Xunit;
+
+namespace Valranor.Cloud.Tests
+{
+    /// <summary>
+    /// The web instance as the host runs it: run/web with its own configuration.
+    /// </summary>
+    public sealed class WebInstance : HostInstance
+    {
+        public WebInstance() : base("NET", RunDir + "web/", RunDir + "web/AppDomain.exe.config", "Valranor.Cloud.Web.MainModule, Valranor.Cloud.Web")
+        {
+        }
+    }
+
+    public class WebTests : IClassFixture<WebInstance>
+    {
+        private readonly WebInstance web;
+
+        public WebTests(WebInstance web) => this.web = web;
+
+        [Fact]
+        public void RoutesRequests()
+        {
+            // "/" goes to the site page of the configured domain, which cannot reach the service here.
+            var response = web.Get("");
+            Assert.Contains("Domain name or site doesn't exist", response.Content.ReadAsStringAsync().Result);
+            // A handler under a domain is served as the handler itself.
+            Assert.Equal("joy of code happening here", web.Get("demo/Hist.ashx").Content.ReadAsStringAsync().Result);
+            // A bare segment gets a trailing slash.
+            response = web.Get("demo");
+            Assert.Equal(HttpStatusCode.MovedPermanently, response.StatusCode);
+            Assert.Equal("/demo/", response.Headers.Location.OriginalString);
+            // The first segments listed in DefaultRoot are served as files.
+            response = web.Get("Attachment/Resource/ContentType.xml");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal("text/xml", response.Content.Headers.ContentType.MediaType);
+        }
+
+        [Fact]
+        public void DrawsAndChecksCaptcha()
+        {
+            var response = web.Get("Draw.ashx?turing=t1&width=200&height=50");
+            Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
+            Assert.Matches("^TURING_VALUE_t1=([0-9A-F]{2}-){31}[0-9A-F]{2}", response.Headers.GetValues("Set-Cookie").Single());
+
+            var cookie = "TURING_VALUE_t2=" + BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("AB12C")));
+            response = web.Get("Draw.ashx?turing=t2&mode=TuringCaptchaValidate&captchaText=ab12c", cookie);
+            Assert.Equal("success", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.BadRequest, web.Get("Draw.ashx?turing=t2&mode=TuringCaptchaValidate&captchaText=ab12d", cookie).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, web.Get("Draw.ashx?turing=t2&mode=TuringCaptchaValidate&captchaText=ab12c").StatusCode);
+        }
+
+        [Fact]
+        public void ParsesFilterSyntax()
+        {
+            var filter = QueryStringParser.BuildFilter("name=*smith*&age=>5&age=<9&flag=!true&tag=|a|b|&code=x&&y&city=Ha*");
+            Assert.Equal(FilterOperator.And, filter.Operator);
+            var conditions = filter.Conditions.Select(c => c.FieldName + (c.IsNot ? "!" : "") + c.Operator + ":" + string.Join(",", c.Values ?? new object[0]));
+            Assert.Equal(new[] { "nameContains:smith", "ageGreaterThanEqual:5", "ageLessThanEqual:9", "flag!IsTrue:", "tagIn:a,b", "codeEqual:x&y", "cityBeginsWith:Ha" }, conditions);
+            Assert.Null(QueryStringParser.BuildFilter(""));
+
+            var fields = new[] { "Name" };
+            Assert.Equal("name", QueryStringParser.ParseCondition("name=\"x\"", fields).FieldName);
+            var unknown = QueryStringParser.ParseCondition("other=x", fields);
+            Assert.Equal(ConditionOperator.Contains, unknown.Operator);
+            Assert.Equal("other=x", unknown.Values[0]);
+            Assert.Equal("a=b", QueryStringParser.ParseCondition("\"a=b\"", fields).Values[0]);
+        }
+    }
+}
