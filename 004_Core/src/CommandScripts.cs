@@ -156,8 +156,8 @@ internal static class CommandScripts
 
         Record oInsertRecord = RecordMapper.BuildInsertRecord(nvcRecordId, nvcTable);
         Record oSaveRecord = RecordMapper.BuildSaveRecord(nvcRecordId, nvcTable);
-        Record oActionsRecord = ActionDirector.cun("actions");
-        Record oActionFieldsRecord = ActionDirector.cun("action_fields");
+        Record oActionsRecord = ActionDirector.GetActionRecord("actions");
+        Record oActionFieldsRecord = ActionDirector.GetActionRecord("action_fields");
 
         Record oActionRecord = BuildQueryRecordByIdCommandRecord("actions", nvcActionId, "action");
         if (oActionRecord == null)
@@ -176,7 +176,7 @@ internal static class CommandScripts
             SetFieldValue(GetFields(oInsertRecord)[2], "1");
             SetFieldValue(GetFields(oInsertRecord)[3], "0");
             GetFields(oInsertRecord)[4].Value = Guid.NewGuid().ToString("D");
-            nvcInsertActionId = (String)ActionDirector.cuj(oActionsRecord, oInsertRecord, false);
+            nvcInsertActionId = (String)ActionDirector.Execute(oActionsRecord, oInsertRecord, false);
             if (!String.IsNullOrEmpty(nvcInsertTargetId))
             {
                 RecordMapper.UpdateRecordFields(nvcInsertTargetId, nvcName, nvcDescription, nvcInsertActionId, oSaveRecord, oActionsRecord, oActionFieldsRecord);
@@ -191,7 +191,7 @@ internal static class CommandScripts
             oInsertRecord.Fields[2].Value = "1";
             oInsertRecord.Fields[3].Value = "0";
             oInsertRecord.Fields[4].Value = Guid.NewGuid().ToString("D");
-            nvcSaveActionId = (String)ActionDirector.cuj(oActionsRecord, oInsertRecord, false);
+            nvcSaveActionId = (String)ActionDirector.Execute(oActionsRecord, oInsertRecord, false);
             if (!String.IsNullOrEmpty(nvcSaveTargetId))
             {
                 RecordMapper.UpdateRecordFields(nvcSaveTargetId, nvcName, nvcDescription, nvcSaveActionId, oSaveRecord, oActionsRecord, oActionFieldsRecord);

@@ -75,7 +75,7 @@ internal static class DomainKeyManager
     /// </summary>
     public static string GetPublicKeyParts(string Domain, bool IssuerOnly)
     {
-        RequestContext requestContext = RequestContext.FlagStore;
+        RequestContext requestContext = RequestContext.Current;
         // Issuing is refused unless the request context is enabled. Plain reads skip this check.
         if (IssuerOnly && !requestContext.IsEnabled)
         {
@@ -140,7 +140,7 @@ internal static class DomainKeyManager
     }
     public static string IssueAccessToken(string domain, string claim, int lifetime)
     {
-        RequestContext requestContext = RequestContext.FlagStore;
+        RequestContext requestContext = RequestContext.Current;
         // Same check as GetPublicKeyParts. A token is only issued for the domain this server
         // answers to.
         if (!requestContext.CacheName.Equals(domain, StringComparison.OrdinalIgnoreCase))
@@ -162,7 +162,7 @@ internal static class DomainKeyManager
     }
     public static string GetJwksJson(string domain)
     {
-        RequestContext requestContext = RequestContext.FlagStore;
+        RequestContext requestContext = RequestContext.Current;
         if (!requestContext.CacheName.Equals(domain, StringComparison.OrdinalIgnoreCase))
         {
             throw new ArgumentException("Domain does not match the local server's common name.");
@@ -376,7 +376,7 @@ internal static class DomainKeyManager
     /// The key files are read from KeyPrefix. This pairs with EncryptValue, not with
     /// DecryptStoredXml, which reads from the installation root.
     /// </summary>
-    private static string DecryptMetadata(string input)
+    internal static string DecryptMetadata(string input)
     {
         // Input that is null or not valid Base64 throws here, before any key file is read.
         byte[] cipher = Convert.FromBase64String(input);
@@ -719,7 +719,7 @@ internal static class DomainKeyManager
                 Monitor.Exit(lockToken);
             }
         }
-        NamedCache.Current.AddItem("The located component for the requested operation is currently not installed", defaultSize, sizeFile);
+        NamedCache.Current.AddItem("Valranor.Cloud.MetadataLimit", defaultSize, sizeFile);
         NamedCache.Current.AddItem("$MetadataUsage", Actual, sizeFile);
         return defaultSize;
     }

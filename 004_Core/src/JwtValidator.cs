@@ -5,7 +5,6 @@ using System.Net;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Valranor.Cloud.Core;
-using Valranor.Cloud.Toolkit.Security;
 using Valranor.Cloud.Core.Serialization;
 using static Valranor.Cloud.Toolkit.Extensions.ExceptionFormatter;
 

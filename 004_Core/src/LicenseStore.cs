@@ -7,7 +7,6 @@ using System.Threading;
 using Valranor.Cloud.Toolkit;
 using Valranor.Cloud.Toolkit.Extensions;
 using Valranor.Cloud.Toolkit.Query;
-using Valranor.Cloud.Toolkit.Utilities;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Configuration;
@@ -162,7 +161,7 @@ internal static class LicenseStore
 
         if (StringEquals(provider, Module.dn<string>(1960065485u), StringComparison.Ordinal))
         {
-            var claims = DomainKeyManager.bak(token);
+            var claims = DomainKeyManager.DecryptMetadata(token);
             // The decoded text is split on its first two '|'. For "x|bob|42", Username is "bob"
             // and Id is "42".
             var Pos = claims.IndexOf('|');

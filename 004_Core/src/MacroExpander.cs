@@ -450,7 +450,7 @@ internal static class MacroExpander
 
         var condition = Module.dr<string>(3928947763u) + primaryField + Module.dp<string>(721394412u);
         var expression = new StringBuilder(Module.dq<string>(2551131181u));
-        if (RequestContext.FlagStore.IsEnabled)
+        if (RequestContext.Current.IsEnabled)
         {
             for (var i = 0; i < relatedRecords.Length; i++)
             {

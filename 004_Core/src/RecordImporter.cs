@@ -64,7 +64,7 @@ internal static class RecordImporter
     {
         get
         {
-            if (!RequestContext.FlagStore.Contains("innerMapping"))
+            if (!RequestContext.Current.Contains("innerMapping"))
             {
                 return FieldMap;
             }
@@ -104,8 +104,8 @@ internal static class RecordImporter
         var vars = new ImportContext(entityName);
         var fields = new List<Field>();
 
-        var createAction = ActionDirector.GetAction("action");
-        var updateAction = ActionDirector.GetAction("record");
+        var createAction = ActionDirector.GetActionRecord("action");
+        var updateAction = ActionDirector.GetActionRecord("record");
 
         var line = 2;
         var readStream = new MemoryStream(data);
@@ -191,8 +191,8 @@ internal static class RecordImporter
                     files.Add(name, zipReader.CurrentStream);
                 }
 
-                var createAction = ActionDirector.GetAction("action");
-                var updateAction = ActionDirector.GetAction("record");
+                var createAction = ActionDirector.GetActionRecord("action");
+                var updateAction = ActionDirector.GetActionRecord("record");
                 var log = new string[0];
 
                 System.IO.Stream logStream = null;
@@ -1091,7 +1091,7 @@ internal static class RecordImporter
                 new Field { Key = "<attachment-content-field>", Value = content },
             }
         };
-        Record action = ActionDirector.GetAction("<attachment-action>");
+        Record action = ActionDirector.GetActionRecord("<attachment-action>");
         ActionDirector.Execute(action, record, false);
     }
 

@@ -221,21 +221,21 @@ internal static class RecordQueries
 	/// </summary>
 	public static Record TryGetRecord(string x, out bool y)
 	{
-		y = RequestContext.FlagStore.IsEnabled;
+		y = RequestContext.Current.IsEnabled;
 		return y ? null : GetRecord(x);
 	}
 
 	public static Record GetRecord(string x)
 	{
-		if (RequestContext.FlagStore.Contains(x))
+		if (RequestContext.Current.Contains(x))
 		{
-			return RequestContext.FlagStore[x] as Record;
+			return RequestContext.Current[x] as Record;
 		}
 
 		var a = new StringBuilder(Res.vDatasourceQuery);
 
 		Record b;
-		if (string.Empty.Equals(RequestContext.FlagStore.FolderPath))
+		if (string.Empty.Equals(RequestContext.Current.FolderPath))
 		{
 			_ =
 				a.Append(Res.vDefaultSource);
@@ -245,7 +245,7 @@ internal static class RecordQueries
 			_ =
 				a.Append(Res.vRecordQueryEnd);
 			b = DataAccess.QuerySingleRecord(a, Res.vDatasourceRecordFormat);
-			RequestContext.FlagStore[x] =
+			RequestContext.Current[x] =
 				b;
 			return b;
 		}
@@ -255,11 +255,11 @@ internal static class RecordQueries
 		_ =
 			a.AppendFormat(Res.vDatasourceFolderCondition,
 				           x,
-				           RequestContext.FlagStore.FolderPath);
+				           RequestContext.Current.FolderPath);
 		_ =
 			a.Append(Res.vRecordQueryEnd);
 		b = DataAccess.QuerySingleRecord(a, Res.vDatasourceRecordFormat);
-		RequestContext.FlagStore[x] =
+		RequestContext.Current[x] =
 			b;
 		return b;
 	}
@@ -268,7 +268,7 @@ internal static class RecordQueries
 	                         string y,
 	                         out Join[] z)
 	{
-		var b =
+		string b =
 			string.Concat(x,
 			              Res.vJoinsCacheSuffix,
 			              y), /* joins */
@@ -277,18 +277,18 @@ internal static class RecordQueries
 				              Res.vFilterCacheSuffix,
 				              y); /* filter */
 
-		if (RequestContext.FlagStore.Contains(c)) /* Return cached results */
+		if (RequestContext.Current.Contains(c)) /* Return cached results */
 		{
-			z = (Join[]) RequestContext.FlagStore[b];
+			z = (Join[]) RequestContext.Current[b];
 			return
-				(Filter) RequestContext.FlagStore[c];
+				(Filter) RequestContext.Current[c];
 		}
 
 		var d =
 			new
 				StringBuilder()
 					.AppendFormat(Res.vDatasourceFilterQuery, y);
-		if (string.Empty.Equals(RequestContext.FlagStore.FolderPath))
+		if (string.Empty.Equals(RequestContext.Current.FolderPath))
 		{
 			_ =
 				d.Append(Res.vFilterSource);
@@ -306,7 +306,7 @@ internal static class RecordQueries
 					.AppendFormat(Res.vFilterFolderCondition,
 					              x,
 					              y,
-					              RequestContext.FlagStore.FolderPath);
+					              RequestContext.Current.FolderPath);
 		}
 
 		var e =
@@ -330,10 +330,10 @@ internal static class RecordQueries
 			f.SubFilters[i] = QueryBuilder.BuildFilter(j, g, h);
 		}
 
-		RequestContext.FlagStore[b] =
+		RequestContext.Current[b] =
 			z =
 				g.ToArray();
-		RequestContext.FlagStore[c] =
+		RequestContext.Current[c] =
 			f;
 
 		return f;
@@ -376,25 +376,25 @@ internal static class RecordQueries
 
 	public static List<string> GetDistinctNames(string x, string y)
 	{
-		if (RequestContext.FlagStore.IsEnabled)
+		if (RequestContext.Current.IsEnabled)
 		{
 			return new List<string>();
 		}
 
 		var         a = string.Concat(x, Res.vNamesCacheSuffix, y); /* cached values */
 
-		if (RequestContext.FlagStore.Contains(a))
+		if (RequestContext.Current.Contains(a))
 		{
 			return new
 				List<string>((string[])
-				             RequestContext.FlagStore[a]);
+				             RequestContext.Current[a]);
 		}
 
 		var         b =
 			new
 				StringBuilder().AppendFormat(Res.vNamesQuery, y);
 
-		if (string.Empty.Equals(RequestContext.FlagStore.FolderPath))
+		if (string.Empty.Equals(RequestContext.Current.FolderPath))
 		{
 			_ =
 				b
@@ -412,7 +412,7 @@ internal static class RecordQueries
 				b.AppendFormat(Res.vNamesFolderCondition,
 				               x,
 				               y,
-				               RequestContext.FlagStore.FolderPath);
+				               RequestContext.Current.FolderPath);
 		}
 
 		var         c  = new List<string>();
@@ -434,7 +434,7 @@ internal static class RecordQueries
 			}
 		}
 
-		RequestContext.FlagStore[a] =
+		RequestContext.Current[a] =
 			c.ToArray();
 		return          c;
 	}
@@ -490,9 +490,9 @@ internal static class RecordQueries
 		}
 
 		var a = string.Concat(y, Res.vAllowedCacheSuffix, x);
-		if (RequestContext.FlagStore.Contains(a))
+		if (RequestContext.Current.Contains(a))
 		{
-			return (bool) RequestContext.FlagStore[a];
+			return (bool) RequestContext.Current[a];
 		}
 
 		var b = new StringBuilder(Res.vAllowedQuery);
@@ -502,16 +502,16 @@ internal static class RecordQueries
 
 		var c = DataAccess.ExecuteScalar(b);
 		var d = c != DBNull.Value && Convert.ToBoolean(c);
-		RequestContext.FlagStore[a] = d;
+		RequestContext.Current[a] = d;
 		return d;
 	}
 
 	public static bool IsEnabled(string x)
 	{
 		var y = x + Res.vEnabledCacheSuffix;
-		if (RequestContext.FlagStore.Contains(y))
+		if (RequestContext.Current.Contains(y))
 		{
-			return (bool) RequestContext.FlagStore[y];
+			return (bool) RequestContext.Current[y];
 		}
 
 		var z = new StringBuilder(Res.vEnabledQuery);
@@ -519,7 +519,7 @@ internal static class RecordQueries
 
 		var a = DataAccess.ExecuteScalar(z);
 		var b = a != DBNull.Value && Convert.ToBoolean(a);
-		RequestContext.FlagStore[y] = b;
+		RequestContext.Current[y] = b;
 		return b;
 	}
 
@@ -628,20 +628,20 @@ internal static class RecordQueries
 
 	public static string[][] GetCachedRows(string x, string y, string z, string a, string b, bool c)
 	{
-		if (RequestContext.FlagStore.IsEnabled)
+		if (RequestContext.Current.IsEnabled)
 		{
 			return null;
 		}
 
-		if (RequestContext.FlagStore.Contains(x + y))
+		if (RequestContext.Current.Contains(x + y))
 		{
-			return RequestContext.FlagStore[x + y] as string[][];
+			return RequestContext.Current[x + y] as string[][];
 		}
 
 		var d = new StringBuilder();
 		_ = d.Append(Res.vQueryStart);
 		_ = d.Append(a);
-		if (string.Empty.Equals(RequestContext.FlagStore.FolderPath))
+		if (string.Empty.Equals(RequestContext.Current.FolderPath))
 		{
 			_ = d.Append(Res.vCachedRowsSource);
 			_ = d.AppendFormat(Res.vCachedRowsJoin, y, z);
@@ -657,7 +657,7 @@ internal static class RecordQueries
 			_ = d.Append(Res.vCachedRowsFolderPart2);
 			_ = d.Append(Res.vCachedRowsFolderPart3);
 			_ = d.Append(Res.vCachedRowsFolderPart4);
-			_ = d.AppendFormat(Res.vCachedRowsFolderCondition, RequestContext.FlagStore.FolderPath);
+			_ = d.AppendFormat(Res.vCachedRowsFolderCondition, RequestContext.Current.FolderPath);
 		}
 
 		if (c)
@@ -670,13 +670,13 @@ internal static class RecordQueries
 		_ = d.AppendFormat(Res.vCachedRowsOrder, a, b);
 
 		var e = DataAccess.QueryStringRows(d, Res.vRelatedRowFormat);
-		RequestContext.FlagStore[x + y] = e;
+		RequestContext.Current[x + y] = e;
 		return e;
 	}
 
 	public static bool CheckAccess(string x, string y, string z, string a)
 	{
-		if (RequestContext.FlagStore.IsEnabled)
+		if (RequestContext.Current.IsEnabled)
 		{
 			return true;
 		}
@@ -687,20 +687,20 @@ internal static class RecordQueries
 
 		Filter e;
 		Join[] f;
-		if (RequestContext.FlagStore.Contains(c))
+		if (RequestContext.Current.Contains(c))
 		{
-			e = RequestContext.FlagStore[c] as Filter;
+			e = RequestContext.Current[c] as Filter;
 			if (e == null)
 			{
-				return (bool) RequestContext.FlagStore[c];
+				return (bool) RequestContext.Current[c];
 			}
-			f = (Join[]) RequestContext.FlagStore[d];
+			f = (Join[]) RequestContext.Current[d];
 			return RunAccessQuery(x, y, e, f);
 		}
 
 		var g = new StringBuilder();
 		_ = g.AppendFormat(Res.vAccessQuery, z);
-		if (string.Empty.Equals(RequestContext.FlagStore.FolderPath))
+		if (string.Empty.Equals(RequestContext.Current.FolderPath))
 		{
 			_ = g.Append(Res.vAccessSource);
 			_ = g.AppendFormat(Res.vAccessCondition, b, a);
@@ -708,33 +708,33 @@ internal static class RecordQueries
 		else
 		{
 			_ = g.Append(Res.vFolderSource);
-			_ = g.AppendFormat(Res.vAccessFolderCondition, b, a, RequestContext.FlagStore.FolderPath);
+			_ = g.AppendFormat(Res.vAccessFolderCondition, b, a, RequestContext.Current.FolderPath);
 		}
 		_ = g.Append(Res.vRecordQueryEnd);
 
 		var h = DataAccess.QuerySingleRecord(g, Res.vAccessRecordFormat);
 		if (h == null || h.Fields == null)
 		{
-			RequestContext.FlagStore[c] = false;
+			RequestContext.Current[c] = false;
 			return false;
 		}
 
 		var i = h.GetFieldValue(z) as string;
 		if (string.IsNullOrEmpty(i) || i.Equals(Res.vDatasourceDisabled, StringComparison.Ordinal))
 		{
-			RequestContext.FlagStore[c] = false;
+			RequestContext.Current[c] = false;
 			return false;
 		}
 
 		if (!i.Equals(Res.vDatasourceGlobal))
 		{
-			RequestContext.FlagStore[c] = true;
+			RequestContext.Current[c] = true;
 			return true;
 		}
 
 		_ = g.Clear();
 		_ = g.AppendFormat(Res.vDatasourceFilterQuery, z);
-		if (string.Empty.Equals(RequestContext.FlagStore.FolderPath))
+		if (string.Empty.Equals(RequestContext.Current.FolderPath))
 		{
 			_ = g.Append(Res.vDefaultSource);
 			_ = g.AppendFormat(Res.vAccessFilterCondition, b, a);
@@ -742,7 +742,7 @@ internal static class RecordQueries
 		else
 		{
 			_ = g.Append(Res.vFolderSource);
-			_ = g.AppendFormat(Res.vAccessFilterFolderCondition, b, a, RequestContext.FlagStore.FolderPath);
+			_ = g.AppendFormat(Res.vAccessFilterFolderCondition, b, a, RequestContext.Current.FolderPath);
 		}
 		_ = g.AppendFormat(Res.vAccessFilterQueryEnd, z);
 
@@ -767,8 +767,8 @@ internal static class RecordQueries
 		}
 
 		f = k.ToArray();
-		RequestContext.FlagStore[c] = e;
-		RequestContext.FlagStore[d] = f;
+		RequestContext.Current[c] = e;
+		RequestContext.Current[d] = f;
 		return RunAccessQuery(x, y, e, f);
 	}
 

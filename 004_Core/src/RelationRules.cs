@@ -564,15 +564,15 @@ internal static class RelationRules
 	{
 		switch ((ConditionServerValue)Enum.Parse(typeof(ConditionServerValue), valueKey.Substring(prefixLength), true))
 		{
-			case ConditionServerValue.UserLanID:
-				return RequestContext.FlagStore.FolderPath;
-			case ConditionServerValue.UserIP:
-				return RequestContext.FlagStore.SettingValue;
-			case ConditionServerValue.UserEmail:
-				return RequestContext.FlagStore.CacheName;
-			case ConditionServerValue.SystemDateAndTime:
+			case ConditionServerValue.CurrentUser:
+				return RequestContext.Current.FolderPath;
+			case ConditionServerValue.CurrentDepartment:
+				return RequestContext.Current.SettingValue;
+			case ConditionServerValue.CurrentDomain:
+				return RequestContext.Current.CacheName;
+			case ConditionServerValue.CurrentDateTime:
 				return DateTime.UtcNow.ToString(Module.ds<string>(221175605u));
-			case ConditionServerValue.SystemDate:
+			case ConditionServerValue.CurrentDate:
 				return DateTime.UtcNow.Date.ToString(Module.dr<string>(1818045605u));
 			default:
 				return null;
@@ -665,7 +665,7 @@ internal static class RelationRules
 	/// <param name="isUpdate">Whether an existing record is updated.</param>
 	public static void SynchronizeRelations(Record entity, string recordId, bool isUpdate)
 	{
-		if (ThreadScope.ActiveSuppressions.ContainsKey(Module.dr<string>(3794534565u)))
+		if (ThreadScope.Items.ContainsKey(Module.dr<string>(3794534565u)))
 		{
 			return;
 		}
@@ -756,7 +756,7 @@ internal static class RelationRules
 	{
 		string cacheKey = Module.dq<string>(1497776481u) + entityName.ToUpperInvariant();
 		object cached;
-		if (NamedCache.EntityCache.TryGetItem(cacheKey, out cached))
+		if (NamedCache.Current.TryGetItem(cacheKey, out cached))
 		{
 			return cached as ICollection<string>;
 		}
@@ -765,7 +765,7 @@ internal static class RelationRules
 		sqlCmd.AppendFormat(Module.dr<string>(2605431825u), entityName);
 		Record[] records = DataAccess.QueryRecords(sqlCmd, Module.dp<string>(2176907913u));
 		ICollection<string> names = records.Select(r => ((string)r.Fields[0].Value).ToUpperInvariant()).ToList();
-		NamedCache.EntityCache[cacheKey] = names;
+		NamedCache.Current[cacheKey] = names;
 		return names;
 	}
 
@@ -776,14 +776,14 @@ internal static class RelationRules
 	/// <param name="record">Record to process.</param>
 	private static void ExecuteSuppressed(Record action, Record record)
 	{
-		ThreadScope.ActiveSuppressions.Add(Module.dn<string>(775869547u), string.Empty);
+		ThreadScope.Items.Add(Module.dn<string>(775869547u), string.Empty);
 		try
 		{
-			ActionDirector.ExecuteRecordAction(action, record, false);
+			ActionDirector.Execute(action, record, false);
 		}
 		finally
 		{
-			ThreadScope.ActiveSuppressions.Remove(Module.dp<string>(4059084419u));
+			ThreadScope.Items.Remove(Module.dp<string>(4059084419u));
 		}
 	}
 	#endregion
@@ -801,7 +801,7 @@ internal static class RelationRules
 	{
 		string cacheKey = cachePrefix + entityName.ToUpperInvariant();
 		object cached;
-		if (NamedCache.EntityCache.TryGetItem(cacheKey, out cached))
+		if (NamedCache.Current.TryGetItem(cacheKey, out cached))
 		{
 			return cached as IEnumerable<Record>;
 		}
@@ -809,7 +809,7 @@ internal static class RelationRules
 		StringBuilder sqlCmd = new StringBuilder();
 		sqlCmd.AppendFormat(Module.dp<string>(363863584u), entityName, relationType, selectColumns);
 		IEnumerable<Record> relations = DataAccess.QueryRecords(sqlCmd, Module.dp<string>(2176907913u));
-		NamedCache.EntityCache[cacheKey] = relations;
+		NamedCache.Current[cacheKey] = relations;
 		return relations;
 	}
 
@@ -901,7 +901,7 @@ internal static class RelationRules
 	/// <param name="recordId">Record Id.</param>
 	public static void ApplyRelationCleanup(string entityName, string recordId)
 	{
-		if (!ThreadScope.ActiveSuppressions.ContainsKey(Module.dr<string>(3794534565u)))
+		if (!ThreadScope.Items.ContainsKey(Module.dr<string>(3794534565u)))
 		{
 			ClearRelatedRecords(entityName, recordId);
 		}
@@ -952,7 +952,7 @@ internal static class RelationRules
 			Record[] relatedRecords = DataAccess.QueryRecords(sqlCmd, relatedEntity);
 			foreach (Record relatedRecord in relatedRecords)
 			{
-				ActionDirector.ExecuteRecordAction(action, relatedRecord, false);
+				ActionDirector.Execute(action, relatedRecord, false);
 			}
 		}
 	}
@@ -973,7 +973,7 @@ internal static class RelationRules
 			StringBuilder relatedCmd = new StringBuilder();
 			relatedCmd.AppendFormat(Module.dq<string>(764118516u), relatedEntity, relatedField, recordId);
 			Record[] relatedRecords = DataAccess.QueryRecords(relatedCmd, relatedEntity);
-			if (!ThreadScope.ActiveSuppressions.ContainsKey(Module.dp<string>(4059084419u)))
+			if (!ThreadScope.Items.ContainsKey(Module.dp<string>(4059084419u)))
 			{
 				foreach (Record relatedRecord in relatedRecords)
 				{
@@ -1036,7 +1036,7 @@ internal static class RelationRules
 			|| upperName.StartsWith(Module.dq<string>(855615018u), StringComparison.Ordinal))
 		{
 			string ownerValue = entity.GetFieldValue(Module.dq<string>(1610492601u)) as string;
-			if (!string.IsNullOrEmpty(ownerValue) && RecordImporter.RegisteredEntities.ContainsKey(entity.EntityName) && RecordQueries.IsEnabled(ownerValue))
+			if (!string.IsNullOrEmpty(ownerValue) && RecordImporter.ColumnRules.ContainsKey(entity.EntityName) && RecordQueries.IsEnabled(ownerValue))
 			{
 				throw new AccessViolationException(Module.dr<string>(94009848u) + entity.EntityName + Module.dr<string>(947433090u));
 			}
@@ -1055,7 +1055,7 @@ internal static class RelationRules
 			|| upperName.StartsWith(Module.dp<string>(2359470789u), StringComparison.Ordinal))
 		{
 			if (!upperName.Equals(Module.dq<string>(2081132312u), StringComparison.Ordinal)
-				&& RecordImporter.RegisteredEntities.ContainsKey(entityName)
+				&& RecordImporter.ColumnRules.ContainsKey(entityName)
 				&& RecordQueries.IsAllowedFor(entityName, recordId))
 			{
 				throw new AccessViolationException(Module.dp<string>(348174142u) + entityName + Module.ds<string>(3253798546u));

@@ -136,7 +136,7 @@ static class SqlQueryBuilder
 
     private static StringBuilder BuildPrivilegeExpression ( StringBuilder table, Condition condition )
     {
-        if ( RequestContext.FlagStore.Contains ( "__privileges.requestKeys" ) ) return null;
+        if ( RequestContext.Current.Contains ( "__privileges.requestKeys" ) ) return null;
 
         StringBuilder sb = new StringBuilder ();
         sb.Append ( "[Privileges].[PrivilegeName] = " );
@@ -162,16 +162,16 @@ static class SqlQueryBuilder
         int last = entity.Length - 1;
         if ( entity.LastIndexOf ( '.' ) == last ) entity = entity.Substring ( 0, last );
 
-        if ( RequestContext.FlagStore.Contains ( key ) )
+        if ( RequestContext.Current.Contains ( key ) )
         {
-            if ( !( bool ) RequestContext.FlagStore [ key ] ) return null;
+            if ( !( bool ) RequestContext.Current [ key ] ) return null;
             return BuildPrivilegeQuery ( entity, fldT, condition.Values [ 0 ].ToString () );
         }
 
         string casT = CommandScripts.LookupCachedValue ( "SecurityCards" );
         if ( string.IsNullOrEmpty ( casT ) )
         {
-            RequestContext.FlagStore [ "__privileges.requestKeys" ] = "static" + ".auth_headers_privileges === void";
+            RequestContext.Current [ "__privileges.requestKeys" ] = "static" + ".auth_headers_privileges === void";
             return null;
         }
 
@@ -180,7 +180,7 @@ static class SqlQueryBuilder
         cq.Replace ( ":FieldName", fldT );
 
         bool success = DataAccess.ExecuteScalarInt ( cq ) > 0;
-        RequestContext.FlagStore [ key ] = success;
+        RequestContext.Current [ key ] = success;
         if ( !success ) return null;
 
         return BuildPrivilegeQuery ( entity, fldT, condition.Values [ 0 ].ToString () );
@@ -191,7 +191,7 @@ static class SqlQueryBuilder
         string privT = CommandScripts.LookupCachedValue ( "Privileges" );
         if ( string.IsNullOrEmpty ( privT ) )
         {
-            RequestContext.FlagStore [ "auth_headers_privileges" ] = "auth_headers_privileges";
+            RequestContext.Current [ "auth_headers_privileges" ] = "auth_headers_privileges";
             return null;
         }
 
@@ -211,7 +211,7 @@ static class SqlQueryBuilder
         int dot;
         if ( ( dot = cond.FieldName.IndexOf ( '.' ) ) > 0 )
         {
-            sb.Append ( cond.FieldName.Substring ( 0, dot ).Trim ( '"' ) );
+            sb.Append ( cond.FieldName.Substring ( 0, dot ).Trim ( '"' ) ).Append ( '.' );
             return sb.Append ( cond.FieldName.Substring ( dot + 1 ).Trim ( '[', ']', '"' ) );
         }
 
@@ -220,7 +220,7 @@ static class SqlQueryBuilder
             return sb.Append ( cols [ cond.FieldName ] );
         }
 
-        return sb.AppendFormat ( "{0}.{1}", table, cond.FieldName.Trim ( '[', ']', '"' ) );
+        return sb.AppendFormat ( "{0}{1}", table, cond.FieldName.Trim ( '[', ']', '"' ) );
     }
 
     public static StringBuilder BuildRecordQuery ( Record record )
@@ -251,8 +251,8 @@ static class SqlQueryBuilder
                 switch ( join.Operator )
                 {
                     case JoinOperator.Inner: op = "INNER"; break;
-                    case JoinOperator.Left: op = "LEFT"; break;
-                    case JoinOperator.Right: op = "RIGHT"; break;
+                    case JoinOperator.LeftOuter: op = "LEFT"; break;
+                    case JoinOperator.RightOuter: op = "RIGHT"; break;
                 }
                 join.ToEntity = join.ToEntity.Replace ( " ", "" );
                 join.ToAlias = Convert.ToString ( join.ToAlias ).Replace ( " ", "" ).Replace ( "\"", "" );
@@ -406,11 +406,11 @@ static class SqlQueryBuilder
                     return sb.Append ( " = True)" );
                 case ConditionOperator.IsFalse:
                     return sb.Append ( " = False)" );
-                case ConditionOperator.GreaterEqual:
+                case ConditionOperator.GreaterThanEqual:
                     return sb.AppendFormat ( " >= \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
                 case ConditionOperator.GreaterThan:
                     return sb.AppendFormat ( " > \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
-                case ConditionOperator.LessEqual:
+                case ConditionOperator.LessThanEqual:
                     return sb.AppendFormat ( " <= \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
                 case ConditionOperator.LessThan:
                     return sb.AppendFormat ( " < \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
@@ -420,13 +420,13 @@ static class SqlQueryBuilder
                     return sb.AppendFormat ( " LIKE \"%{0}%\")", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
                 case ConditionOperator.Between:
                     return sb.AppendFormat ( " BETWEEN \"{0}\" AND \"{1}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ), cond.Values [ 1 ].ToString ().Replace ( "\"", "\"\"" ) );
-                case ConditionOperator.Under:
+                case ConditionOperator.ChildOf:
                     return sb.AppendFormat ( " IN {0})", BuildHierarchyList ( cond.Values ) );
                 case ConditionOperator.Expression:
                     return sb.AppendFormat ( " = {0})", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
                 case ConditionOperator.In:
                     return sb.AppendFormat ( " IN {0})", BuildValueList ( cond.Values ) );
-                case ConditionOperator.Empty:
+                case ConditionOperator.IsNull:
                     return sb.Append ( " IS NULL)" );
                 case ConditionOperator.IsGreaterThan:
                     return sb.AppendFormat ( " > \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
@@ -446,11 +446,11 @@ static class SqlQueryBuilder
                 return sb.Append ( " <> True)" );
             case ConditionOperator.IsFalse:
                 return sb.Append ( " <> False)" );
-            case ConditionOperator.GreaterEqual:
+            case ConditionOperator.GreaterThanEqual:
                 return sb.AppendFormat ( " < \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
             case ConditionOperator.GreaterThan:
                 return sb.AppendFormat ( " <= \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
-            case ConditionOperator.LessEqual:
+            case ConditionOperator.LessThanEqual:
                 return sb.AppendFormat ( " > \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
             case ConditionOperator.LessThan:
                 return sb.AppendFormat ( " >= \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
@@ -460,13 +460,13 @@ static class SqlQueryBuilder
                 return sb.AppendFormat ( " NOT LIKE \"%{0}%\")", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
             case ConditionOperator.Between:
                 return sb.AppendFormat ( " NOT BETWEEN \"{0}\" AND \"{1}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ), cond.Values [ 1 ].ToString ().Replace ( "\"", "\"\"" ) );
-            case ConditionOperator.Under:
+            case ConditionOperator.ChildOf:
                 return sb.AppendFormat ( " NOT IN {0})", BuildHierarchyList ( cond.Values ) );
             case ConditionOperator.Expression:
                 return sb.AppendFormat ( " <> {0})", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
             case ConditionOperator.In:
                 return sb.AppendFormat ( " NOT IN {0})", BuildValueList ( cond.Values ) );
-            case ConditionOperator.Empty:
+            case ConditionOperator.IsNull:
                 return sb.Append ( " IS NOT NULL)" );
             case ConditionOperator.IsGreaterThan:
                 return sb.AppendFormat ( " <= \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
@@ -510,18 +510,18 @@ static class SqlQueryBuilder
 
         switch ( cond.ServerValue )
         {
-            case ConditionServerValue.UserId:
-                cond.Values [ index ] = RequestContext.FlagStore.FolderPath;
+            case ConditionServerValue.CurrentUser:
+                cond.Values [ index ] = RequestContext.Current.FolderPath;
                 break;
-            case ConditionServerValue.ChamberId:
-                cond.Values [ index ] = RequestContext.FlagStore.SettingValue;
+            case ConditionServerValue.CurrentDepartment:
+                cond.Values [ index ] = RequestContext.Current.SettingValue;
                 break;
-            case ConditionServerValue.UserAlias:
-                cond.Values [ index ] = RequestContext.FlagStore.CacheName;
+            case ConditionServerValue.CurrentDomain:
+                cond.Values [ index ] = RequestContext.Current.CacheName;
                 break;
-            case ConditionServerValue.Now:
-            case ConditionServerValue.Today:
-                DateTime baseTime = ( cond.ServerValue == ConditionServerValue.Today )
+            case ConditionServerValue.CurrentDateTime:
+            case ConditionServerValue.CurrentDate:
+                DateTime baseTime = ( cond.ServerValue == ConditionServerValue.CurrentDate )
                     ? DateTime.UtcNow.Date
                     : DateTime.UtcNow;
                 string offset = cond.Values.Length >= index + 2 ? cond.Values [ index + 1 ] as string : null;
@@ -621,19 +621,19 @@ static class SqlQueryBuilder
     private static ReportTemplate GetCachedQueryInfo ( QueryBuilderState state )
     {
         string cacheKey = String.Join ( "|", "query", state.SelectClause, state.OrderClause );
-        if ( RequestContext.FlagStore.Contains ( cacheKey ) )
+        if ( RequestContext.Current.Contains ( cacheKey ) )
         {
-            if ( RequestContext.FlagStore.Contains ( cacheKey + "-SQL-SELECT" ) ) state.SqlBuilder = RequestContext.FlagStore [ cacheKey + "-SQL-SELECT" ] as StringBuilder;
-            if ( RequestContext.FlagStore.Contains ( cacheKey + "-SQL-FILTER" ) )
+            if ( RequestContext.Current.Contains ( cacheKey + "-SQL-SELECT" ) ) state.SqlBuilder = RequestContext.Current [ cacheKey + "-SQL-SELECT" ] as StringBuilder;
+            if ( RequestContext.Current.Contains ( cacheKey + "-SQL-FILTER" ) )
             {
-                Filter ff = ( Filter ) RequestContext.FlagStore [ cacheKey + "-SQL-FILTER" ];
+                Filter ff = ( Filter ) RequestContext.Current [ cacheKey + "-SQL-FILTER" ];
                 state.Filter = state.Filter != null ? new Filter { Operator = FilterOperator.And, SubFilters = new[] { state.Filter, ff } } : ff;
             }
-            return RequestContext.FlagStore [ cacheKey ] as ReportTemplate;
+            return RequestContext.Current [ cacheKey ] as ReportTemplate;
         }
 
         ReportTemplate info = BuildQueryInfo ( state, cacheKey );
-        RequestContext.FlagStore [ cacheKey ] = info;
+        RequestContext.Current [ cacheKey ] = info;
 
         return info;
     }
@@ -642,7 +642,7 @@ static class SqlQueryBuilder
     {
         string cacheKey = String.Join ( "|", "count", state.SelectClause, state.OrderClause );
         ReportTemplate info = BuildQueryInfo ( state, cacheKey );
-        RequestContext.FlagStore [ cacheKey ] = info;
+        RequestContext.Current [ cacheKey ] = info;
 
         return info;
     }
@@ -730,8 +730,8 @@ static class SqlQueryBuilder
                     state.SqlBuilder = BuildRecordQuery ( rec );
 
                     state.Filter = state.Filter != null ? new Filter { Operator = FilterOperator.And, SubFilters = new[] { state.Filter, filter } } : filter;
-                    RequestContext.FlagStore [ cacheKey + "-SQL-SELECT" ] = state.SqlBuilder;
-                    RequestContext.FlagStore [ cacheKey + "-SQL-FILTER" ] = filter;
+                    RequestContext.Current [ cacheKey + "-SQL-SELECT" ] = state.SqlBuilder;
+                    RequestContext.Current [ cacheKey + "-SQL-FILTER" ] = filter;
                 }
                 break;
         }

@@ -69,7 +69,17 @@ namespace Valranor.Cloud.Toolkit.Query
         [EnumMember]
         IsTrue,
         [EnumMember]
-        IsFalse
+        IsFalse,
+        [EnumMember]
+        Like,
+        [EnumMember]
+        Expression,
+        [EnumMember]
+        IsGreaterThan,
+        [EnumMember]
+        IsLessThan,
+        [EnumMember]
+        IsLessEqual
     }
     
     [DataContract(Namespace = "http://valranor.example")]

@@ -84,7 +84,7 @@ namespace Valranor.Cloud.Core
             ThreadScope.Initialize();
             Execute(updateAction, command, false);
 
-            if (RequestContext.FlagStore.IsEnabled)
+            if (RequestContext.Current.IsEnabled)
             {
                 return result;
             }
@@ -270,8 +270,8 @@ namespace Valranor.Cloud.Core
         {
             string hash = RequestContext.Create(domainName, userId, clientIp, new[] { string.Empty });
 
-            RequestContext.FlagStore[PrimitiveNames.SkipActionValidation] = true;
-            RequestContext.FlagStore[PrimitiveNames.DeactivateAuditing] = true;
+            RequestContext.Current[PrimitiveNames.SkipActionValidation] = true;
+            RequestContext.Current[PrimitiveNames.DeactivateAuditing] = true;
 
             return hash;
         }

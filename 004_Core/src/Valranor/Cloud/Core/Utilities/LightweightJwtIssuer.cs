@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using Valranor.Cloud.Toolkit.Security;
 using System.Text;
 
 namespace Valranor.Cloud.Core.Utilities

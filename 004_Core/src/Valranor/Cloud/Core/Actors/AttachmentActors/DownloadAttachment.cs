@@ -165,6 +165,7 @@ namespace Valranor.Cloud.Core.Actors.AttachmentActors
                     new Field { Key = DataConstant.DATA_LENGTH, Value = fileSize.ToString() },
                     new Field { Key = FileConstant.NAME, Value = requestDatesJoined },
                     new Field { Key =  AttachmentConstant.LAST_MODIFIED, Value = data.GetFieldValue(AttachmentConstant.LAST_MODIFIED) as string },
+                    new Field { Key = ResponseHeaderKey.E_TAG, Value = data.GetFieldValue(ResponseHeaderKey.E_TAG) as string },
                     new Field { Key = DataConstant.REQUESTED_LENGTH, Value = chunk.ToString() },
                     new Field { Key = ResponseHeaderKey.CONTENT_RANGE, Value = "bytes " + start + '-' + ((start + chunk - 1)).ToString() + '/' + fileSize.ToString()},
                     new Field { Key = ResponseHeaderKey.CONTENT_LENGTH, Value = (contentLength < fileSize)? (start).ToString() + '-' + ((start + contentLength - 1)).ToString() : null},

@@ -35,7 +35,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors {
             if (string.IsNullOrEmpty(shortLang))
                 return " ORDER BY [Value] ASC ";
 
-            return shortLang + "Label ASC ";
+            return " ORDER BY " + shortLang + "Label ASC ";
         }
 
         private static string EscapeSql(string value) {

@@ -23,7 +23,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors {
                 bool.TrueString, bool.TrueString, bool.TrueString,
             };
 
-            string currentSite = RequestContext.FlagStore.FolderPath;
+            string currentSite = RequestContext.Current.FolderPath;
             if (string.IsNullOrEmpty(currentSite)) {
                 Toolkit.Data.DataSheet dataSheet = new Toolkit.Data.DataSheet();
                 dataSheet.Schema = new string[][] { navGroupTitles.ToArray(), navGroupExpanded.ToArray(), navigationGroups.ToArray() };
@@ -33,7 +33,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors {
 
             StringBuilder preSql = new StringBuilder(_queryNavGroupsPre);
             StringBuilder preSql2 = new StringBuilder(_queryNavGroupsPre2);
-            if (!RequestContext.FlagStore.IsEnabled) {
+            if (!RequestContext.Current.IsEnabled) {
                 preSql.Append(_queryNavGroupsMid);
                 preSql.AppendFormat(_queryNavGroupsMid2, EscapeSql(currentSite));
                 preSql.Append(_queryNavGroupsMid3);

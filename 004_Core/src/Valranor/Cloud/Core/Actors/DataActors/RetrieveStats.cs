@@ -19,7 +19,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors
             // throws.
             SqlQueryBuilder.UpsertKeyField(data);
 
-            string statColumns = data.GetFieldValue("stat_columns") as string;
+            string statColumns = data.GetFieldValue("Columns") as string;
 
             if (!string.IsNullOrEmpty(statColumns))
             {
@@ -32,6 +32,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors
                 {
 
                     if (!column.StartsWith("AVG_", StringComparison.Ordinal) &&
+                        !column.StartsWith("GET_", StringComparison.Ordinal) &&
                         !column.StartsWith("CNT_", StringComparison.Ordinal) &&
                         !column.StartsWith("MAX_", StringComparison.Ordinal) &&
                         !column.StartsWith("MIN_", StringComparison.Ordinal) &&
@@ -103,7 +104,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors
 
             // Labels are the caller's raw text split on commas, so spaces are kept. They replace
             // the SQL aliases position by position in the returned schema.
-            string statLabels = data.GetFieldValue("stat_columns") as string;
+            string statLabels = data.GetFieldValue("Columns") as string;
 
             if (!string.IsNullOrWhiteSpace(statLabels))
             {
@@ -154,14 +155,14 @@ namespace Valranor.Cloud.Core.Actors.DataActors
             var input = new QueryBuilderState();
             input.FromClause = data.EntityName;
             input.SelectClause = data.GetFieldValue("entityName") as string;
-            input.Filter = data.GetFieldValue("filter") as Filter;
+            input.Filter = data.GetFieldValue("Filter") as Filter;
 
             data = RecordQueries.AttachJoins(input, data);
 
             var groupColumns = RecordQueries.GetDistinctNames(input.SelectClause, ",");
 
-            // With no stat_columns, a single count over the entity's id column is produced.
-            string statColumnText = data.GetFieldValue("stat_columns") as string ?? "CNT_COUNT_" + data.EntityName + "_id";
+            // With no Columns, a single count over the entity's id column is produced.
+            string statColumnText = data.GetFieldValue("Columns") as string ?? "CNT_COUNT_" + data.EntityName + "_id";
 
             //Split by comma
             statColumns = statColumnText.Replace(" ", "").Split(',');
@@ -217,7 +218,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors
             sql.Remove(sql.Length - 2, 2);
 
             //Deal with group by
-            string groupColumn = data.GetFieldValue("group_column") as string;
+            string groupColumn = data.GetFieldValue("GroupBy") as string;
             groupColumnName = null;
 
             //Group by none doesn't take group column

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Valranor.Cloud.Core.Caches;
 using Valranor.Cloud.Core.Parsers;
 using Valranor.Cloud.Net.MailClient;
 using Valranor.Cloud.Net.MailClient.Enums;
@@ -71,7 +70,7 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
                     return string.Empty;
                 }
 
-                string mailer = RequestContext.FlagStore.CacheName;
+                string mailer = RequestContext.Current.CacheName;
                 // In IMAP a range ending in * is unordered, so the message with the highest UID
                 // always matches, even when its UID is below Town.
                 var messages = folder.Search("UID " + config.Town + ":*", MessageFetchMode.Full, -1);
@@ -266,7 +265,7 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
             catch (SystemException exception)
             {
                 // Only SystemException is caught here. Other exceptions leave the loop in Perform.
-                RequestContext.FlagStore[ApplicationKeys.HAS_EMAIL_EXCEPTION] = true;
+                RequestContext.Current[ApplicationKeys.HAS_EMAIL_EXCEPTION] = true;
 
                 UploadToWebFolder(exception, timeUtc, subject, "unprocessed");
                 UploadToWebFolder(message, "unprocessed");
@@ -466,7 +465,7 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
 
             if (to.Length > 0)
             {
-                to.Remove(to.Length - 2, 2);
+                to.Remove(to.Length - 1, 1);
             }
             return to.ToString();
         }

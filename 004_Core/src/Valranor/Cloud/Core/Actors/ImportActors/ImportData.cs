@@ -66,13 +66,13 @@ namespace Valranor.Cloud.Core.Actors.ImportActors
         /// </param>
         public object Perform(Record data)
         {
-            String importMode = data.GetFieldValue(Attributes.fileName) as String;
-            String mimeType = data.GetFieldValue(Attributes.mimetype) as String;
+            String importMode = data.GetFieldValue(Attributes.importmode) as String;
+            String keyField = data.GetFieldValue(Attributes.fileName) as String;
             Byte[] source = data.GetFieldValue(Attributes.data) as Byte[];
 
             if (Attributes.csv.Equals(data.GetFieldValue(Attributes.import_format) as String, StringComparison.OrdinalIgnoreCase))
                 source = ConvertSheet.ConvertToCsvData(source);
-            return RecordImporter.ImportCsvRecord(data.EntityName, mimeType, importMode, source);
+            return RecordImporter.ImportCsvRecord(data.EntityName, importMode, keyField, source);
         }
 
         #endregion

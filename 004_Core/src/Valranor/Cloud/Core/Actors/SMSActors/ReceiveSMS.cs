@@ -41,7 +41,7 @@ namespace Valranor.Cloud.Core.Actors.SMSActors
             string request = null;
             try
             {
-                var routeControl = RequestContext.FlagStore.CacheName;
+                var routeControl = RequestContext.Current.CacheName;
                 request = RequestContext.Create(routeControl, string.Empty, Setting.CloudScope, new string[0]);
                 destination = RecordStore.GetStringValue(Storage.Tables.Cloud, authkey);
                 RequestContext.Evict(request);

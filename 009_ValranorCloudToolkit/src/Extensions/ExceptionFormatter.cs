@@ -1,0 +1,6 @@
+namespace Valranor.Cloud.Toolkit.Extensions
+{
+    public static class ExceptionFormatter
+    {
+    }
+}
