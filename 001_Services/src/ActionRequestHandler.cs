@@ -195,7 +195,7 @@ internal static class ActionRequestHandler
                 logger.WriteLine(Resources.title);
                 logger.WriteLine(DateTime.Now.ToString(Resources.format));
                 // restituisce i dati caricati nell'eccezione
-                ex.Data.Add(Resources.random, DateTime.Now.Ticks);
+                ex.Data[Resources.random] = DateTime.Now.Ticks;
                 logger.Write(ex.ToString());
                 logger.WriteLine("");
                 logger.WriteLine(Resources.titleEnd);
@@ -203,7 +203,7 @@ internal static class ActionRequestHandler
         }
         catch (Exception writingException)
         {
-            ex.Data.Add(Resources.exception, writingException.Message);
+            ex.Data[Resources.exception] = writingException.Message;
         }
     }
     #endregion

@@ -158,7 +158,7 @@ internal class WsdlExportBehavior : IContractBehavior, IWsdlExportExtension
 
     private static string GetHostPosition(string url, out int hostPos, out int urlPos)
     {
-        hostPos = url.IndexOf("://", StringComparison.Ordinal) + 2;
+        hostPos = url.IndexOf("://", StringComparison.Ordinal) + 3;
         var start = url;
         urlPos = start.IndexOfAny(new[] { '/', ':' }, hostPos);
         return url.Substring(hostPos, urlPos - hostPos);

@@ -3,7 +3,7 @@
 namespace RalvoRia.ActionServiceReference {
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.Runtime.Serialization.DataContractAttribute(Name="ConditionServerValue", Namespace="valranor.com")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="ConditionServerValue", Namespace="http://valranor.com")]
     public enum ConditionServerValue : int {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
@@ -26,7 +26,7 @@ namespace RalvoRia.ActionServiceReference {
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.Runtime.Serialization.DataContractAttribute(Name="JoinOperator", Namespace="valranor.com")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="JoinOperator", Namespace="http://valranor.com")]
     public enum JoinOperator : int {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]

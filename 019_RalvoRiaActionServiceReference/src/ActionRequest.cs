@@ -5,7 +5,7 @@ namespace RalvoRia.ActionServiceReference {
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContractAttribute(Name="ActionRequest", Namespace="valranor.com")]
+    [DataContractAttribute(Name="ActionRequest", Namespace="http://valranor.com")]
     [Serializable()]
     public class ActionRequest : object, IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         

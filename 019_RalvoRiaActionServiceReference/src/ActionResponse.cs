@@ -23,7 +23,7 @@ namespace RalvoRia.ActionServiceReference {
     [KnownTypeAttribute(typeof(DataSheet))]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContractAttribute(Name="ActionResponse", Namespace="valranor.com")]
+    [DataContractAttribute(Name="ActionResponse", Namespace="http://valranor.com")]
     [Serializable()]
     public class ActionResponse : object, IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         

@@ -23,7 +23,7 @@ namespace RalvoRia.ActionServiceReference {
     [KnownTypeAttribute(typeof(Record))]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContractAttribute(Name="Condition", Namespace="valranor.com")]
+    [DataContractAttribute(Name="Condition", Namespace="http://valranor.com")]
     [Serializable()]
     public class Condition : object, IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         

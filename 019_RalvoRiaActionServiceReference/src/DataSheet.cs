@@ -5,7 +5,7 @@ namespace RalvoRia.ActionServiceReference {
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContractAttribute(Name="DataSheet", Namespace="valranor.com")]
+    [DataContractAttribute(Name="DataSheet", Namespace="http://valranor.com")]
     [Serializable()]
     public class DataSheet : object, IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         

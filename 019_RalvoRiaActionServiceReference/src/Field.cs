@@ -23,7 +23,7 @@ namespace RalvoRia.ActionServiceReference {
     [KnownTypeAttribute(typeof(Record))]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContractAttribute(Name="Field", Namespace="valranor.com")]
+    [DataContractAttribute(Name="Field", Namespace="http://valranor.com")]
     [Serializable()]
     public class Field : object, IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         

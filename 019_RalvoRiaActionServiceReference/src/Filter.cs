@@ -5,7 +5,7 @@ namespace RalvoRia.ActionServiceReference {
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContractAttribute(Name="Filter", Namespace="valranor.com")]
+    [DataContractAttribute(Name="Filter", Namespace="http://valranor.com")]
     [Serializable()]
     public class Filter : object, IExtensibleDataObject, System.ComponentModel.INotifyPropertyChanged {
         

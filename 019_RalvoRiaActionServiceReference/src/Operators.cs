@@ -6,7 +6,7 @@ namespace RalvoRia.ActionServiceReference
     /// Enums travel as numbers in JSON, so these keep the service's 0-based order.
     /// </summary>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContract(Namespace="valranor.com")]
+    [DataContract(Namespace="http://valranor.com")]
     public enum ConditionOperator {
         [EnumMember()] Equal = 0,
         [EnumMember()] GreaterThan = 1,
@@ -28,7 +28,7 @@ namespace RalvoRia.ActionServiceReference
     }
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContract(Namespace="valranor.com")]
+    [DataContract(Namespace="http://valranor.com")]
     public enum FilterOperator {
         [EnumMember()] And = 0,
         [EnumMember()] Or = 1,

@@ -52,11 +52,12 @@ namespace Valranor.Cloud.Tests
         }
 
         /// <summary>
-        /// Runs the program with the JSON object, whose ServiceUrl is added here, and returns stdout and stderr.
+        /// Runs the program with the JSON object, whose SessionId and ServiceUrl (this listener's, unless
+        /// another is given) are added here, and returns stdout and stderr.
         /// </summary>
-        public (string Out, string Error) Run(string program, string json)
+        public (string Out, string Error) Run(string program, string json, string serviceUrl = null)
         {
-            json = "{\"SessionId\":\"s1\",\"ServiceUrl\":\"" + ServiceUrl + "\"," + json.TrimStart('{');
+            json = "{\"SessionId\":\"s1s1\",\"ServiceUrl\":\"" + (serviceUrl ?? ServiceUrl) + "\"," + json.TrimStart('{');
             var start = new ProcessStartInfo("mono", "\"" + HostInstance.RunDir + "solutions/" + program + "/" + program + ".exe\" \"" + json.Replace("\"", "\\\"") + "\"")
             {
                 UseShellExecute = false,

@@ -5,7 +5,7 @@ namespace Valranor.Cloud.Toolkit.Data
     /// <summary>
     /// Rows of a sheet travel as arrays of strings, so typed values are lost on the wire.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
 	public class DataSheet
 	{
 		[DataMember]

@@ -8,7 +8,7 @@ namespace Valranor.Cloud.Toolkit.Data
     /// A key and an untyped value; every type a value can take must be known to the serializer.
     /// The constants are the field keys and names the actors share.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     [KnownType(typeof(Condition))]
     [KnownType(typeof(Filter))]
     [KnownType(typeof(string[][]))]

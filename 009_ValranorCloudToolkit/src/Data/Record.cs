@@ -8,7 +8,7 @@ namespace Valranor.Cloud.Toolkit.Data
     /// A row of an entity as named fields. Field keys are matched without regard to case; the
     /// record id is the field named after the entity followed by Field.Id.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     public class Record
     {
         [DataMember]

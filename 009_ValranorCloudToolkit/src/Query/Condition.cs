@@ -2,7 +2,7 @@ using System.Runtime.Serialization;
 
 namespace Valranor.Cloud.Toolkit.Query
 {
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     public class Condition
     {
         [DataMember]
@@ -33,7 +33,7 @@ namespace Valranor.Cloud.Toolkit.Query
     /// Members are serialized by name, so renaming one breaks exchange with the service; new
     /// members should go at the end.
     /// </summary>
-    [DataContract (Namespace = "http://valranor.example")]
+    [DataContract (Namespace = "http://valranor.com")]
     public enum ConditionOperator
     {
         [EnumMember]
@@ -82,7 +82,7 @@ namespace Valranor.Cloud.Toolkit.Query
         IsLessEqual
     }
     
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     public enum ConditionServerValue
     {
         [EnumMember]

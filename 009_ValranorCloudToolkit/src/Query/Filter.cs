@@ -5,7 +5,7 @@ namespace Valranor.Cloud.Toolkit.Query
     /// <summary>
     /// A filter can nest sub-filters, so a tree of And and Or groups is built from these.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
 	public class Filter
 	{
 		[DataMember]
@@ -19,7 +19,7 @@ namespace Valranor.Cloud.Toolkit.Query
         public Filter[] SubFilters { get; set; }
     }
 
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     public enum FilterOperator
     {
         [EnumMember]

@@ -5,7 +5,7 @@ namespace Valranor.Cloud.Toolkit.Query
     /// <summary>
     /// A join links FromField of the current entity to ToField of ToEntity, named by ToAlias.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     public class Join
     {
         [DataMember]
@@ -23,7 +23,7 @@ namespace Valranor.Cloud.Toolkit.Query
     /// <summary>
     /// Member names are the wire values, so renaming changes the contract.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     public enum JoinOperator
     {
         [EnumMember]

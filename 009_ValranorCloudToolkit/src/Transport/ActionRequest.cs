@@ -5,7 +5,7 @@ namespace Valranor.Cloud.Toolkit.Transport
     /// <summary>
     /// Runs a named server action within the session identified by SessionId.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
 	public class ActionRequest
 	{
 		[DataMember]

@@ -5,7 +5,7 @@ namespace Valranor.Cloud.Toolkit.Transport
     /// <summary>
     /// ErrorMessage reports a failure; Output is untyped and needs known types.
     /// </summary>
-    [DataContract(Namespace = "http://valranor.example")]
+    [DataContract(Namespace = "http://valranor.com")]
     public class ActionResponse
 	{
 		[DataMember]

@@ -84,7 +84,7 @@ namespace Valranor.Cloud.Services
 			string authorization = webRequestContext.Headers["Authorization"];
 			if (!string.IsNullOrEmpty(authorization) && authorization.StartsWith("Whiteprint ", StringComparison.OrdinalIgnoreCase))
 			{
-				string accessToken = authorization.Substring(7).Trim();
+				string accessToken = authorization.Substring("Whiteprint ".Length).Trim();
 				requestObject["SchemaName"] = domain;
 				requestObject["AccessToken"] = accessToken;
 			}

@@ -9,7 +9,7 @@ namespace Zenmero.Solutions.ActionServiceReference
     /// <summary>
     /// Represents a service response.
     /// </summary>
-    [DataContract(Namespace = "zenmero.com")]
+    [DataContract(Namespace = "http://valranor.com")]
     [KnownType(typeof(ActionRequest))]
     [KnownType(typeof(Condition))]
     [KnownType(typeof(ConditionOperator))]

@@ -8,7 +8,7 @@ namespace Zenmero.Solutions.ActionServiceReference
     /// <summary>
     /// Represents a condition based on which the data will be filtered.
     /// </summary>
-    [DataContract(Namespace = "zenmero.com")]
+    [DataContract(Namespace = "http://valranor.com")]
     [Serializable]
     [KnownType(typeof(Field))]
     [KnownType(typeof(Filter))]
@@ -161,7 +161,7 @@ namespace Zenmero.Solutions.ActionServiceReference
     }
     
     [GeneratedCode("System.Runtime.Serialization", "4.0.0.0")]
-    [DataContract(Namespace="zenmero.com")]
+    [DataContract(Namespace = "http://valranor.com")]
     public enum ConditionOperator {
         
         [EnumMember()]

@@ -8,7 +8,7 @@ namespace Zenmero.Solutions.ActionServiceReference
     /// <summary>
     /// Represents a key/value pair.
     /// </summary>
-    [DataContract(Namespace="zenmero.com")]
+    [DataContract(Namespace = "http://valranor.com")]
     [Serializable]
     [KnownType(typeof(Condition))]
     [KnownType(typeof(Filter))]

@@ -8,7 +8,7 @@ namespace Zenmero.Solutions.ActionServiceReference
     /// <summary>
     /// Represents a filter with Conditions and a logical operator.
     /// </summary>
-    [DataContract(Namespace = "zenmero.com")]
+    [DataContract(Namespace = "http://valranor.com")]
     [Serializable]
     [GeneratedCode("System.Runtime.Serialization", "4.0.0.0")]
     public class Filter : IExtensibleDataObject, INotifyPropertyChanged

@@ -8,7 +8,7 @@ namespace Zenmero.Solutions.ActionServiceReference
     /// <summary>
     /// Represents a data object with a collection of fields.
     /// </summary>
-    [DataContract(Namespace="zenmero.com")]
+    [DataContract(Namespace = "http://valranor.com")]
     [Serializable]
     [GeneratedCode("System.Runtime.Serialization", "4.0.0.0")]
     public class Record : IExtensibleDataObject, INotifyPropertyChanged 

@@ -1,6 +1,6 @@
 namespace Zenmero.Solutions.ActionServiceReference {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.Runtime.Serialization.DataContractAttribute(Name="ConditionServerValue", Namespace="zenmero.com")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="ConditionServerValue", Namespace = "http://valranor.com")]
     public enum ConditionServerValue : int {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
@@ -23,7 +23,7 @@ namespace Zenmero.Solutions.ActionServiceReference {
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "4.0.0.0")]
-    [System.Runtime.Serialization.DataContractAttribute(Name="JoinOperator", Namespace="zenmero.com")]
+    [System.Runtime.Serialization.DataContractAttribute(Name="JoinOperator", Namespace = "http://valranor.com")]
     public enum JoinOperator : int {
         
         [System.Runtime.Serialization.EnumMemberAttribute()]
