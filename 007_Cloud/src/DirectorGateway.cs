@@ -1,3 +1,5 @@
+using Valranor.Cloud.Core;
+
 internal static class DirectorGateway
 {
 	private const string _localAddress = "127.0.0.1";

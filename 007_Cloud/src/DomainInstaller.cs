@@ -1,5 +1,7 @@
+using Valranor.Cloud.Core;
+
 [System.Serializable]
-internal class DomainInstaller
+internal class DomainCoreBuilder
 {
 	private const string _commandTableName = "Core_DatabaseCommand";
 
@@ -13,7 +15,7 @@ internal class DomainInstaller
 
 	private readonly Valranor.Cloud.Install.DomainGatewayInfo _gatewayInfo;
 
-	public DomainInstaller(DbSession database, CommandLoader commandLoader, Valranor.Cloud.Install.DomainInfo domainInfo, Valranor.Cloud.Install.DomainGatewayInfo gatewayInfo)
+	public DomainCoreBuilder(DbSession database, CommandLoader commandLoader, Valranor.Cloud.Install.DomainInfo domainInfo, Valranor.Cloud.Install.DomainGatewayInfo gatewayInfo)
 	{
 		_database = database;
 		_commandLoader = commandLoader;

@@ -22,7 +22,7 @@ internal class CaptchaImage : IDisposable
     /// <summary>
     /// Returns the image with text and noice.
     /// </summary>
-    public Bitmap Bitmap
+    public Bitmap Image
     {
         get
         {
@@ -151,7 +151,9 @@ internal class CaptchaImage : IDisposable
                     {
                         // Shifts the warped text 20 pixels to the right.
                         matrix.Translate(20, 0);
-                        path.Warp(points, rectangle, matrix, WarpMode.Perspective, 0.4F);
+                        // Mono's libgdiplus does not implement warping and would empty the path.
+                        if (Type.GetType("Mono.Runtime") == null)
+                            path.Warp(points, rectangle, matrix, WarpMode.Perspective, 0.4F);
                     }
                     graphics.FillPath(brush2, path);
 

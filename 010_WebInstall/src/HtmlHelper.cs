@@ -181,6 +181,42 @@ internal static class HtmlHelper
 				<input name='txtCaptcha' type='text' id='txtCaptcha' class='txtbox' />";
 
     /// <summary>
+    /// The head's links: a stylesheet link for each .css file, a script link for every other file.
+    /// </summary>
+    public static string IncludeFiles(string[] files)
+    {
+        StringBuilder builder = new StringBuilder();
+        foreach (string file in files)
+        {
+            builder.AppendFormat(file.EndsWith(".css", StringComparison.OrdinalIgnoreCase) ? StylesheetLink : ScriptLink, file);
+        }
+        return builder.ToString();
+    }
+
+    /// <summary>
+    /// A script that puts each value back into the form field of its name, so a page shown again
+    /// keeps what was typed.
+    /// </summary>
+    public static string FormValuesScript(NameValueCollection values)
+    {
+        var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
+        StringBuilder builder = new StringBuilder(ScriptOpenTag);
+        foreach (string key in values)
+        {
+            builder.AppendFormat("(document.getElementsByName({0})[0] || {{}}).value = {1};", serializer.Serialize(key), serializer.Serialize(values[key]));
+        }
+        return builder.Append(ScriptCloseTag).ToString();
+    }
+
+    /// <summary>
+    /// The page's message, which may hold markup.
+    /// </summary>
+    public static string MessageBlock(string message)
+    {
+        return IndentOneTab + "<div id='divMessage' style='text-align: center; color: Red;'>" + message + "</div>";
+    }
+
+    /// <summary>
     /// Renders each setting as a bold key over its value, all inside one overlay div. A key whose
     /// value is null throws when Replace is called on it.
     /// </summary>

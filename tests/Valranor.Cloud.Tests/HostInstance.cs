@@ -41,6 +41,6 @@ namespace Valranor.Cloud.Tests
             return Client.SendAsync(message).Result;
         }
 
-        public void Dispose() => Instance.Stop();
+        public virtual void Dispose() => Instance.Stop();
     }
 }

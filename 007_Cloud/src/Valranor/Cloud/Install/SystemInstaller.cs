@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using Valranor.Cloud.Core;
 
 namespace Valranor.Cloud.Install
 {
@@ -9,7 +10,7 @@ namespace Valranor.Cloud.Install
     {
         private readonly DbSession _database;
         private readonly CommandLoader _commandLoader;
-        private readonly DomainInstaller _coreBuilder;
+        private readonly DomainCoreBuilder _coreBuilder;
         private readonly SettingsWriter _entityMaker;
 
         private readonly string _userId;
@@ -91,7 +92,7 @@ namespace Valranor.Cloud.Install
             // settings go to the same connection string.
             _database = new DbSession(domain.ConnectionString);
             _commandLoader = new CommandLoader(domain.CommandPath);
-            _coreBuilder = new DomainInstaller(_database, _commandLoader, domain, gateway);
+            _coreBuilder = new DomainCoreBuilder(_database, _commandLoader, domain, gateway);
             _entityMaker = new SettingsWriter(_database, _commandLoader);
 
             // The main install runs here, before the option-set and extension installers are

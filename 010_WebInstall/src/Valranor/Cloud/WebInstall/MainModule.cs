@@ -22,7 +22,8 @@ namespace Valranor.Cloud.WebInstall
         /// <summary>
         /// Handles only a last segment with no dot. "name/" is rewritten to store.ashx, keeping the
         /// query. "name" gets a permanent redirect to "name/", or to "name.html?query" when a query
-        /// exists. Paths ending in a file name pass through untouched. Always returns true.
+        /// exists. Paths ending in a file name pass through untouched. Returns false after a
+        /// redirect, so that the host sends it as it is.
         /// </summary>
         public bool RouteRequest(AppContext context)
         {
@@ -39,6 +40,7 @@ namespace Valranor.Cloud.WebInstall
                 else
                 {
                     context.Response.RedirectPermanent((context.Request.QueryString.Count > 0 ? last + @".html?" + context.Request.QueryString.ToString() : last + @"/"));
+                    return false;
                 }
             }
 

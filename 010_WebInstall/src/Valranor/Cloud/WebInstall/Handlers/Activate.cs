@@ -127,17 +127,17 @@ namespace Valranor.Cloud.WebInstall.Handlers
             context.Response.Write(ResourceFiles.HtmlOpenBlockEndTag);
             context.Response.Write(ResourceFiles.HtmlCloseBlockTag, Resources.HeadMetaDescriptionText);
             context.Response.Write(ResourceFiles.HtmlScriptBlockTag);
-            context.Response.Write(HtmlHelper.CreateHeadElements(htmlElements));
+            context.Response.Write(HtmlHelper.IncludeFiles(htmlElements));
             context.Response.Write(ResourceFiles.HtmlOpenBlockEndTag, ResourceFiles.HtmlScriptEndTag);
             context.Response.Write(ResourceFiles.DialogWidgetFormat, ResourceFiles.ActivateDialogId, ResourceFiles.CaptchaImagePath, Resources.TitleActivateDialog);
             context.Response.Write(ResourceFiles.HtmlCloseBlockTag);
             context.Response.Write(ResourceFiles.PostFormFormat, Resources.LabelEmailAddress, Resources.LabelPhoneNumber, Resources.LabelFullName);
             context.Response.Write(ResourceFiles.CaptchaFormat, Resources.LabelActivationCode, Resources.LabelCaptchaImage, Resources.LabelCaptchaText);
             context.Response.Write(ResourceFiles.OptionsSection, Resources.LabelAccept, Resources.LabelTerms, Resources.LabelCancel, Resources.LabelSubmit);
-            context.Response.Write(HtmlHelper.CreateView(inputs));
+            context.Response.Write(HtmlHelper.FormValuesScript(inputs));
             if (!string.IsNullOrEmpty(message))
             {
-                context.Response.Write(HtmlHelper.CreateSnackBar(message));
+                context.Response.Write(HtmlHelper.MessageBlock(message));
             }
 
             context.Response.Write(ResourceFiles.HtmlCloseBlockEndTag);

@@ -75,7 +75,7 @@ namespace Valranor.Cloud.WebInstall.Handlers
       appContext.Response.Write(Constants.charsethtml);
       appContext.Response.Write(Constants.aboutMeta, Properties.Resources.HeadMetaDescriptionText);
       appContext.Response.Write(Constants.endheadhtml);
-      appContext.Response.Write(HtmlHelper.GetScriptsHtml(Scripts));
+      appContext.Response.Write(HtmlHelper.IncludeFiles(Scripts));
       appContext.Response.Write(Constants.startbodyhtml, Constants.rdmBody);
       appContext.Response.Write(Constants.startdialoghtml, Constants.rdmDialog, Constants.rdmDialogTitle, Properties.Resources.TitleRegisterDomainDialog);
       appContext.Response.Write(Constants.startformhtml);
@@ -101,10 +101,10 @@ namespace Valranor.Cloud.WebInstall.Handlers
         }
       }
 
-      appContext.Response.Write(HtmlHelper.GetControlStatesHtml(controlStatesAndErrors));
+      appContext.Response.Write(HtmlHelper.FormValuesScript(controlStatesAndErrors));
       // The error block is written only on a postback, so a first visit never shows an error.
       if (isPostback)
-        appContext.Response.Write(HtmlHelper.GetErrorHtml(errorMessage));
+        appContext.Response.Write(HtmlHelper.MessageBlock(errorMessage));
       appContext.Response.Write(Constants.dialogFooterhtml, Properties.Resources.LabelAccept, Properties.Resources.LabelTerms, Properties.Resources.LabelCancel, Properties.Resources.LabelSubmit);
       appContext.Response.Write(Constants.endbodyhtml);
     }
@@ -115,7 +115,7 @@ namespace Valranor.Cloud.WebInstall.Handlers
       {
         using (var installer = new Install.DomainInstaller(settings))
         {
-          if (!installer.SetConnectionString(form[Constants.databaseServer], form[Constants.databaseUser], form[Constants.databaseType], form[Constants.databasePwd], out errorMessage))
+          if (!installer.SetConnectionString(form[Constants.databaseServer], form[Constants.databaseType], form[Constants.databaseUser], form[Constants.databasePwd], out errorMessage))
           {
             // Prefixes the installer's connection error with the chosen database type, so the user
             // sees which type failed.

@@ -16,6 +16,11 @@ namespace Valranor.Cloud.WebInstall.Handlers
     {
         #region Protecteds...
 
+        /// <summary>
+        /// One step of the list: its icon and its caption.
+        /// </summary>
+        private const string StepItem = "<li><img src='Images/StyleOff.png' />{0}</li>";
+
         private static readonly string SolutionPath;
         private static readonly string SupportUserName;
         private static readonly string SupportUserEmail;
@@ -290,34 +295,34 @@ namespace Valranor.Cloud.WebInstall.Handlers
             context.Write(",Body,StepIcon,");
             context.Write("<div class='install-steps'>");
             context.Write("<ul>");
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingInstaller);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingDatabase);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepInsertingDatabase);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingEntity);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingAttribute);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingRelation);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingAction);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepInsertingEntities);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepInsertingRelations);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepInsertingActions);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingSolution);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingSolutionDependency);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepInsertingSolutions);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingOptionSet);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepCreatingOption);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepRelatingOptionSetToOption);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepRelatingOptionSetToAttribute);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepInsertingOptionSetsAndOptions);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepUpdatingAttributeOptionSet);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepRelatingSolutionOptionSetOption);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepImportingSecuritySolution);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepImportingSecuritySettings);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepImportingUISolution);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepImportingUISettings);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepAssigningSupportUser);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepFinalizingDomainSetup1);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepFinalizingDomainSetup2);
-            context.Write("Images/StyleOff.png", Resources_Steps.StepFinalizingDomainSetup3);
+            context.Write(StepItem, Resources_Steps.StepCreatingInstaller);
+            context.Write(StepItem, Resources_Steps.StepCreatingDatabase);
+            context.Write(StepItem, Resources_Steps.StepInsertingDatabase);
+            context.Write(StepItem, Resources_Steps.StepCreatingEntity);
+            context.Write(StepItem, Resources_Steps.StepCreatingAttribute);
+            context.Write(StepItem, Resources_Steps.StepCreatingRelation);
+            context.Write(StepItem, Resources_Steps.StepCreatingAction);
+            context.Write(StepItem, Resources_Steps.StepInsertingEntities);
+            context.Write(StepItem, Resources_Steps.StepInsertingRelations);
+            context.Write(StepItem, Resources_Steps.StepInsertingActions);
+            context.Write(StepItem, Resources_Steps.StepCreatingSolution);
+            context.Write(StepItem, Resources_Steps.StepCreatingSolutionDependency);
+            context.Write(StepItem, Resources_Steps.StepInsertingSolutions);
+            context.Write(StepItem, Resources_Steps.StepCreatingOptionSet);
+            context.Write(StepItem, Resources_Steps.StepCreatingOption);
+            context.Write(StepItem, Resources_Steps.StepRelatingOptionSetToOption);
+            context.Write(StepItem, Resources_Steps.StepRelatingOptionSetToAttribute);
+            context.Write(StepItem, Resources_Steps.StepInsertingOptionSetsAndOptions);
+            context.Write(StepItem, Resources_Steps.StepUpdatingAttributeOptionSet);
+            context.Write(StepItem, Resources_Steps.StepRelatingSolutionOptionSetOption);
+            context.Write(StepItem, Resources_Steps.StepImportingSecuritySolution);
+            context.Write(StepItem, Resources_Steps.StepImportingSecuritySettings);
+            context.Write(StepItem, Resources_Steps.StepImportingUISolution);
+            context.Write(StepItem, Resources_Steps.StepImportingUISettings);
+            context.Write(StepItem, Resources_Steps.StepAssigningSupportUser);
+            context.Write(StepItem, Resources_Steps.StepFinalizingDomainSetup1);
+            context.Write(StepItem, Resources_Steps.StepFinalizingDomainSetup2);
+            context.Write(StepItem, Resources_Steps.StepFinalizingDomainSetup3);
             context.Write("</ul></div>");
             context.Write(",Step,Body");
         }

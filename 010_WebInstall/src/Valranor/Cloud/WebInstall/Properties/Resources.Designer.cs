@@ -233,6 +233,33 @@ namespace Valranor.Cloud.WebInstall.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Scripts/jquery.cookie.js.
+        /// </summary>
+        public static string JQueryCookieJs {
+            get {
+                return ResourceManager.GetString("JQueryCookieJs", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Styles/jquery.qtip.min.css.
+        /// </summary>
+        public static string JQueryQtipCss {
+            get {
+                return ResourceManager.GetString("JQueryQtipCss", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Scripts/jquery.qtip.min.js.
+        /// </summary>
+        public static string JQueryQtipJs {
+            get {
+                return ResourceManager.GetString("JQueryQtipJs", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Accept.
         /// </summary>
         public static string LabelAccept {
@@ -490,6 +517,15 @@ namespace Valranor.Cloud.WebInstall.Properties {
         public static string MessagePleaseWait {
             get {
                 return ResourceManager.GetString("MessagePleaseWait", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Styles/Neutral.css.
+        /// </summary>
+        public static string NeutralCss {
+            get {
+                return ResourceManager.GetString("NeutralCss", resourceCulture);
             }
         }
         
