@@ -5,20 +5,16 @@ namespace Valranor.Cloud.Services
     /// <summary>
     /// The solution update loop ActionService starts and stops beside the notification poller and
     /// the async request processor. What an update pass does is not in the source: the loop only
-    /// keeps its paths and its running state.
+    /// keeps its running state.
     /// </summary>
     internal static class SolutionUpdater
     {
         private static bool isActive;
-        private static string htmlFilePath;
-        private static string logFolderPath;
 
         public static bool IsRunning => isActive;
 
         internal static void Initialize(string htmlPath, string logFolder)
         {
-            htmlFilePath = htmlPath;
-            logFolderPath = logFolder;
         }
 
         internal static void StartUpdating()
