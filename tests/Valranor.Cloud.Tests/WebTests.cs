@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -15,6 +17,24 @@ namespace Valranor.Cloud.Tests
     {
         public WebInstance() : base("NET", RunDir + "web/", RunDir + "web/AppDomain.exe.config", "Valranor.Cloud.Web.MainModule, Valranor.Cloud.Web")
         {
+        }
+    }
+
+    /// <summary>
+    /// The web instance with its file store on: run/web with the store's two settings set.
+    /// </summary>
+    public sealed class StoreWebInstance : HostInstance
+    {
+        public StoreWebInstance() : base("NET", RunDir + "web/", WriteConfig(), "Valranor.Cloud.Web.MainModule, Valranor.Cloud.Web")
+        {
+        }
+
+        private static string WriteConfig()
+        {
+            var configFile = Path.GetTempFileName();
+            File.WriteAllText(configFile, File.ReadAllText(RunDir + "web/AppDomain.exe.config").Replace("<add key=\"file-store-enabled\" value=\"false\" />",
+                "<add key=\"file-store-enabled\" value=\"true\" /><add key=\"file-store-expire-seconds\" value=\"60\" />"));
+            return configFile;
         }
     }
 
@@ -54,6 +74,25 @@ namespace Valranor.Cloud.Tests
             Assert.Equal("success", response.Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.BadRequest, web.Get("Draw.ashx?turing=t2&mode=TuringCaptchaValidate&captchaText=ab12d", cookie).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, web.Get("Draw.ashx?turing=t2&mode=TuringCaptchaValidate&captchaText=ab12c").StatusCode);
+        }
+
+        [Fact]
+        public void ServesAndRendersStoredFiles()
+        {
+            using (var store = new StoreWebInstance())
+            {
+                // FileStore/<app>/<path>/<name>/<file>.<time>; the handler keeps text gzipped there.
+                var folder = HostInstance.RunDir + "web/Attachment/FileStore/Account/r1/";
+                Directory.CreateDirectory(folder);
+                using (var gzip = new GZipStream(File.Create(folder + "note.txt.2026-12-14T07_00_00Z"), CompressionMode.Compress))
+                    gzip.Write(Encoding.UTF8.GetBytes("a plain note"), 0, 12);
+                File.WriteAllText(folder + "page._tmplscriban.2026-12-14T07_00_00Z", "Hello {{ Entity }} {{ RID }}: {{ for i in 1..3 }}[{{ i * 2 }}]{{ end }}");
+
+                var response = store.Get("demo/File.ashx?path=Account&name=r1&file=note.txt");
+                Assert.Equal("text/plain", response.Content.Headers.ContentType.MediaType);
+                Assert.Equal("a plain note", new StreamReader(new GZipStream(response.Content.ReadAsStreamAsync().Result, CompressionMode.Decompress)).ReadToEnd());
+                Assert.Equal("Hello Account r1: [2][4][6]", store.Get("demo/File.ashx?path=Account&name=r1&file=page._tmplscriban").Content.ReadAsStringAsync().Result);
+            }
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace Valranor.Cloud.Web.Handlers
 
         private static void ProcessRequest(AppContext context)
         {
-            string path = context.Request.QueryString[AttachmentPath];
+            string path = context.Request.QueryString["path"];
 
             if(String.IsNullOrEmpty(path))
             {
