@@ -165,7 +165,7 @@ internal static class ActionRequestHandler
             string[] exceptionAllowed = { Resources.validationErrorMessage };
             if (Array.IndexOf(exceptionAllowed, ex.Message) < 0)
                 appendToLog(ex);
-            actionResponse.ErrorMessage = ex.ToString();
+            actionResponse.ErrorMessage = ex.Message;
         }
         finally
         {

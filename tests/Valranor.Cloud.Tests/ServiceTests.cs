@@ -43,7 +43,7 @@ namespace Valranor.Cloud.Tests
 
     public class ServiceTests : IClassFixture<ServiceInstance>
     {
-        private const string LicenseStop = "Hidden string Module.dp(613231487u) is not in the source.";
+        private const string LicenseStop = "The type initializer for 'LicenseStore' threw an exception.";
         private readonly ServiceInstance service;
 
         public ServiceTests(ServiceInstance service) => this.service = service;
@@ -55,7 +55,7 @@ namespace Valranor.Cloud.Tests
             var client = new ActionServiceClient(new BasicHttpBinding(), new EndpointAddress(service.Url + "action.svc"));
             var filter = new Filter { Operator = FilterOperator.Or, Conditions = new[] { new Condition { FieldName = "Name", Values = new object[] { "demo" } } } };
             var response = client.Perform(new ActionRequest { ActionName = "find", SessionId = "abcd", Input = new Record { EntityName = "Domain", Fields = new[] { new Field { Key = "Filter", Value = filter } } } });
-            Assert.Contains(LicenseStop, response.ErrorMessage);
+            Assert.Equal(LicenseStop, response.ErrorMessage);
 
             // A RalvoRia and a Zenmero program over REST, each sending a Filter.
             using (var run = new SolutionRun())
