@@ -3,6 +3,7 @@ using Valranor.Cloud.Toolkit.Data;
 using Valranor.Cloud.Toolkit.Transport;
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.Caching;
 using System.Text;
 using System.Threading;
@@ -122,7 +123,14 @@ internal static class FileDropProcessor
             {
                 System.Threading.Thread.Sleep(delta);
                 i++;
-                watcher.EnableRaisingEvents = true;
+                try
+                {
+                    watcher.EnableRaisingEvents = true;
+                }
+                catch (Exception exRetry)
+                {
+                    appendToLog(exRetry, Resources.exception3 + i);
+                }
             }
 
             appendToLog(new Exception(Resources.exception3), string.Format(Resources.exception4, watcher.EnableRaisingEvents, i, max));
@@ -139,6 +147,7 @@ internal static class FileDropProcessor
     internal static void Resume()
     {
         isActive = true;
+        watcher.EnableRaisingEvents = true;
         dequeueEvents();
     }
 
@@ -148,7 +157,7 @@ internal static class FileDropProcessor
     internal static void Pause()
     {
         isActive = false;
-        watcher.Dispose();
+        watcher.EnableRaisingEvents = false;
     }
 
     private static void dequeueEvents()
@@ -184,7 +193,11 @@ internal static class FileDropProcessor
         while (fileNames.Length > 0 && isActive)
         {
             processFiles(fileNames);
+            string[] previous = fileNames;
             fileNames = Directory.GetFiles(wuPath);
+            // i file rimasti non sono cambiati: si attende il prossimo evento
+            if (fileNames.SequenceEqual(previous))
+                break;
         }
     }
 
