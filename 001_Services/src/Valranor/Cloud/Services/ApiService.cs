@@ -125,21 +125,20 @@ namespace Valranor.Cloud.Services
 
 				actionRequest.ActionName = "Create";
 				Record input = actionRequest.Input;
-				input.Fields = new[]
-				{
-					new Field
+				requestObject["SchemaName"] = domain;
+				input.Fields = requestObject.Select(item => new Field
 					{
-						Key = "SchemaName",
-						Value = domain,
-					},
-					new Field
-					{
-						Key = "UserName",
-						Value = "SystemAdmin",
-					},
-				};
+						Key = item.Key,
+						Value = item.Value,
+					})
+					.ToArray();
 
 				actionResponse = ActionRequestHandler.HandleRequest(actionRequest, null);
+				if (!string.IsNullOrEmpty(actionResponse.ErrorMessage))
+				{
+					webResponseContext.StatusCode = HttpStatusCode.BadRequest;
+					return ReturnError(responseHeaders, actionResponse.ErrorMessage);
+				}
 				string actionResponseString = actionResponse.Output as string;
 
 				MemoryStream ret = new MemoryStream(Encoding.UTF8.GetBytes(actionResponseString));
@@ -220,6 +219,7 @@ namespace Valranor.Cloud.Services
 				// upload the DLL
 				ActionRequest uploadRequest = new ActionRequest
 				{
+					SessionId = request.SessionId,
 					ActionName = "Upload",
 					Input = new Record
 					{
