@@ -144,8 +144,8 @@ internal class AppHost
             // example, with a config hash of 2, the last term is 2.
             appDomainSetup.ApplicationName = ((appId.GetHashCode() + 1) ^ (iPath.GetHashCode() + 2) ^ configHashCode).ToString("X");
             appDomainSetup.DynamicBase = appDomainSetup.CachePath = cachePath;
-            // Create the cache directory, or clear it when it already exists.
-            if (!ClearGlobalCache(cachePath))
+            // Create the cache directory, or clear it for the first instance when it already exists.
+            if (!ClearGlobalCache(cachePath) && i == 0)
                 ClearTrustCache(path: cachePath);
 
             // Create instance appdomain
@@ -185,9 +185,9 @@ internal class AppHost
 
             if (File.Exists(loader)) {
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                // Existence is checked in the Windows folder, but the process is started by bare
-                // name and resolved through the normal search rules.
-                startInfo.FileName = "DEC64ExeLauncher.exe";
+                // Existence is checked in the Windows folder, and the process is started from
+                // that same full path.
+                startInfo.FileName = loader;
                 // Quotes are removed from the icon value so it cannot close the quoted argument
                 // early.
                 startInfo.Arguments = "-n:\"console\" -i:\"" + icon.Replace("\"", string.Empty) + "\"";
