@@ -243,7 +243,7 @@ internal static class AuthHelper {
     }
 
     if (EnableUserCache && File.Exists(load.FilePath)) {
-      var lockTarget = load.FilePath;
+      var lockTarget = String.Intern(load.FilePath);
       var gotLock    = false;
       try {
         Monitor.Enter(lockTarget, ref gotLock);
@@ -365,7 +365,7 @@ internal static class AuthHelper {
       if (directoryName != null && !Directory.Exists(directoryName)) {
         Directory.CreateDirectory(directoryName);
       }
-      var lockTarget          = load.FilePath;
+      var lockTarget          = String.Intern(load.FilePath);
       var gotLock             = false;
       try {
         Monitor.Enter(lockTarget, ref gotLock);
@@ -605,7 +605,7 @@ internal static class AuthHelper {
           redirectUri, "&response_type=token&scope=email+profile&state=google');</script>"});
       } else if (autoProvider.Equals("GENERIC", StringComparison.Ordinal)) {
         if (hasGeneric) {
-          redirect = String.Concat(new[]{"<script>top.location.replace('", genericAuthUri, "?client_id=", genericClientId, BuildQuerySuffix(genericQuery),
+          redirect = String.Concat(new[]{"<script>top.location.replace('", genericAuthUri, genericAuthUri.IndexOf('?') < 0 ? "?client_id=" : "&client_id=", genericClientId, BuildQuerySuffix(genericQuery),
             "&redirect_uri=", redirectUri, "&state=authservice-", genericState, "');</script>"});
         }
       }
@@ -618,13 +618,15 @@ internal static class AuthHelper {
     if (message.Length > 34) {
       var cut = message.LastIndexOf(' ', 34);
       cut = cut < 26 ? 34 : cut + 1;
-      var builder = new StringBuilder(message);
+      var builder = new StringBuilder(message.Substring(cut));
       builder.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("'", "&#39;").Replace("\n", "<br/>");
       var head = message.Substring(0, cut).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
       builder.Insert(0, head);
       builder.Insert(head.Length, "<span class='msg-more'>");
       builder.Append("</span>");
       message = builder.ToString();
+    } else {
+      message = HttpUtility.HtmlEncode(message);
     }
 
     var appIconUri  = ReadSessionData(context, "AppIconURI") ?? "Attachment/auth-app.png";
