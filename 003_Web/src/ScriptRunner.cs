@@ -128,11 +128,15 @@ class ScriptRunner
                 {
                     var writer = compiler.StandardInput;
                     writer.AutoFlush = true;
-                    writer.Write(input);
-                    writer.Dispose();
+                    var writeTask = System.Threading.Tasks.Task.Run(() =>
+                    {
+                        writer.Write(input);
+                        writer.Dispose();
+                    });
 
                     Stream baseStream = compiler.StandardOutput.BaseStream;
                     Copy(baseStream, output);
+                    writeTask.Wait();
 
                     compiler.StandardOutput.Close();
                 }
@@ -164,8 +168,8 @@ class ScriptRunner
 
     private static string EscapeArgument(string s)
     {
-        s = Regex.Replace(s, @"\\([^""])", @"\\\$1");
-        return '"' + Regex.Replace(s, "([\"\\\\])", "\\$1") + '"';
+        s = Regex.Replace(s, @"(\\*)""", @"$1$1\""");
+        return '"' + Regex.Replace(s, @"(\\+)$", "$1$1") + '"';
     }
 
     private static void Copy(Stream source, Stream target)
