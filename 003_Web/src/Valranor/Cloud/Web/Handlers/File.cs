@@ -353,7 +353,7 @@ namespace Valranor.Cloud.Web.Handlers
                 return false;
             }
 
-            string nextChunk = GetValue(response.Fields, Module.Name);
+            string nextChunk = GetValue(response.Fields, CommonFields.NextChunk);
 
             while(nextChunk != null && appResponse.IsClientConnected)
             {
@@ -558,7 +558,9 @@ namespace Valranor.Cloud.Web.Handlers
                 values = new[] { Module.EndOfPath };
             }
 
-            long start = Int64.Parse(values[0]);
+            long start;
+
+            Int64.TryParse(values[0], out start);
 
             var length = CalculateLength(values, start, info.Length);
 
@@ -769,11 +771,18 @@ namespace Valranor.Cloud.Web.Handlers
         {
             var item = (CacheFileWrite)state;
 
-            System.IO.File.WriteAllBytes(item.FilePath, item.Data);
-
-            if(CacheByUserAgent)
+            try
             {
-                InsertCacheEntry(item.TargetCache, item.CacheId);
+                System.IO.File.WriteAllBytes(item.FilePath, item.Data);
+
+                if(CacheByUserAgent)
+                {
+                    InsertCacheEntry(item.TargetCache, item.CacheId);
+                }
+            }
+            catch(SystemException e)
+            {
+                AuthHelper.LogError(e);
             }
         }
 
