@@ -202,7 +202,7 @@ namespace Valranor.Cloud.Web.Handlers
 			if (!string.IsNullOrEmpty(footScriptHtml))
 			{
 				response.Write(footScriptHtml);
-				state.Output = new StringWriter();
+				state.Output = response.Output;
 			}
 			else
 			{
@@ -284,7 +284,7 @@ namespace Valranor.Cloud.Web.Handlers
 			response.Write(Module.bi<string>(3761924646u));
 			response.Write(Module.bk<string>(912717578u));
 			response.Write(Module.bh<string>(1348673802u));
-			response.SetCacheControl(System.Web.HttpCacheability.Public, TimeSpan.FromMinutes(5));
+			response.SetCacheControl(System.Web.HttpCacheability.Private, TimeSpan.FromMinutes(5));
 		}
 
 		private static void checkSpecialEntities(AppContext appContext, IEnumerable<string[]> forms)
