@@ -203,16 +203,16 @@ namespace Valranor.Cloud.Web.Handlers
 					string fileName = file.Fields[0].Value as string;
 					string description = file.Fields[1].Value as string;
 					double? size = file.Fields[2].Value as double?;
-					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileWrapperStart, fileName);
+					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileWrapperStart, HttpUtility.HtmlAttributeEncode(fileName));
 					string extension = Path.GetExtension(fileName);
 					if (extension != null)
 					{
 						extension = extension.TrimStart('.');
 					}
-					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileThumb, extension);
+					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileThumb, HttpUtility.HtmlAttributeEncode(extension));
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileNameSectionStart, SectionPageDetailResourceAddins.FileNameSectionClass);
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileAnchorStart, HttpUtility.HtmlAttributeEncode(entityName), HttpUtility.HtmlAttributeEncode(recordId), Uri.EscapeDataString(fileName));
-					appContext.Response.Write(fileName);
+					appContext.Response.Write(HttpUtility.HtmlEncode(fileName));
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileAnchorEnd);
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileDescriptionSectionStart, SectionPageDetailResourceAddins.FileDescriptionSectionClass);
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileDescriptionStart);
