@@ -200,7 +200,7 @@ namespace Valranor.Cloud.Web.Handlers
 
                     if (bG)
                     {
-                        context.Response.Write("fieldTypes['{0}']='{1}';", SystemKey.CategoryField, SystemKey.DataTypeString);
+                        context.Response.Write("defaultFields['{0}']='{1}';", SystemKey.CategoryField, SystemKey.DataTypeString);
                     }
 
                     context.Response.Write("\n");
