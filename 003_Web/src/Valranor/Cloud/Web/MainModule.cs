@@ -112,7 +112,9 @@ namespace Valranor.Cloud.Web
 
                     // A single extensionless segment such as "/shop" is redirected to "/shop/" so
                     // the later segment parsing always finds a slash.
-                    context.Response.RedirectPermanent(rawUrl + ForwardSlash);
+                    context.Response.RedirectPermanent(secondIndex > -1
+                        ? rawUrl.Insert(secondIndex, ForwardSlash.ToString())
+                        : rawUrl + ForwardSlash);
                     return null;
                 }
             }
@@ -288,7 +290,7 @@ namespace Valranor.Cloud.Web
             {
                 string requestHost3 = rawUrl.Length > startIndex ? rawUrl.Substring(startIndex) : string.Empty;
                 if (requestHost3.StartsWith("attachment", StringComparison.OrdinalIgnoreCase))
-                    requestHost3 = FieldRenderer.AttachmentElement + requestHost3.Substring(8);
+                    requestHost3 = FieldRenderer.AttachmentElement + requestHost3.Substring("attachment".Length);
                 context.RewritePath(Constants.FilePath + requestHost3);
                 return;
             }
@@ -370,8 +372,9 @@ namespace Valranor.Cloud.Web
             else
             {
                 topage = collection.ToString();
-                int index = topage.LastIndexOf(rawAttachment, StringComparison.Ordinal);
-                string removed = topage.Remove(index, rawAttachment.Length);
+                string encodedAttachment = HttpUtility.UrlEncode(rawAttachment);
+                int index = topage.LastIndexOf(encodedAttachment, StringComparison.Ordinal);
+                string removed = topage.Remove(index, encodedAttachment.Length);
                 topage = removed.Trim('?', '&');
             }
             string page = context.Request.Url.GetLeftPart(UriPartial.Path);
