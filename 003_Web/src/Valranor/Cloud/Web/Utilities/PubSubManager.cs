@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,6 +13,7 @@ namespace Valranor.Cloud.Web.Utilities
     public static class PubSubManager
     {
         private static readonly ConcurrentDictionary<string, HashSet<WebSocket>> _subscribers = new ConcurrentDictionary<string, HashSet<WebSocket>>();
+        private static readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> _sendLocks = new ConditionalWeakTable<WebSocket, SemaphoreSlim>();
         
         public static void Subscribe(string domainName, WebSocket socket, string[] topics)
         {
@@ -69,7 +71,19 @@ namespace Valranor.Cloud.Web.Utilities
                     }
 
                     result++;
-                    await clientSocket.SendAsync(new ArraySegment<byte>(messageBytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                    var sendLock = _sendLocks.GetValue(clientSocket, _ => new SemaphoreSlim(1, 1));
+                    await sendLock.WaitAsync();
+                    try
+                    {
+                        await clientSocket.SendAsync(new ArraySegment<byte>(messageBytes), WebSocketMessageType.Text, true, CancellationToken.None);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    finally
+                    {
+                        sendLock.Release();
+                    }
                 }
             }
 
