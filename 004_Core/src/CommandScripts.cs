@@ -83,7 +83,7 @@ internal static class CommandScripts
             EnqueueBuilder(oSQL);
 
             StringBuilder oRenameSQL = NewBuilder(LookupCachedValue("RenameScript"));
-            AppendRecordStatements(oRenameSQL, nvcNewName, ConcatText(nvcOldName, "_"), ConcatText(nvcNewName, "_"));
+            AppendRecordStatements(oRenameSQL, nvcNewName, ConcatText(nvcNewName, "_"), ConcatText(nvcOldName, "_"));
 
             // Queue the affected cache entries
             nvcOldName = ToUpperText(nvcOldName);
@@ -407,7 +407,7 @@ internal static class CommandScripts
             }
 
             String nvcOriginalName = QueryOperationActionRecordValue(oRecord, "original_name");
-            if (TextEquals(nvcOriginalName, "Default", StringComparison.OrdinalIgnoreCase) || TextEquals(nvcOriginalName, "System", StringComparison.OrdinalIgnoreCase))
+            if (String.Equals(nvcOriginalName, "Default", StringComparison.OrdinalIgnoreCase) || String.Equals(nvcOriginalName, "System", StringComparison.OrdinalIgnoreCase))
             {
                 blnIsProtected = true;
             }
@@ -467,7 +467,7 @@ internal static class CommandScripts
 
     private static void AppendRecordStatements(StringBuilder oSQL, String nvcName, String nvcTargetValue, String nvcSourceValue)
     {
-        if (!IsNullOrEmptyText(nvcTargetValue) && !TextEquals(nvcSourceValue, nvcTargetValue, StringComparison.InvariantCulture))
+        if (!IsNullOrEmptyText(nvcTargetValue) && !String.Equals(nvcSourceValue, nvcTargetValue, StringComparison.InvariantCulture))
         {
             ReplaceText(oSQL, "%RECORDNAME%", nvcName);
             ReplaceText(oSQL, "%SOURCEVALUE%", nvcSourceValue);
