@@ -14,7 +14,7 @@ internal class DirectoryQuery
 		StringBuilder stringBuilder = new StringBuilder();
 		stringBuilder.AppendFormat("SELECT Create_By FROM bl_Directories WHERE ID ='{0}' AND FK_Site  = (SELECT ID FROM bl_Sites WHERE Site_Name = '{1}')", EscapeSqlLiteral(directoryId), EscapeSqlLiteral(siteName));
 		Record result = DataAccess.QuerySingleRecord(stringBuilder, directoryId);
-		return result.Fields[0].Value as string;
+		return result == null ? null : result.Fields[0].Value as string;
 	}
 
 	public static string QueryRecordsText(string userName, string siteId)
@@ -24,7 +24,7 @@ internal class DirectoryQuery
 			return null;
 		}
 		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.AppendFormat("SELECT User_Email AS Email FROM tl_users WHERE Admin_Name = '{0}' AND User_Active =1 AND FK_Site = '{1}'", EscapeSqlLiteral(siteId), EscapeSqlLiteral(userName));
+		stringBuilder.AppendFormat("SELECT User_Email AS Email FROM tl_users WHERE Admin_Name = '{0}' AND User_Active =1 AND FK_Site = '{1}'", EscapeSqlLiteral(userName), EscapeSqlLiteral(siteId));
 		IEnumerable<Record> result = QueryTable("ALU_EM", "ﾠ;", stringBuilder);
 		return JoinEmails(result);
 	}
@@ -138,7 +138,7 @@ internal class DirectoryQuery
 		stringBuilder.AppendFormat("a.{0} IS NOT NULL AND a.{0} <> 'ﾠ;'", column, EscapeSqlLiteral(email));
 		if (isTest)
 		{
-			stringBuilder.AppendFormat(" AND a.User_Email='{0}'", EscapeSqlLiteral(role));
+			stringBuilder.AppendFormat(" AND a.User_Email='{0}'", EscapeSqlLiteral(email));
 		}
 		else
 		{
