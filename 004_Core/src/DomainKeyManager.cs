@@ -70,7 +70,7 @@ internal static class DomainKeyManager
         return temp.InnerText;
     }
     /// <summary>
-    /// Returns the "secret" and "address" node texts joined by '|'. The domain must equal the local
+    /// Returns the key's Modulus and Exponent texts joined by '|'. The domain must equal the local
     /// server's name, compared ordinal and case-insensitive.
     /// </summary>
     public static string GetPublicKeyParts(string Domain, bool IssuerOnly)
@@ -109,8 +109,8 @@ internal static class DomainKeyManager
             }
             document.Save(candidatePath);
         }
-        XmlNode secretNode = document.SelectSingleNode("secret");
-        XmlNode addressNode = document.SelectSingleNode("address");
+        XmlNode secretNode = document.SelectSingleNode("RSAKeyValue/Modulus");
+        XmlNode addressNode = document.SelectSingleNode("RSAKeyValue/Exponent");
         return secretNode.InnerText + "|" + addressNode.InnerText;
     }
     /// <summary>
@@ -227,9 +227,9 @@ internal static class DomainKeyManager
             entry.Region = GetNodeValue(requestNodesValues, basePath + "]/@LimitDomainRequests");
             entry.PostalCode = GetNodeValue(requestNodesValues, basePath + Module.dp<string>(1098162347u));
             ContactDetails result = entry;
-            // The value is split on '/', '\' and ','. Empty pieces are dropped, and every piece
+            // The IpAddress value is split on '/', '\' and ','. Empty pieces are dropped, and every piece
             // points at the same entry object.
-            string[] ips = enabled.Split(new[] {"/", "\\", ","}, StringSplitOptions.RemoveEmptyEntries);
+            string[] ips = (entry.Name ?? string.Empty).Split(new[] {"/", "\\", ","}, StringSplitOptions.RemoveEmptyEntries);
             foreach (string ip in ips)
             {
                 // Dictionary.Add throws ArgumentException if a piece appears twice, within one
@@ -369,7 +369,8 @@ internal static class DomainKeyManager
         endpoint.Query = GetNodeValue(nodesValues, keyPrefix + Module.ds<string>(1189896649u));
         endpoint.Scheme = GetNodeValue(nodesValues, keyPrefix + Module.dr<string>(3416534778u));
         endpoint.UserName = GetNodeValue(nodesValues, keyPrefix + Module.dp<string>(1021877900u));
-        endpoint.Password = DecryptMetadata(GetNodeValue(nodesValues, keyPrefix + Module.dr<string>(4012391640u)));
+        string password = GetNodeValue(nodesValues, keyPrefix + Module.dr<string>(4012391640u));
+        endpoint.Password = string.IsNullOrEmpty(password) ? password : DecryptMetadata(password);
         return endpoint;
     }
     /// <summary>
