@@ -24,7 +24,9 @@ internal static class FileFieldBinder
 
         var directoryPath = BuildFullPath(record.EntityName, directoryName);
         var filePath = directoryPath + fileName;
-        if (!File.Exists(filePath))
+        if (Path.IsPathRooted(fileName)
+            || !Path.GetFullPath(filePath).StartsWith(Path.GetFullPath(directoryPath), StringComparison.Ordinal)
+            || !File.Exists(filePath))
         {
             throw new ArgumentException(Module.dp<string>(2245376109u));
         }
