@@ -164,7 +164,7 @@ internal class JwtValidator
     }
 
     /// <summary>
-    /// A static cache shared by all instances, keyed by kid only, across every key set address.
+    /// A static cache shared by all instances, keyed by key set address and kid together.
     /// </summary>
     private static readonly ConcurrentDictionary<string, RSAParameters> _jwksRsaKeys = new ConcurrentDictionary<string, RSAParameters>();
     private static readonly object _jwksRefreshLock = CreateLockObject();
@@ -175,17 +175,18 @@ internal class JwtValidator
     private bool ValidateWithCachedKey(string jwksUri,  byte[] jwtSignedDataBytes, byte[] signature, string kid)
     {
         RSAParameters parameters;
+        string cacheKey = jwksUri + "\n" + kid;
         // Double-checked: the lock is taken only on a cache miss, and the cache is re-checked
         // inside it so concurrent misses fetch once. A kid still absent after a refresh fails.
-        if (!_jwksRsaKeys.TryGetValue(kid, out parameters))
+        if (!_jwksRsaKeys.TryGetValue(cacheKey, out parameters))
         {
             // Lock to avoid multiple refreshes
             lock (_jwksRefreshLock)
             {
-                if (!_jwksRsaKeys.TryGetValue(kid, out parameters))
+                if (!_jwksRsaKeys.TryGetValue(cacheKey, out parameters))
                 {
                     if (!TryRefreshKey(jwksUri)) { return false; }
-                    if (!_jwksRsaKeys.TryGetValue(kid, out parameters))
+                    if (!_jwksRsaKeys.TryGetValue(cacheKey, out parameters))
                     {
                         return false;
                     }
@@ -220,6 +221,8 @@ internal class JwtValidator
         var keysList = jwksDoc[Module.dq<string>(960147940u)] as System.Collections.IEnumerable;
         if (keysList == null) return false;
 
+        var prefix = jwksUri + "\n";
+        var fetchedKeys = new HashSet<string>();
         foreach (var keyObj in keysList)
         {
             var keyDict = keyObj as Dictionary<string, object>;
@@ -231,9 +234,18 @@ internal class JwtValidator
 
                 byte[] expBytes = Convert.FromBase64String(PadBase64(keyDict[Module.dp<string>(3389706187u)].ToString().Replace('-', '+').Replace('_', '/')));
                 var rsaParams = new RSAParameters { Modulus = modBytes, Exponent = expBytes };
-                // Later entries overwrite earlier ones with the same kid. Keys are only added,
-                // never removed.
-                _jwksRsaKeys[entryKid] = rsaParams;
+                // Later entries overwrite earlier ones with the same kid. Keys no longer in the
+                // key set are removed after the loop.
+                _jwksRsaKeys[prefix + entryKid] = rsaParams;
+                fetchedKeys.Add(prefix + entryKid);
+            }
+        }
+        foreach (var cachedKey in _jwksRsaKeys.Keys)
+        {
+            if (cachedKey.StartsWith(prefix, StringComparison.Ordinal) && !fetchedKeys.Contains(cachedKey))
+            {
+                RSAParameters removed;
+                _jwksRsaKeys.TryRemove(cachedKey, out removed);
             }
         }
         return true;
