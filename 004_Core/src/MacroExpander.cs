@@ -90,7 +90,7 @@ internal static class MacroExpander
                     match.Value,
                     text.Length > end ? text.Substring(end) : "");
                 offset += value.Length + 4;
-                expandedMacros.Add(match.Value, value);
+                expandedMacros[match.Value] = value;
             }
         }
 
@@ -263,6 +263,11 @@ internal static class MacroExpander
         }
 
         var fieldRecord = QueryFieldRecord(entityName, token);
+        if (fieldRecord == null)
+        {
+            return token;
+        }
+
         var fieldType = (string)fieldRecord.GetFieldValue(Module.dq<string>(973305141u));
         if (!fieldType.Equals(Module.dn<string>(923317382u), StringComparison.OrdinalIgnoreCase))
         {
@@ -300,6 +305,11 @@ internal static class MacroExpander
     private static string ResolveFieldExpression(string entityName, string fieldName, string formatArgument, string displayColumn)
     {
         var fieldRecord = QueryFieldRecord(entityName, fieldName);
+        if (fieldRecord == null)
+        {
+            return fieldName;
+        }
+
         var definition = fieldRecord.GetFieldValue(Module.dp<string>(404778828u)) as string;
         var hiddenFields = RecordQueries.GetDistinctNames(definition, Module.dn<string>(2027141441u));
         if (entityName.Equals(Module.dr<string>(3682858981u), StringComparison.OrdinalIgnoreCase)
