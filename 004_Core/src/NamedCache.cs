@@ -54,20 +54,23 @@ internal class NamedCache
     }
 
     /// <summary>
-    /// The registry is a plain Dictionary without locking, and two callers with the same name share
+    /// The registry is a plain Dictionary guarded by a lock, and two callers with the same name share
     /// one instance.
     /// </summary>
     public static NamedCache GetOrCreate(string raw)
     {
         NamedCache key;
-        if (CachedKeys.TryGetValue(raw, out key))
+        lock (CachedKeys)
         {
+            if (CachedKeys.TryGetValue(raw, out key))
+            {
+                return key;
+            }
+
+            key = new NamedCache(raw);
+            CachedKeys.Add(raw, key);
             return key;
         }
-
-        key = new NamedCache(raw);
-        CachedKeys.Add(raw, key);
-        return key;
     }
 
     private static readonly IDictionary<string, NamedCache> CachedKeys = new Dictionary<string, NamedCache>();
