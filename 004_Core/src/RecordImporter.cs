@@ -313,6 +313,10 @@ internal static class RecordImporter
                         // Get the common part of folder directory
                         int commonLength;
                         for (commonLength = 0; commonLength < prefix.Length && commonLength < folder.Length && prefix[commonLength] == folder[commonLength]; commonLength++) { }
+                        if (commonLength > 0 && commonLength < prefix.Length)
+                        {
+                            commonLength = prefix.LastIndexOf('/', commonLength - 1) + 1;
+                        }
                         // fill the new dictinoary
                         if (commonLength == 0)
                         {
@@ -438,12 +442,12 @@ internal static class RecordImporter
             }
         }
         StringBuilder sb = new StringBuilder("<log-reference-command>");
-        sb.AppendFormat("<log-reference-values>", logId, logFileName);
+        sb.AppendFormat("<log-reference-values>", EscapeQueryValue(logId), logFileName);
         if (!string.IsNullOrEmpty(references))
         {
             sb.AppendFormat("<log-reference-list>", references);
         }
-        sb.AppendFormat("<log-reference-condition>", logId);
+        sb.AppendFormat("<log-reference-condition>", EscapeQueryValue(logId));
         DataAccess.ExecuteCommand(sb);
     }
 
@@ -484,7 +488,7 @@ internal static class RecordImporter
         {
             foreach (KeyValuePair<string, Record[]> group in groups)
             {
-                created.AddRange(CreateOrUpdateAll(group.Value, createAction, updateAction));
+                CreateOrUpdateAll(group.Value, createAction, updateAction, created);
                 files.Remove(group.Key);
             }
         }
@@ -658,7 +662,7 @@ internal static class RecordImporter
                 throw new ArgumentException("<update-record-missing-message>");
             }
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("<update-owner-query>", entityName, recordId);
+            sb.AppendFormat("<update-owner-query>", entityName, EscapeQueryValue(recordId));
             Record existing = DataAccess.QuerySingleRecord(sb, entityName);
             if (existing == null)
             {
@@ -695,7 +699,7 @@ internal static class RecordImporter
                 continue;
             }
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("<create-owner-query>", entityName, recordId);
+            sb.AppendFormat("<create-owner-query>", entityName, EscapeQueryValue(recordId));
             Record existing = DataAccess.QuerySingleRecord(sb, entityName);
             if (existing == null)
             {
@@ -720,8 +724,13 @@ internal static class RecordImporter
     {
         StringBuilder sb = new StringBuilder();
         sb.Append("<log-query>");
-        sb.AppendFormat("<log-query-condition>", logId);
+        sb.AppendFormat("<log-query-condition>", EscapeQueryValue(logId));
         return DataAccess.QuerySingleRecord(sb, "<log-query-entity>");
+    }
+
+    private static string EscapeQueryValue(string value)
+    {
+        return value == null ? null : value.Replace("<name-quote>", "<name-escaped-quote>");
     }
 
     public static Record ImportZipRecord(string entityName, byte[] data)
@@ -739,7 +748,7 @@ internal static class RecordImporter
                     {
                         string recordId = Path.GetDirectoryName(zipReader.CurrentName);
                         StringBuilder sb = new StringBuilder();
-                        sb.AppendFormat("<record-by-id-query>", entityName, recordId);
+                        sb.AppendFormat("<record-by-id-query>", entityName, EscapeQueryValue(recordId));
                         Record record = DataAccess.QuerySingleRecord(sb, entityName);
                         if (record != null && !string.IsNullOrEmpty(recordId))
                         {
@@ -941,7 +950,7 @@ internal static class RecordImporter
         }
         string keyValue = record.GetFieldValue(keyField) as string;
         sb = new StringBuilder();
-        sb.AppendFormat("<records-by-field-query>", record.EntityName, keyField, keyValue);
+        sb.AppendFormat("<records-by-field-query>", record.EntityName, keyField, EscapeQueryValue(keyValue));
         Record[] matches = DataAccess.QueryRecords(sb, record.EntityName);
         if (matches == null || matches.Length == 0)
         {
@@ -960,7 +969,7 @@ internal static class RecordImporter
     {
         string keyValue = record.GetFieldValue(keyField) as string;
         StringBuilder sb = new StringBuilder();
-        sb.AppendFormat("<create-by-field-query>", record.EntityName, keyField, keyValue);
+        sb.AppendFormat("<create-by-field-query>", record.EntityName, keyField, EscapeQueryValue(keyValue));
         Record[] matches = DataAccess.QueryRecords(sb, record.EntityName);
         if (matches.Length == 0)
         {
@@ -972,7 +981,7 @@ internal static class RecordImporter
     {
         string keyValue = record.GetFieldValue(keyField) as string;
         StringBuilder sb = new StringBuilder();
-        sb.AppendFormat("<id-by-field-query>", record.EntityName, keyField, keyValue);
+        sb.AppendFormat("<id-by-field-query>", record.EntityName, keyField, EscapeQueryValue(keyValue));
         Record[] matches = DataAccess.QueryRecords(sb, record.EntityName);
         foreach (Record match in matches)
         {
@@ -1008,9 +1017,8 @@ internal static class RecordImporter
         return records.ToArray();
     }
 
-    private static IEnumerable<Record> CreateOrUpdateAll(IEnumerable<Record> records, Record createAction, Record updateAction)
+    private static void CreateOrUpdateAll(IEnumerable<Record> records, Record createAction, Record updateAction, List<Record> created)
     {
-        List<Record> created = new List<Record>();
         foreach (Record record in records)
         {
             if (CreateOrUpdate(record, null, createAction, updateAction))
@@ -1018,7 +1026,6 @@ internal static class RecordImporter
                 created.Add(record);
             }
         }
-        return created;
     }
 
     /// <summary>
