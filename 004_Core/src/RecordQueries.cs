@@ -462,8 +462,9 @@ internal static class RecordQueries
 			y = sb.ToString();
 			var qm =
 				Regex.Matches(y, ql, RegexOptions.IgnoreCase);
-			foreach (Match n in qm)
+			for (var qi = qm.Count - 1; qi >= 0; qi--)
 			{
+				var n = qm[qi];
 				var index     = n.Index;
 				var o = y.LastIndexOfAny(new[] { ' ', ',' }, index) + 1;
 				var p = y.IndexOf('.', o, index + n.Length - o);
