@@ -7,8 +7,8 @@ internal static class RecordStore
 	{
 		StringBuilder stringBuilder = new StringBuilder();
 		stringBuilder.AppendFormat("SELECT Regexp_Values FROM bl_Docs_Prop WHERE Doc_Prop_Name = '{0}'", DirectoryQuery.EscapeSqlLiteral(propertyName));
-		stringBuilder.Append("AND IFNULL(Regexp_Use,0) = 1");
-		stringBuilder.AppendFormat("AND FK_DIRECTORY = '{0}'", DirectoryQuery.EscapeSqlLiteral(directoryId));
+		stringBuilder.Append(" AND IFNULL(Regexp_Use,0) = 1");
+		stringBuilder.AppendFormat(" AND FK_DIRECTORY = '{0}'", DirectoryQuery.EscapeSqlLiteral(directoryId));
 		object obj = DataAccess.ExecuteScalar(stringBuilder);
 		if (obj != DBNull.Value)
 		{
