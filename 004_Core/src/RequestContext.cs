@@ -97,7 +97,7 @@ internal class RequestContext
         }
 
         value = RecordStore.LookupScalar(_folderPath, name);
-        _variables.Add(name, value);
+        _variables[name] = value;
         return value;
     }
 
