@@ -28,7 +28,7 @@ internal class UserProfile {
 	public string Email {
 		get { return _email; }
 		// Every stored email passes through a fixed text replacement.
-		set { _email = ReplaceText(value, Module.dq<string>(1644186656u), Module.dq<string>(2559634800u)); }
+		set { _email = value == null ? null : ReplaceText(value, Module.dq<string>(1644186656u), Module.dq<string>(2559634800u)); }
 	}
 	[DataMember(Name = "username")]
 	public string Username {
