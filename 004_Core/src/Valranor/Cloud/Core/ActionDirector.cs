@@ -204,7 +204,7 @@ namespace Valranor.Cloud.Core
                 return string.IsNullOrEmpty(entities) || string.Equals(entities, data.EntityName, StringComparison.OrdinalIgnoreCase);
             }
 
-            return true;
+            return false;
         }
 
         private static bool ShouldExecuteBreakOnError(Record data, Record action)
