@@ -163,7 +163,7 @@ namespace Valranor.Cloud.Core.Actors.AttachmentActors
                 {
                     new Field { Key = DataConstant.CONTENTS, Value = PayloadCodec.WritePayloadBytes(byteArray, data) },
                     new Field { Key = DataConstant.DATA_LENGTH, Value = fileSize.ToString() },
-                    new Field { Key = FileConstant.NAME, Value = requestDatesJoined },
+                    new Field { Key = FileConstant.NAME, Value = data.GetFieldValue(FileConstant.NAME) as string },
                     new Field { Key =  AttachmentConstant.LAST_MODIFIED, Value = data.GetFieldValue(AttachmentConstant.LAST_MODIFIED) as string },
                     new Field { Key = ResponseHeaderKey.E_TAG, Value = data.GetFieldValue(ResponseHeaderKey.E_TAG) as string },
                     new Field { Key = DataConstant.REQUESTED_LENGTH, Value = chunk.ToString() },
