@@ -65,7 +65,7 @@ namespace Valranor.Cloud.Core.Actors.AttachmentActors
             var di = new DirectoryInfo(attachmentFolderPath);
 
             var fileInfos = string.IsNullOrEmpty(searchTerm) ? di.GetFiles() :
-                di.GetFiles(searchTerm, SearchOption.TopDirectoryOnly);
+                di.GetFiles(Path.GetFileName(searchTerm), SearchOption.TopDirectoryOnly);
 
             var sorterKey = data.GetFieldValue(AttachmentConstant.SORTER) as string;
 
