@@ -444,7 +444,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors
                 var valueEnd = groupSpecialDisplay.IndexOf('"', valueStart);
                 var special = groupSpecialDisplay.Substring(valueStart, valueEnd - valueStart);
 
-                return string.Format(@"DATEADD(second, timezonediff, {0}.{1})", data.EntityName, groupColumn, special);
+                return string.Format(@"DATEADD(second, {2}, {0}.{1})", data.EntityName, groupColumn, special);
             }
 
             string groupInterval = data.GetFieldValue("time_interval") as string;
@@ -476,10 +476,7 @@ namespace Valranor.Cloud.Core.Actors.DataActors
 
                 if (!string.IsNullOrEmpty(intervalLength))
                 {
-                    if (timezoneDiff != 0)
-                    {
-                        dateTimeFormat = "M/d/yyyy H:mm";
-                    }
+                    dateTimeFormat = "M/d/yyyy H:mm";
 
                     intervalLength = intervalLength.Replace(" ", "").ToUpperInvariant();
                     // Parsing relies on Validate having checked the unit and positive length.
