@@ -65,21 +65,21 @@ namespace Valranor.Cloud.Core.Actors.DataActors
             // Single quotes are doubled so the value stays inside the SQL literal.
             sql.AppendFormat("entity_name = '{0}'", (input.SelectClause ?? string.Empty).Replace("'", "''"));
 
-            // OrderClause must be non-null here. Any value not listed is treated as a custom view
+            // OrderClause may be null here. Any value not listed is treated as a custom view
             // name.
-            if (input.OrderClause.Equals("MAIN, VIEW_LIST", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(input.OrderClause, "MAIN, VIEW_LIST", StringComparison.OrdinalIgnoreCase))
             {
                 sql.Append(" AND view_type = 'MAIN'");
             }
-            else if (input.OrderClause.Equals("LIST", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(input.OrderClause, "LIST", StringComparison.OrdinalIgnoreCase))
             {
                 sql.Append(" AND view_type = 'LIST'");
             }
-            else if (input.OrderClause.Equals("FORM", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(input.OrderClause, "FORM", StringComparison.OrdinalIgnoreCase))
             {
                 sql.Append(" AND view_type = 'FORM'");
             }
-            else if (input.OrderClause.Equals("DASHBOARD", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(input.OrderClause, "DASHBOARD", StringComparison.OrdinalIgnoreCase))
             {
                 sql.Append(" AND view_type = 'DASHBOARD'");
             }
