@@ -46,7 +46,7 @@ namespace Valranor.Cloud.Core.Actors.EntitySetActors
                 return String.Empty;
             sql.Clear();
             sql.Append(SqlCommands.ResetAttributesOfEntitySetOption);
-            sql.AppendFormat(Attributes.entityname, sysName);
+            sql.AppendFormat(Attributes.entityname, sysName.Replace("'", "''"));
             String resultSysName = DataAccess.ExecuteScalar(sql) as String;
             if (!String.IsNullOrEmpty(resultSysName))
                 data.SetFieldValue(Attributes.invokeactor_applyto, resultSysName, false);
