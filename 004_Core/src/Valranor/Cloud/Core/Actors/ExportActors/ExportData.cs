@@ -54,7 +54,7 @@ namespace Valranor.Cloud.Core.Actors.ExportActors
 
             Byte[] convertedBytes = DataExporter.ExportCsv(converter);
 
-            if (Attributes.csv.Equals(data.GetFieldValue(Attributes.export_format) as String, StringComparison.OrdinalIgnoreCase))
+            if (!Attributes.csv.Equals(data.GetFieldValue(Attributes.export_format) as String, StringComparison.OrdinalIgnoreCase))
                 convertedBytes = ConvertSheet.ConvertToExcelData(convertedBytes);
             data.Fields = new Field[] {
                 new Field {
