@@ -35,7 +35,7 @@ namespace Valranor.Cloud.Core.Actors.ImportActors
         /// <param name="data">Input data containing atleast entity to import for and data as compressed bytes.</param>
         public object Perform(Record data)
         {
-            Byte[] source = data.GetFieldValue(Attributes.data) as Byte[];
+            Byte[] source = PayloadCodec.ReadPayloadBytes(data);
             return RecordImporter.ImportZipRecord(data.EntityName, source);
         }
 
