@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using Valranor.Cloud.Toolkit.Data;
@@ -65,7 +66,7 @@ namespace Valranor.Cloud.Core.Actors.SMSActors
                 if (response.IndexOf(smsRecord.Query, StringComparison.OrdinalIgnoreCase) > -1)
                 {
                     sbSelect.AppendFormat(" {0}='{1}', {2}='", Field.Status, Resource.Transmitted, Field.Delivery);
-                    sbSelect.Append(DateTime.UtcNow);
+                    sbSelect.Append(DateTime.UtcNow.ToString("s", CultureInfo.InvariantCulture));
                     sbSelect.Append("' ");
                     result = Setup.Success;
                 }
