@@ -55,6 +55,7 @@ public class NetAppPostedFileCollection
         NameValueCollection form)
     {
         if (request.HttpMethod.Equals("POST")
+            && request.ContentType != null
             && request.ContentType.StartsWith("multipart/form-data",
                 StringComparison.OrdinalIgnoreCase))
         {
@@ -135,6 +136,13 @@ public class NetAppPostedFileCollection
             }
         }
 
+        // 終端の境界 "--boundary--" なら終了
+        var endDash = encoding.GetBytes("-")[0];
+        if (boundaryStart + boundaryLen + 1 < receiveLen
+            && buffer[boundaryStart + boundaryLen] == endDash
+            && buffer[boundaryStart + boundaryLen + 1] == endDash)
+            return null;
+
         var startCR = encoding.GetBytes("\n")[0];
         var traceStream = new MemoryStream();
         var pos = 0;
@@ -143,7 +151,8 @@ public class NetAppPostedFileCollection
         {
             if (receiveLen < 1)
                 throw new Exception("Start CR Not Found");
-            findPos = Array.IndexOf(buffer, startCR, findPos);
+            findPos = Array.IndexOf(buffer, startCR, findPos,
+                receiveLen - findPos);
             if (findPos >= 0)
             {
                 if (findPos > 0)
@@ -217,6 +226,11 @@ public class NetAppPostedFileCollection
                 boundaryLen, buffer.Length - boundaryLen) + boundaryLen;
         }
         traceStream.Position = 0;
+
+        if (ret != null && traceStream.Length > 0)
+            ret = new NetAppPostedFile(ret.FormName,
+                ret.FormValue + "\r\n"
+                + encoding.GetString(traceStream.ToArray()));
 
         return ret ?? new NetAppPostedFile(name, fileName,
             (int)traceStream.Length, contentType,

@@ -89,12 +89,13 @@ namespace Valranor.Cloud.Tests
             Assert.Equal("q=x y;form=1&2,;files=;cookie=2:2;setting=configured", Send(message, out _));
 
             var body = "--XyZ\r\nContent-Disposition: form-data; name=\"a\"\r\n\r\nfirst\r\n"
+                + "--XyZ\r\nContent-Disposition: form-data; name=\"b\"\r\n\r\ntwo\r\nlines\r\n"
                 + "--XyZ\r\nContent-Disposition: form-data; name=\"upload\"; filename=\"n.txt\"\r\nContent-Type: text/plain\r\n\r\nline 1\r\nline 2\r\n"
                 + "--XyZ--\r\n";
             message = new HttpRequestMessage(HttpMethod.Post, host.Url + "Echo.ashx");
             message.Content = new ByteArrayContent(Encoding.UTF8.GetBytes(body));
             message.Content.Headers.TryAddWithoutValidation("Content-Type", "multipart/form-data; boundary=XyZ");
-            Assert.Equal("q=;form=first,;files=upload:n.txt:line 1\r\nline 2;cookie=0:;setting=configured", Send(message, out _));
+            Assert.Equal("q=;form=first,two\r\nlines;files=upload:n.txt:line 1\r\nline 2;cookie=0:;setting=configured", Send(message, out _));
         }
 
         [Fact]
