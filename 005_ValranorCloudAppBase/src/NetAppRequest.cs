@@ -156,7 +156,11 @@ public class NetAppRequest
             
         if (string.Equals("POST", request.HttpMethod,
                 StringComparison.Ordinal)
-            && request.HasEntityBody)
+            && request.HasEntityBody
+            && request.ContentType != null
+            && request.ContentType.StartsWith(
+                "application/x-www-form-urlencoded",
+                StringComparison.OrdinalIgnoreCase))
         {
             string body;
             using (var inputStream = request.InputStream)
