@@ -98,7 +98,9 @@ namespace Valranor.Cloud.AppBase
 
         public void Clear()
         {
-            // Only the declared length is reset; text already in the memory buffer stays there.
+            // The declared length is reset and text already in the memory buffer is discarded.
+            writer.Flush();
+            output.SetLength(0);
             response.ContentLength64 = 0;
         }
 
@@ -115,12 +117,12 @@ namespace Valranor.Cloud.AppBase
                     break;
                 case HttpCacheability.Private:
                 case HttpCacheability.ServerAndPrivate:
-                    // Max-age is written as whole seconds after a comma; a TimeSpan of 90.7
-                    // seconds gives "private,90".
-                    response.Headers.Add(HttpResponseHeader.CacheControl, "private," + (long)maxAge.TotalSeconds);
+                    // Max-age is written as whole seconds in a max-age directive; a TimeSpan of 90.7
+                    // seconds gives "private, max-age=90".
+                    response.Headers.Add(HttpResponseHeader.CacheControl, "private, max-age=" + (long)maxAge.TotalSeconds);
                     break;
                 default:
-                    response.Headers.Add(HttpResponseHeader.CacheControl, "public," + (long)maxAge.TotalSeconds);
+                    response.Headers.Add(HttpResponseHeader.CacheControl, "public, max-age=" + (long)maxAge.TotalSeconds);
                     break;
             }
         }
