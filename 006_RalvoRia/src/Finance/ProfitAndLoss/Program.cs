@@ -57,13 +57,13 @@ namespace Finance.ProfitAndLoss
             if (expenses == null)
                 return;
             
-            // Closing stock counts transfers up to EndDate and opening stock up to StartDate, so
+            // Closing stock counts transfers up to EndDate and opening stock those before StartDate, so
             // TotalStock is the change in stock over the range.
-            decimal? closingBalance = GetStockBalance(dateRangeInfo.EndDate);
+            decimal? closingBalance = GetStockBalance(dateRangeInfo.EndDate, ConditionOperator.LessThanEqual);
             if (closingBalance == null)
                 return;
 
-            decimal? openingBalance = GetStockBalance(dateRangeInfo.StartDate);
+            decimal? openingBalance = GetStockBalance(dateRangeInfo.StartDate, ConditionOperator.LessThan);
             if (openingBalance == null)
                 return;
 
@@ -314,9 +314,10 @@ namespace Finance.ProfitAndLoss
 
         /// <summary>
         /// Runs the same query twice, first with TransferType 1 as received and then with -1 as
-        /// issued, and returns received minus issued up to and including date.
+        /// issued, and returns received minus issued for transfers whose TransferDate matches date
+        /// under dateOperator.
         /// </summary>
-        private static decimal? GetStockBalance(string date)
+        private static decimal? GetStockBalance(string date, ConditionOperator dateOperator)
         {
             var conTransferType = new Condition
                                   {
@@ -328,7 +329,7 @@ namespace Finance.ProfitAndLoss
             var conTransferDate = new Condition
                                   {
                                       FieldName = "TransferDate",
-                                      Operator = ConditionOperator.LessThanEqual,
+                                      Operator = dateOperator,
                                       Values = new object[] {date}
                                   };
 
