@@ -166,6 +166,11 @@ internal class CommandLoader
 		while (line != null)
 		{
 			int	separatorIndex = IndexOfChar(line, ',');
+			if (separatorIndex < 0)
+			{
+				line = ReadLineText(reader);
+				continue;
+			}
 			string	name = SubstringRange(line, 0, separatorIndex);
 			name = TrimChars(name, new char[1]
 			{
