@@ -54,7 +54,7 @@ namespace Valranor.Cloud.Install
 			}
 			else
 			{
-				text = "/Providers/DatabseProvider[@Type='dmcd']";
+				text = "/Providers/DatabaseProvider[@Type='dmcd']";
 				defaultDatabase = "CloudDb";
 			}
 			message = "";
@@ -111,13 +111,13 @@ namespace Valranor.Cloud.Install
 
 		private bool DomainExists(string domainName)
 		{
-			string text = string.Format("/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')='{0}']", domainName.ToLowerInvariant());
+			string text = string.Format("/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')={0}]", ToXPathLiteral(domainName.ToLowerInvariant()));
 			return this.domainCatalog.SelectSingleNode(text) != null;
 		}
 
 		public DomainInfo GetDomainInfo(string domainName)
 		{
-			string text = string.Format("/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')='{0}']", domainName.ToLowerInvariant());
+			string text = string.Format("/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')={0}]", ToXPathLiteral(domainName.ToLowerInvariant()));
 			XmlNode xmlNode = this.domainCatalog.SelectSingleNode(text);
 			if (xmlNode != null)
 			{
@@ -138,6 +138,19 @@ namespace Valranor.Cloud.Install
 				return domainInfo;
 			}
 			return null;
+		}
+
+		private static string ToXPathLiteral(string value)
+		{
+			if (value.IndexOf('\'') < 0)
+			{
+				return "'" + value + "'";
+			}
+			if (value.IndexOf('"') < 0)
+			{
+				return "\"" + value + "\"";
+			}
+			return "concat('" + value.Replace("'", "',\"'\",'") + "')";
 		}
 
 		private static string GetAttributeValue(XmlNode domainNode, string attributeName)
@@ -287,7 +300,7 @@ namespace Valranor.Cloud.Install
 			XmlNode xmlNode7 = this.providerCatalog.SelectSingleNode(providerPath + "/DefaultDomain");
 			string text3 = (xmlNode7 != null) ? xmlNode7.InnerText : "";
 			XmlAttribute xmlAttribute = xmlNode6.Attributes["Crypt"];
-			if ("Yes".Equals(xmlAttribute.Value, StringComparison.OrdinalIgnoreCase))
+			if (!"Yes".Equals(xmlAttribute.Value, StringComparison.OrdinalIgnoreCase))
 			{
 				this.EncryptChildNodes(xmlNode6, xmlAttribute);
 			}
