@@ -435,7 +435,7 @@ namespace Valranor.Cloud.Install
 
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("INSERT INTO cloud_attribute (cloud_attributeid, cloud_name, cloud_friendly_name, cloud_required_level, cloud_attribute_type, cloud_entityid, cloud_is_primaryentity, cloud_is_primarysearch_lookup, cloud_decimal_precision, cloud_delete, cloud_is_primaryname, cloud_is_shown_with_primary, cloud_display_order) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}, {12})",
-                attributeName, attribute, friendlyName, requiredLevel, attributeType, entityId, isPrimaryAttribute, isShownWithPrimary, isPrimaryName, attributeIsPrimaryEntities, attributePrimarySearchLookupFields, decimalPrecision, displayOrder, deleteParameter);
+                attributeName, attribute, friendlyName, requiredLevel, attributeType, entityId, attributeIsPrimaryEntities, attributePrimarySearchLookupFields, decimalPrecision, deleteParameter, isPrimaryName, isShownWithPrimary, displayOrder, isPrimaryAttribute);
             _database.ExecuteScript(sb);
             // The counter moves on even when SetAttributeOrder later overrides the stored order,
             // so later attributes keep their counter positions.
