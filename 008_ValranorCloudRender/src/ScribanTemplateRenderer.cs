@@ -81,7 +81,7 @@ namespace Valranor.Cloud.Render
         };
       }
       var it = new ScriptObject();
-      it.Import(obj);
+      it.Import(obj, renamer: context.MemberRenamer);
       context.PushGlobal(it);
 
       try
