@@ -54,7 +54,7 @@ static class ErrorLogger
         }
         builder.Append(ex);
 
-        LogError(ex);
+        LogError(new Exception(BuilderToString(builder), ex));
 
         return FormatErrorMessage(ex);
     }
