@@ -238,6 +238,7 @@ internal static class HtmlHelper
             // Source=[localhost]<br/>User ID=sa".
             string StrTemp = SettingItems[key].Replace("Data Source=localhost", "Data Source=[localhost]").Replace(";", "<br/>");
             builder.AppendFormat("<span class='textBold'>{0}</span><br /><span>{1}</span>", key, StrTemp);
+            builder.Append("</div>");
         }
         builder.Append("</div>");
         builder.Append("</div>");
@@ -289,8 +290,7 @@ internal static class HtmlHelper
     }
 
     /// <summary>
-    /// Puts the cut text in front of the builder's content and returns the whole builder, not just
-    /// the cut text.
+    /// Puts the cut text in front of the builder's content and returns only the cut text.
     /// </summary>
     private static string CreateLongDescription(StringBuilder builder, string text, int startIndex)
     {
@@ -312,7 +312,7 @@ internal static class HtmlHelper
         builder.Append(@"</title>
 	<meta name='description' content='");
 
-        return builder.ToString();
+        return text.Substring(0, n);
     }
 
     /// <summary>
@@ -327,7 +327,7 @@ internal static class HtmlHelper
         builder.Append(ScriptOpenTag);
         foreach (string item in scripts)
         {
-            builder.AppendFormat(ScriptLink, item, rm.GetString(item).Replace(@"""", "'"));
+            builder.Append(rm.GetString(item).Replace(@"""", "'"));
         }
         builder.Append(ScriptCloseTag);
 
