@@ -96,7 +96,11 @@ namespace Valranor.Cloud.Web.Handlers
 
                         string uniqueID = GetUniqueKey(5);
                         byte[] input = System.Text.Encoding.UTF8.GetBytes(uniqueID.ToUpperInvariant());
-                        byte[] hash = s_hash.ComputeHash(input);
+                        byte[] hash;
+                        lock (s_hash)
+                        {
+                            hash = s_hash.ComputeHash(input);
+                        }
                         context.Response.Cookies.Add(new AppCookie("TURING_VALUE_" + turing, BitConverter.ToString(hash)));
 
                         DrawText(g, uniqueID, (int)@size, (int)height);
@@ -122,7 +126,11 @@ namespace Valranor.Cloud.Web.Handlers
             }
 
             byte[] input = Encoding.UTF8.GetBytes(captchaText.ToUpperInvariant());
-            byte[] hash = s_hash.ComputeHash(input);
+            byte[] hash;
+            lock (s_hash)
+            {
+                hash = s_hash.ComputeHash(input);
+            }
             return string.Equals(appCookie.Value, BitConverter.ToString(hash), StringComparison.Ordinal);
         }
 

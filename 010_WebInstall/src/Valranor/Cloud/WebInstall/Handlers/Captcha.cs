@@ -56,7 +56,12 @@ namespace Valranor.Cloud.WebInstall.Handlers
             }
 
             var encodedInputText = System.Text.Encoding.UTF8.GetBytes(captchaText.ToUpperInvariant());
-            var hashedInputText = Captcha.CrptProvider.ComputeHash(encodedInputText);
+            byte[] hashedInputText;
+            lock (Captcha.CrptProvider)
+            {
+                hashedInputText = Captcha.CrptProvider.ComputeHash(encodedInputText);
+            }
+
             return string.Equals(cookie.Value, BitConverter.ToString(hashedInputText), StringComparison.Ordinal);
         }
 
@@ -82,7 +87,12 @@ namespace Valranor.Cloud.WebInstall.Handlers
             const int TextLength = 5;
             var captchaText = Captcha.GenerateRandomText(TextLength);
             var encodedInputText = System.Text.Encoding.UTF8.GetBytes(captchaText.ToUpperInvariant());
-            var hashedInputText = Captcha.CrptProvider.ComputeHash(encodedInputText);
+            byte[] hashedInputText;
+            lock (Captcha.CrptProvider)
+            {
+                hashedInputText = Captcha.CrptProvider.ComputeHash(encodedInputText);
+            }
+
             context.Response.Cookies.Add(new AppCookie(ResourceFiles.CaptchaRequestId, BitConverter.ToString(hashedInputText)));
             context.Response.Clear();
             context.Response.ContentType = ResourceFiles.ImageMime;
