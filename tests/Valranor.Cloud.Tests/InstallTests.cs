@@ -84,7 +84,9 @@ namespace Valranor.Cloud.Tests
             Assert.StartsWith("CaptchaRequestId=", string.Join(";", captcha.Headers.GetValues("Set-Cookie")));
 
             Assert.Contains("<input name='txtDomainName'", Text(install.Get("RegisterDomain.ashx")));
-            Assert.Equal(28, Text(install.Get("RegisterSystem.ashx")).Split(new[] { "<li>" }, StringSplitOptions.None).Length - 1);
+            var system = Text(install.Get("RegisterSystem.ashx"));
+            Assert.StartsWith("<!DOCTYPE html ><html lang='en'><head><title>", system);
+            Assert.Equal(28, system.Split(new[] { "<li>" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("<input name='txtActivationCode'", Text(install.Get("Activate.ashx")));
 
             // Activation goes to the licence server, which refuses it.

@@ -96,10 +96,10 @@ namespace Valranor.Cloud.WebInstall.Handlers
             }
             else
             {
-                context.Response.Write("MetaTitle", Resources.TitleRegisterSystem);
                 context.Response.Write("<!DOCTYPE html >");
-                context.Response.Write("MetaDescription", Resources.HeadMetaDescriptionText);
-                context.Response.Write("<html lang='en'>");
+                context.Response.Write("<html lang='en'><head>");
+                context.Response.Write("<title>{0}</title>", Resources.TitleRegisterSystem);
+                context.Response.Write("<meta name='description' content='{0}' />", Resources.HeadMetaDescriptionText);
                 SetStepCaption(context.Response);
                 context.Response.Write(HtmlHelper.IncludeFiles(
                     new[]

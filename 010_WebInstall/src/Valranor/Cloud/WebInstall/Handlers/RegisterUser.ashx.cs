@@ -94,10 +94,10 @@ namespace Valranor.Cloud.WebInstall.Handlers
                 form.Remove("confirmpassword");
             }
 
-            context.Response.Write("MetaTitle", Resources.TitleRegisterUser);
             context.Response.Write("<!DOCTYPE html >");
-            context.Response.Write("MetaDescription", Resources.HeadMetaDescriptionText);
-            context.Response.Write("<html class='install-layout'>");
+            context.Response.Write("<html class='install-layout'><head>");
+            context.Response.Write("<title>{0}</title>", Resources.TitleRegisterUser);
+            context.Response.Write("<meta name='description' content='{0}' />", Resources.HeadMetaDescriptionText);
             context.Response.Write(HtmlHelper.IncludeFiles(Head));
             context.Response.Write("<meta name='viewport' content='{0}' />", "width=device-width, initial-scale=1.0");
 
