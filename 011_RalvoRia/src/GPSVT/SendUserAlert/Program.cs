@@ -44,9 +44,8 @@ namespace GPSVT.SendUserAlert
             // is sent.
             var readerInfo = new DataContractJsonSerializer(typeof(AlertRuleInfo));
             AlertRuleInfo info;
-            // The JSON is read as ASCII, so any non-ASCII character in the rule text becomes '?'
-            // before it is parsed.
-            using (var stream = new MemoryStream(Encoding.ASCII.GetBytes(args[0])))
+            // The JSON is encoded as UTF-8 before it is parsed.
+            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(args[0])))
                 info = (AlertRuleInfo)readerInfo.ReadObject(stream);
 
             // Only rule type "10" in state "Published" is processed. The comparison is ordinal and
@@ -113,9 +112,10 @@ namespace GPSVT.SendUserAlert
             if ("True".Equals(info.SMSToCustomer, StringComparison.OrdinalIgnoreCase)
                 || "True".Equals(info.SMSToInternalUser, StringComparison.OrdinalIgnoreCase))
             {
-                // If either flag is set, both numbers are joined. An empty side leaves a stray
+                // Only numbers whose own flag is set are joined. An empty side leaves a stray
                 // comma, which Trim(',') removes. Example: ",+1-555 123" becomes "1555123".
-                toPhone = (info.CustomerPhone + "," + info.InternalPhone)
+                toPhone = (("True".Equals(info.SMSToCustomer, StringComparison.OrdinalIgnoreCase) ? info.CustomerPhone : null)
+                    + "," + ("True".Equals(info.SMSToInternalUser, StringComparison.OrdinalIgnoreCase) ? info.InternalPhone : null))
                     .Trim(',').Replace("+", "").Replace("-", "").Replace(".", "").Replace("#", "").Replace(" ", "");
                 if (!string.IsNullOrEmpty(toPhone))
                 {
@@ -139,9 +139,11 @@ namespace GPSVT.SendUserAlert
             if ("True".Equals(info.EmailToCustomer, StringComparison.OrdinalIgnoreCase)
                 || "True".Equals(info.EmailToInternalUser, StringComparison.OrdinalIgnoreCase))
             {
-                // Addresses are joined by a comma as given, and no other cleanup is done.
+                // Addresses whose own flag is set are joined by a comma as given, and no other
+                // cleanup is done.
                 toEmail =
-                    (info.CustomerEmail + "," + info.InternalEmail).Trim(',');
+                    (("True".Equals(info.EmailToCustomer, StringComparison.OrdinalIgnoreCase) ? info.CustomerEmail : null)
+                    + "," + ("True".Equals(info.EmailToInternalUser, StringComparison.OrdinalIgnoreCase) ? info.InternalEmail : null)).Trim(',');
                 if (!string.IsNullOrEmpty(toEmail))
                 {
                     // This flattened text is passed as the email subject. The two "  "
