@@ -176,7 +176,7 @@ namespace Business.ActivityEmailSend
             var attachmentNames = attachmentList != null && attachmentList.Fields.Length > 0
                                       ? GetAttachmentNames(attachmentList.Fields[0].Value)
                                       : new string[0];
-            var addAttachments = attachmentNames.Length > 0;
+            var addAttachments = attachmentNames != null && attachmentNames.Length > 0;
 
             data = new RalvoRia.ActionServiceReference.Record
                    {
@@ -366,7 +366,7 @@ namespace Business.ActivityEmailSend
                                                  RalvoRia.ActionServiceReference.Record memberRecord,
                                                  RalvoRia.ActionServiceReference.Record regardingRecord)
         {
-            var matches = _getFieldPlaceHolders.Matches(input);
+            var matches = _getFieldPlaceHolders.Matches(input ?? "");
             if (matches.Count < 1)
                 return input;
 
