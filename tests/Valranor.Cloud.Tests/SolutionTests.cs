@@ -98,6 +98,12 @@ namespace Valranor.Cloud.Tests
                 Assert.All(run.Posts, p => Assert.StartsWith("/service/rest-action.svc/perform {\"ActionName\":\"CreateRecord\"", p));
                 var dates = string.Join(" ", run.Posts.ConvertAll(p => p.Substring(p.IndexOf("\"DueDate\",\"Value\":\"") + 19, 10)));
                 Assert.Equal("2026-01-05 2026-01-19 2026-02-02 2026-02-16", dates);
+
+                // Monthly on day 31: each shorter month gets its last day, not a day of the next.
+                run.Posts.Clear();
+                run.Run("Business.ActivityRecurrence", "{\"IsRecurring\":\"True\",\"Frequency\":\"3\",\"RecursEveryNMonths\":\"1\",\"DayOfMonth\":\"1\",\"CalendarDay\":\"31\",\"SeriesStartDate\":\"2026-02-10\",\"SeriesEndDate\":\"2026-06-30\"}");
+                dates = string.Join(" ", run.Posts.ConvertAll(p => p.Substring(p.IndexOf("\"DueDate\",\"Value\":\"") + 19, 10)));
+                Assert.Equal("2026-02-28 2026-03-31 2026-04-30 2026-05-31 2026-06-30", dates);
             }
         }
 

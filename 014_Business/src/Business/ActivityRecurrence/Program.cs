@@ -213,13 +213,14 @@ namespace Business.ActivityRecurrence
                 if (_frequencyInfo.DayOfMonth == 1)     // N Day(s) Every N Month(s)
                 {
                     // AddMonths clamps to the month end (31 Jan + 1 month gives 28 or 29 Feb), so
-                    // the loop below pulls the day back up to CalendarDay. In a shorter month that
-                    // move runs into the next month.
+                    // the loop below pulls the day back up to CalendarDay. In a shorter month it
+                    // stops at that month's last day.
                     _processingDate = _processingDate.AddMonths(recursEveryNMonths);
-                    while (_processingDate.Day < _frequencyInfo.CalendarDay
+                    int targetDay = Math.Min(_frequencyInfo.CalendarDay, DateTime.DaysInMonth(_processingDate.Year, _processingDate.Month));
+                    while (_processingDate.Day < targetDay
                         && _processingDate <= _frequencyInfo.SeriesEndDate)
                     {
-                        _processingDate = _processingDate.AddDays(_frequencyInfo.CalendarDay - _processingDate.Day);
+                        _processingDate = _processingDate.AddDays(targetDay - _processingDate.Day);
                     }
                 }
                 else if (_frequencyInfo.DayOfMonth == 2)    // Last Day Every N Month(s)
@@ -281,10 +282,11 @@ namespace Business.ActivityRecurrence
                     // it moves to that day in the next month.
                     _processingDate = _processingDate.AddMonths(1).AddDays(_frequencyInfo.CalendarDay - _processingDate.Day);
                 }
-                while (_processingDate.Day < _frequencyInfo.CalendarDay
+                int targetDay = Math.Min(_frequencyInfo.CalendarDay, DateTime.DaysInMonth(_processingDate.Year, _processingDate.Month));
+                while (_processingDate.Day < targetDay
                     && _processingDate <= _frequencyInfo.SeriesEndDate)
                 {
-                    _processingDate = _processingDate.AddDays(_frequencyInfo.CalendarDay - _processingDate.Day);
+                    _processingDate = _processingDate.AddDays(targetDay - _processingDate.Day);
                 }
             }
             else if (_frequencyInfo.DayOfMonth == 2)
