@@ -73,6 +73,7 @@ namespace Finance.TransactionSolution
     {
         private static IActionService _service;
         private static string _sessionId;
+        private static string[] _transEntryIds = new string[0];
 
         /// <summary>
         /// The four lists are used in pairs. Index i of an account list belongs to index i of the
@@ -103,13 +104,12 @@ namespace Finance.TransactionSolution
             var transEntryIds = GetTransactionEntries(transInfo.TransactionId);
             if (transEntryIds == null) return;
 
-            // An empty array means the transaction has no entries yet, so posting starts straight
-            // away.
-            if (transEntryIds.Length > 0)
-                DeleteTransactionEntries(transEntryIds);
+            // An empty array means the transaction has no entries yet, so nothing is deleted
+            // before posting.
+            _transEntryIds = transEntryIds;
 
-            // Old entries are removed before new ones are posted. A failure after this point
-            // leaves the transaction with fewer entries than before.
+            // Old entries are removed once the account types are known, before new ones are
+            // posted. A failure after the deletes leaves the transaction with fewer entries than before.
             SolveTransactionEntries(transInfo);
         }
         /// <summary>
@@ -273,9 +273,20 @@ namespace Finance.TransactionSolution
         private static void CreateTransactionEntries(string transactionId, string date)
         {
             var accIdTypes = GetAccountTypes();
-            // If the account lookup fails, nothing is posted, even though the old entries may
-            // already be deleted.
+            // If the account lookup fails, nothing is deleted or posted.
             if (accIdTypes == null) return;
+            var allIds = new List<string>(_creditAccountIds);
+            allIds.AddRange(_debitAccountIds);
+            foreach (var id in allIds)
+            {
+                if (id == null || !accIdTypes.ContainsKey(id))
+                {
+                    Console.Error.Write("Ledger account not found: " + id);
+                    return;
+                }
+            }
+            if (_transEntryIds.Length > 0)
+                DeleteTransactionEntries(_transEntryIds);
             Record input = new Record
             {
                 EntityName = "Finance_TransactionEntry",
@@ -307,8 +318,7 @@ namespace Finance.TransactionSolution
                 var accId = _creditAccountIds[i];
                 var accAmount = _creditAmounts[i];
                 input.Fields[1].Value = accId;
-                // This throws KeyNotFoundException when the service did not return an account id.
-                // It stops posting partway, after the earlier entries were already created.
+                // Every account id was checked above, so the lookup always finds a type.
                 input.Fields[2].Value = accIdTypes[accId];
                 input.Fields[3].Value = accAmount;
                 input.Fields[5].Value = accAmount;
