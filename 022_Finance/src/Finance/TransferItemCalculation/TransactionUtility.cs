@@ -82,7 +82,7 @@ namespace Finance.TransferItemCalculation
 					// Income is credit minus debit, and expense is debit minus credit. For
 					// example, income credits of 1000 against debits of 100 give 900.
 					var income = sum02amt - sum01amt;
-					var expense = sum12amt - sum11amt;
+					var expense = sum11amt - sum12amt;
 
 					// This also writes the stock ledger balance. A null result means an error was
 					// already reported, and the profit-and-loss ledger is then left unchanged.
