@@ -142,7 +142,7 @@ namespace FinancePurchase.RecordTransaction
                                   new Field {Key="CashFlow", Value=transactionInfo.CashFlow}, //int CashFlow enum
                                   new Field { Key="CashOutAmount", Value=transactionInfo.CashOutAmount }, //Decimal
 
-                                  new Field { Key="Narration", Value=Uri.UnescapeDataString(transactionInfo.Narration) },
+                                  new Field { Key="Narration", Value=transactionInfo.Narration == null ? null : Uri.UnescapeDataString(transactionInfo.Narration) },
 
                                   new Field { Key="PurchaseInvoiceId", Value=transactionInfo.InvoiceId } //Guid
                               };
