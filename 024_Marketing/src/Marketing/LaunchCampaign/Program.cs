@@ -121,6 +121,10 @@ namespace Marketing.LaunchCampaign
             // body.
             var trackingId = string.Join("|", memberType, memberId, campaignId);
             var memberRecord = GetMemberRecord(memberType, memberId);
+            if (memberRecord == null)
+            {
+                return;
+            }
 
             // Placeholders are merged per member, so every activity gets its own subject and body.
             var content = string.IsNullOrEmpty(_content) ? "" : ProcessPlaceHolder(_content, trackingId, memberRecord);
@@ -220,7 +224,13 @@ namespace Marketing.LaunchCampaign
             retrieveRecord.Fields[1].Value = "*";
 
             response = _service.Perform(request);
-            var memberRecord = (FMCore.Record)response.Output;
+            var memberRecord = response.Output as FMCore.Record;
+            if (memberRecord == null)
+            {
+                Console.Error.Write(response.ErrorMessage);
+                _hasErrorOccurred = true;
+                return null;
+            }
             for (var i = 0; i < memberRecord.Fields.Length; i++)
             {
                 // Renames keys so templates can use "(@ContactName)" and "(@CompanyName)" whatever
