@@ -1,4 +1,4 @@
-// Stand-in for the obfuscator's string accessors (cd-ch) of the host exe (016 StringResources). The encrypted
+// Stand-in for the obfuscator's string accessors (cd-ch) of the host exe (StringResources). The encrypted
 // strings behind them are not in the source, so this holds no table and decodes nothing: every call refuses.
 using System;
 
