@@ -8,7 +8,7 @@ namespace Valranor.Cloud.Install
 {
     public class DomainInstaller : IDisposable
 	{
-		private const string DomainXPathFormat = "/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')='{0}']";
+		private const string DomainXPathFormat = "/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')={0}]";
 
 		private static readonly string Separator;
 
@@ -45,88 +45,88 @@ namespace Valranor.Cloud.Install
 
 		public bool SetConnectionString(string databaseServer, string databaseAuth, string databaseUser, string databasePwd, out string message)
 		{
-			string text;
+			string providerPath;
 			string defaultDatabase;
 			if ("DBAw".Equals(databaseAuth, StringComparison.Ordinal) || "WinAuthn".Equals(databaseAuth, StringComparison.Ordinal))
 			{
-				text = "/Providers/DatabaseProvider[@Type='dma']";
+				providerPath = "/Providers/DatabaseProvider[@Type='dma']";
 				defaultDatabase = "cloud";
 			}
 			else
 			{
-				text = "/Providers/DatabaseProvider[@Type='dmcd']";
+				providerPath = "/Providers/DatabaseProvider[@Type='dmcd']";
 				defaultDatabase = "CloudDb";
 			}
 			message = "";
-			XmlNode xmlNode = this.providerCatalog.SelectSingleNode(text + "/DBAuthentication[@Value='" + databaseAuth + "']/ConnectionTemplate");
-			if (xmlNode == null || string.IsNullOrEmpty(xmlNode.InnerText))
+			XmlNode templateNode = this.providerCatalog.SelectSingleNode(providerPath + "/DBAuthentication[@Value='" + databaseAuth + "']/ConnectionTemplate");
+			if (templateNode == null || string.IsNullOrEmpty(templateNode.InnerText))
 			{
 				return false;
 			}
-			string text2 = string.Format(xmlNode.InnerText, databaseServer, defaultDatabase, databaseUser, databasePwd);
-			DbSession dbSession = new DbSession(text2);
+			string connectionString = string.Format(templateNode.InnerText, databaseServer, defaultDatabase, databaseUser, databasePwd);
+			DbSession dbSession = new DbSession(connectionString);
 			if (!dbSession.TryVerifyConnection(out message))
 			{
 				return false;
 			}
-			XmlNode xmlNode2 = this.providerCatalog.SelectSingleNode(text);
-			XmlNode xmlNode3 = xmlNode2.SelectSingleNode("DefaultValues");
-			if (xmlNode3 == null)
+			XmlNode providerNode = this.providerCatalog.SelectSingleNode(providerPath);
+			XmlNode defaultValuesNode = providerNode.SelectSingleNode("DefaultValues");
+			if (defaultValuesNode == null)
 			{
-				xmlNode2.AppendChild(xmlNode3 = this.providerCatalog.CreateNode(XmlNodeType.Element, "DefaultValues", null));
+				providerNode.AppendChild(defaultValuesNode = this.providerCatalog.CreateNode(XmlNodeType.Element, "DefaultValues", null));
 			}
-			XmlAttribute xmlAttribute = xmlNode3.Attributes["Crypt"];
-			if (xmlAttribute == null)
+			XmlAttribute cryptAttribute = defaultValuesNode.Attributes["Crypt"];
+			if (cryptAttribute == null)
 			{
-				xmlNode3.Attributes.Append(xmlAttribute = this.providerCatalog.CreateAttribute("Crypt"));
+				defaultValuesNode.Attributes.Append(cryptAttribute = this.providerCatalog.CreateAttribute("Crypt"));
 			}
-			xmlAttribute.Value = "Yes";
-			XmlAttribute xmlAttribute2 = xmlNode3.Attributes["Service"];
-			if (xmlAttribute2 == null)
+			cryptAttribute.Value = "Yes";
+			XmlAttribute serviceAttribute = defaultValuesNode.Attributes["Service"];
+			if (serviceAttribute == null)
 			{
-				xmlNode3.Attributes.Append(xmlAttribute2 = this.providerCatalog.CreateAttribute("Service"));
+				defaultValuesNode.Attributes.Append(serviceAttribute = this.providerCatalog.CreateAttribute("Service"));
 			}
-			xmlAttribute2.Value = databaseServer;
-			XmlAttribute xmlAttribute3 = xmlNode3.Attributes["Auth"];
-			if (xmlAttribute3 == null)
+			serviceAttribute.Value = databaseServer;
+			XmlAttribute authAttribute = defaultValuesNode.Attributes["Auth"];
+			if (authAttribute == null)
 			{
-				xmlNode3.Attributes.Append(xmlAttribute3 = this.providerCatalog.CreateAttribute("Auth"));
+				defaultValuesNode.Attributes.Append(authAttribute = this.providerCatalog.CreateAttribute("Auth"));
 			}
-			xmlAttribute3.Value = databaseAuth;
-			XmlNode xmlNode4 = xmlNode3.SelectSingleNode("User");
-			if (xmlNode4 == null)
+			authAttribute.Value = databaseAuth;
+			XmlNode userNode = defaultValuesNode.SelectSingleNode("User");
+			if (userNode == null)
 			{
-				xmlNode3.AppendChild(xmlNode4 = this.providerCatalog.CreateNode(XmlNodeType.Element, "User", null));
+				defaultValuesNode.AppendChild(userNode = this.providerCatalog.CreateNode(XmlNodeType.Element, "User", null));
 			}
-			xmlNode4.InnerText = databaseUser;
-			XmlNode xmlNode5 = xmlNode3.SelectSingleNode("Pwd");
-			if (xmlNode5 == null)
+			userNode.InnerText = databaseUser;
+			XmlNode pwdNode = defaultValuesNode.SelectSingleNode("Pwd");
+			if (pwdNode == null)
 			{
-				xmlNode3.AppendChild(xmlNode5 = this.providerCatalog.CreateNode(XmlNodeType.Element, "Pwd", null));
+				defaultValuesNode.AppendChild(pwdNode = this.providerCatalog.CreateNode(XmlNodeType.Element, "Pwd", null));
 			}
-			xmlNode5.InnerText = databasePwd;
-			this.EncryptChildNodes(xmlNode3, xmlAttribute);
+			pwdNode.InnerText = databasePwd;
+			this.EncryptChildNodes(defaultValuesNode, cryptAttribute);
 			return true;
 		}
 
 		private bool DomainExists(string domainName)
 		{
-			string text = string.Format("/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')={0}]", ToXPathLiteral(domainName.ToLowerInvariant()));
-			return this.domainCatalog.SelectSingleNode(text) != null;
+			string xpath = string.Format(DomainXPathFormat, ToXPathLiteral(domainName.ToLowerInvariant()));
+			return this.domainCatalog.SelectSingleNode(xpath) != null;
 		}
 
 		public DomainInfo GetDomainInfo(string domainName)
 		{
-			string text = string.Format("/Domains/Domain[translate(@Name, 'ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789', 'abcdefghijklmnopqrstuvwxyz0123456789')={0}]", ToXPathLiteral(domainName.ToLowerInvariant()));
-			XmlNode xmlNode = this.domainCatalog.SelectSingleNode(text);
-			if (xmlNode != null)
+			string xpath = string.Format(DomainXPathFormat, ToXPathLiteral(domainName.ToLowerInvariant()));
+			XmlNode domainNode = this.domainCatalog.SelectSingleNode(xpath);
+			if (domainNode != null)
 			{
 				DomainInfo domainInfo = new DomainInfo();
-				domainInfo.EmailId = GetAttributeValue(xmlNode, "Email");
-				domainInfo.FullName = GetAttributeValue(xmlNode, "Description");
-				domainInfo.DatabaseType = GetAttributeValue(xmlNode, "DatabaseType");
-				domainInfo.ConnectionString = cipher.Decrypt(GetNodeValue(xmlNode, "ConnectionString"));
-				domainInfo.CommandPath = GetNodeValue(xmlNode, "DatabaseCommands");
+				domainInfo.EmailId = GetAttributeValue(domainNode, "Email");
+				domainInfo.FullName = GetAttributeValue(domainNode, "Description");
+				domainInfo.DatabaseType = GetAttributeValue(domainNode, "DatabaseType");
+				domainInfo.ConnectionString = cipher.Decrypt(GetNodeValue(domainNode, "ConnectionString"));
+				domainInfo.CommandPath = GetNodeValue(domainNode, "DatabaseCommands");
 				domainInfo.DataFolderPath = string.Concat(new string[]
 				{
 					configDataPath,
@@ -194,46 +194,46 @@ namespace Valranor.Cloud.Install
 			{
 				throw new ArgumentException("invaliddomain");
 			}
-			XmlNode newChild = this.domainCatalog.CreateNode(XmlNodeType.Element, "Domain", null);
-			XmlAttribute xmlAttribute = this.domainCatalog.CreateAttribute("Name");
-			xmlAttribute.Value = domainDetail.DomainName;
-			newChild.Attributes.Append(xmlAttribute);
-			XmlAttribute xmlAttribute2 = this.domainCatalog.CreateAttribute("Description");
-			xmlAttribute2.Value = domainDetail.FullName;
-			newChild.Attributes.Append(xmlAttribute2);
-			XmlAttribute xmlAttribute3 = this.domainCatalog.CreateAttribute("DatabaseType");
-			xmlAttribute3.Value = domainDetail.DatabaseType;
-			newChild.Attributes.Append(xmlAttribute3);
+			XmlNode domainNode = this.domainCatalog.CreateNode(XmlNodeType.Element, "Domain", null);
+			XmlAttribute nameAttribute = this.domainCatalog.CreateAttribute("Name");
+			nameAttribute.Value = domainDetail.DomainName;
+			domainNode.Attributes.Append(nameAttribute);
+			XmlAttribute descriptionAttribute = this.domainCatalog.CreateAttribute("Description");
+			descriptionAttribute.Value = domainDetail.FullName;
+			domainNode.Attributes.Append(descriptionAttribute);
+			XmlAttribute databaseTypeAttribute = this.domainCatalog.CreateAttribute("DatabaseType");
+			databaseTypeAttribute.Value = domainDetail.DatabaseType;
+			domainNode.Attributes.Append(databaseTypeAttribute);
 			if (!string.IsNullOrEmpty(domainDetail.InviteCode))
 			{
-				XmlAttribute xmlAttribute4 = this.domainCatalog.CreateAttribute("InviteCode");
-				xmlAttribute4.Value = domainDetail.InviteCode;
-				newChild.Attributes.Append(xmlAttribute4);
+				XmlAttribute inviteCodeAttribute = this.domainCatalog.CreateAttribute("InviteCode");
+				inviteCodeAttribute.Value = domainDetail.InviteCode;
+				domainNode.Attributes.Append(inviteCodeAttribute);
 			}
-			XmlAttribute xmlAttribute5 = this.domainCatalog.CreateAttribute("CreatedOn");
-			xmlAttribute5.Value = DateTime.Now.ToString("yyyyMMddHHmmss");
-			newChild.Attributes.Append(xmlAttribute5);
-			XmlAttribute xmlAttribute6 = this.domainCatalog.CreateAttribute("Email");
-			xmlAttribute6.Value = domainDetail.EmailId;
-			newChild.Attributes.Append(xmlAttribute6);
+			XmlAttribute createdOnAttribute = this.domainCatalog.CreateAttribute("CreatedOn");
+			createdOnAttribute.Value = DateTime.Now.ToString("yyyyMMddHHmmss");
+			domainNode.Attributes.Append(createdOnAttribute);
+			XmlAttribute emailAttribute = this.domainCatalog.CreateAttribute("Email");
+			emailAttribute.Value = domainDetail.EmailId;
+			domainNode.Attributes.Append(emailAttribute);
 			if (domainDetail.EmailProvider == "" || "Uln".Equals(domainDetail.EmailProvider, StringComparison.OrdinalIgnoreCase))
 			{
-				XmlAttribute node = this.domainCatalog.CreateAttribute("EmailProvider");
-				node.Value = "Dwd";
-				newChild.Attributes.Append(node);
+				XmlAttribute emailProviderAttribute = this.domainCatalog.CreateAttribute("EmailProvider");
+				emailProviderAttribute.Value = "Dwd";
+				domainNode.Attributes.Append(emailProviderAttribute);
 			}
-			XmlNode xmlNode = this.domainCatalog.CreateNode(XmlNodeType.Element, "ConnectionString", null);
-			xmlNode.InnerText = this.cipher.Encrypt(domainDetail.ConnectionString);
-			newChild.AppendChild(xmlNode);
-			XmlNode xmlNode2 = this.domainCatalog.CreateNode(XmlNodeType.Element, "DatabaseCommands", null);
-			xmlNode2.InnerText = domainDetail.CommandPath;
-			newChild.AppendChild(xmlNode2);
+			XmlNode connectionStringNode = this.domainCatalog.CreateNode(XmlNodeType.Element, "ConnectionString", null);
+			connectionStringNode.InnerText = this.cipher.Encrypt(domainDetail.ConnectionString);
+			domainNode.AppendChild(connectionStringNode);
+			XmlNode databaseCommandsNode = this.domainCatalog.CreateNode(XmlNodeType.Element, "DatabaseCommands", null);
+			databaseCommandsNode.InnerText = domainDetail.CommandPath;
+			domainNode.AppendChild(databaseCommandsNode);
 			domainDetail.DataFolderPath = this.configDataPath + "CloudConfig" + DomainInstaller.Separator + domainDetail.DomainName + DomainInstaller.Separator;
-			XmlNode xmlNode3 = this.domainCatalog.CreateNode(XmlNodeType.Element, "DataFolder", null);
-			xmlNode3.InnerText = domainDetail.DataFolderPath;
-			newChild.AppendChild(xmlNode3);
-			XmlNode xmlNode4 = this.domainCatalog.SelectSingleNode("/Domains");
-			xmlNode4.AppendChild(newChild);
+			XmlNode dataFolderNode = this.domainCatalog.CreateNode(XmlNodeType.Element, "DataFolder", null);
+			dataFolderNode.InnerText = domainDetail.DataFolderPath;
+			domainNode.AppendChild(dataFolderNode);
+			XmlNode domainsNode = this.domainCatalog.SelectSingleNode("/Domains");
+			domainsNode.AppendChild(domainNode);
 			using (XmlWriter xmlWriter = XmlWriter.Create(this.domainCatalogPath, DomainInstaller.WriterSettings))
 			{
 				this.domainCatalog.Save(xmlWriter);
@@ -245,18 +245,18 @@ namespace Valranor.Cloud.Install
 			string databaseType = domainDetail.DatabaseType;
 			if (databaseType.Equals("NTS"))
 			{
-				XmlNode xmlNode = this.providerCatalog.SelectSingleNode("/Providers/ConnectionTemplate");
-				if (xmlNode == null || string.IsNullOrEmpty(xmlNode.InnerText))
+				XmlNode templateNode = this.providerCatalog.SelectSingleNode("/Providers/ConnectionTemplate");
+				if (templateNode == null || string.IsNullOrEmpty(templateNode.InnerText))
 				{
 					return false;
 				}
-				XmlNode xmlNode2 = this.providerCatalog.SelectSingleNode("/Providers/DefaultDomain");
-				string text = (xmlNode2 != null) ? xmlNode2.InnerText : "";
-				string text2 = this.configDataPath + "Providers" + DomainInstaller.Separator + "newConfig.xml";
-				string str = text + DomainInstaller.Separator + domainDetail.DomainName + "ConfigData.xml";
-				File.Copy(text2, str);
+				XmlNode providersDefaultDomainNode = this.providerCatalog.SelectSingleNode("/Providers/DefaultDomain");
+				string providersDefaultDomain = (providersDefaultDomainNode != null) ? providersDefaultDomainNode.InnerText : "";
+				string newConfigPath = this.configDataPath + "Providers" + DomainInstaller.Separator + "newConfig.xml";
+				string configDataFile = providersDefaultDomain + DomainInstaller.Separator + domainDetail.DomainName + "ConfigData.xml";
+				File.Copy(newConfigPath, configDataFile);
 				domainDetail.CommandPath = this.configDataPath + "Providers" + DomainInstaller.Separator + "StoreSimple.xml";
-				domainDetail.ConnectionString = string.Format(xmlNode.InnerText, str);
+				domainDetail.ConnectionString = string.Format(templateNode.InnerText, configDataFile);
 				return true;
 			}
 			if (HasUnsafeCharacters(domainDetail.DomainName))
@@ -282,41 +282,41 @@ namespace Valranor.Cloud.Install
 				commandFile = "Database\\npg\\StoreSql.xml";
 				defaultDatabase = "postgres";
 			}
-			XmlNode xmlNode3 = this.providerCatalog.SelectSingleNode(providerPath + "/DBAuthentication[@Value='" + databaseType + "']/ConnectionTemplate");
-			if (xmlNode3 == null || string.IsNullOrEmpty(xmlNode3.InnerText))
+			XmlNode connectionTemplateNode = this.providerCatalog.SelectSingleNode(providerPath + "/DBAuthentication[@Value='" + databaseType + "']/ConnectionTemplate");
+			if (connectionTemplateNode == null || string.IsNullOrEmpty(connectionTemplateNode.InnerText))
 			{
 				return false;
 			}
-			XmlNode xmlNode4 = this.providerCatalog.SelectSingleNode(providerPath + "/CommandPrefix");
-			if (xmlNode4 == null || string.IsNullOrEmpty(xmlNode4.InnerText))
+			XmlNode commandPrefixNode = this.providerCatalog.SelectSingleNode(providerPath + "/CommandPrefix");
+			if (commandPrefixNode == null || string.IsNullOrEmpty(commandPrefixNode.InnerText))
 			{
 				return false;
 			}
-			XmlNode xmlNode6 = this.providerCatalog.SelectSingleNode(providerPath + "/DefaultValues");
-			if (xmlNode6 == null)
+			XmlNode defaultValuesNode = this.providerCatalog.SelectSingleNode(providerPath + "/DefaultValues");
+			if (defaultValuesNode == null)
 			{
 				return false;
 			}
-			XmlNode xmlNode7 = this.providerCatalog.SelectSingleNode(providerPath + "/DefaultDomain");
-			string text3 = (xmlNode7 != null) ? xmlNode7.InnerText : "";
-			XmlAttribute xmlAttribute = xmlNode6.Attributes["Crypt"];
-			if (!"Yes".Equals(xmlAttribute.Value, StringComparison.OrdinalIgnoreCase))
+			XmlNode defaultDomainNode = this.providerCatalog.SelectSingleNode(providerPath + "/DefaultDomain");
+			string defaultDomain = (defaultDomainNode != null) ? defaultDomainNode.InnerText : "";
+			XmlAttribute cryptAttribute = defaultValuesNode.Attributes["Crypt"];
+			if (!"Yes".Equals(cryptAttribute.Value, StringComparison.OrdinalIgnoreCase))
 			{
-				this.EncryptChildNodes(xmlNode6, xmlAttribute);
+				this.EncryptChildNodes(defaultValuesNode, cryptAttribute);
 			}
-			string server = xmlNode6.Attributes["Service"].Value;
-			XmlNode xmlNode8 = xmlNode6.SelectSingleNode("User");
-			string user = (xmlNode8 != null && !string.IsNullOrEmpty(xmlNode8.InnerText)) ? this.cipher.Decrypt(xmlNode8.InnerText) : "";
-			XmlNode xmlNode9 = xmlNode6.SelectSingleNode("Pwd");
-			string password = (xmlNode9 != null && !string.IsNullOrEmpty(xmlNode9.InnerText)) ? this.cipher.Decrypt(xmlNode9.InnerText) : "";
-			string connectionString = string.Format(xmlNode3.InnerText, server, defaultDatabase, user, password);
+			string server = defaultValuesNode.Attributes["Service"].Value;
+			XmlNode userNode = defaultValuesNode.SelectSingleNode("User");
+			string user = (userNode != null && !string.IsNullOrEmpty(userNode.InnerText)) ? this.cipher.Decrypt(userNode.InnerText) : "";
+			XmlNode pwdNode = defaultValuesNode.SelectSingleNode("Pwd");
+			string password = (pwdNode != null && !string.IsNullOrEmpty(pwdNode.InnerText)) ? this.cipher.Decrypt(pwdNode.InnerText) : "";
+			string connectionString = string.Format(connectionTemplateNode.InnerText, server, defaultDatabase, user, password);
 			DbSession dbSession = new DbSession(connectionString);
 			dbSession.CommandTimeout = 120;
 			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.AppendFormat(xmlNode4.InnerText, domainDetail.DomainName, text3);
+			stringBuilder.AppendFormat(commandPrefixNode.InnerText, domainDetail.DomainName, defaultDomain);
 			dbSession.ExecuteScript(stringBuilder);
 			domainDetail.CommandPath = this.configDataPath + "Providers" + DomainInstaller.Separator + commandFile;
-			domainDetail.ConnectionString = string.Format(xmlNode3.InnerText, server, domainDetail.DomainName, user, password);
+			domainDetail.ConnectionString = string.Format(connectionTemplateNode.InnerText, server, domainDetail.DomainName, user, password);
 			return true;
 		}
 
