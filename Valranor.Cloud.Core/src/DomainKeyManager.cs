@@ -109,9 +109,9 @@ internal static class DomainKeyManager
             }
             document.Save(candidatePath);
         }
-        XmlNode secretNode = document.SelectSingleNode("RSAKeyValue/Modulus");
-        XmlNode addressNode = document.SelectSingleNode("RSAKeyValue/Exponent");
-        return secretNode.InnerText + "|" + addressNode.InnerText;
+        XmlNode modulusNode = document.SelectSingleNode("RSAKeyValue/Modulus");
+        XmlNode exponentNode = document.SelectSingleNode("RSAKeyValue/Exponent");
+        return modulusNode.InnerText + "|" + exponentNode.InnerText;
     }
     /// <summary>
     /// The caller owns the returned provider and must dispose it. Both callers do this in a finally
