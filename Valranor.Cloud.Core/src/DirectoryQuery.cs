@@ -35,11 +35,11 @@ internal class DirectoryQuery
 		{
 			return null;
 		}
-		string text;
-		string text2;
-		ResolveDirectory(directoryId, out text, out text2);
+		string role;
+		string scope;
+		ResolveDirectory(directoryId, out role, out scope);
 		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.AppendFormat("SELECT User_Email AS Email FROM tl_users WHERE FK_Role = '{0}' AND User_Active=1 AND (FK_Site IS NULL OR FK_Site='{1}' {2})", EscapeSqlLiteral(text), EscapeSqlLiteral(siteId), text2);
+		stringBuilder.AppendFormat("SELECT User_Email AS Email FROM tl_users WHERE FK_Role = '{0}' AND User_Active=1 AND (FK_Site IS NULL OR FK_Site='{1}' {2})", EscapeSqlLiteral(role), EscapeSqlLiteral(siteId), scope);
 		IEnumerable<Record> result = QueryTable("ALU_ED", "ALU_DT", stringBuilder);
 		return JoinEmails(result);
 	}
@@ -81,10 +81,10 @@ internal class DirectoryQuery
 
 	public static void ApplyReplacements(string script, string destPath, bool isTest, string notifyType, string testEmail, string cachElements)
 	{
-		string text;
-		string text2;
-		ResolveDirectory(destPath, out text, out text2);
-		IEnumerable<Record> enumerable = QueryScriptUsers(script, notifyType, testEmail, isTest, text, text2);
+		string role;
+		string scope;
+		ResolveDirectory(destPath, out role, out scope);
+		IEnumerable<Record> enumerable = QueryScriptUsers(script, notifyType, testEmail, isTest, role, scope);
 		foreach (Record item in enumerable)
 		{
 			string value = (string)item.GetFieldValue(notifyType);

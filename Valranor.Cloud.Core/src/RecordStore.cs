@@ -39,14 +39,14 @@ internal static class RecordStore
 	public static Record ResolveRecord(Record record, out bool isEmpty)
 	{
 		StringBuilder stringBuilder = new StringBuilder("SELECT ID FROM bl_Media_files");
-		string text = record.GetFieldValue("Site_Name") as string;
-		string text2 = record.GetFieldValue("Image_Uid") as string;
-		if (string.IsNullOrEmpty(text) || text.Equals("root", StringComparison.OrdinalIgnoreCase))
+		string siteName = record.GetFieldValue("Site_Name") as string;
+		string imageUid = record.GetFieldValue("Image_Uid") as string;
+		if (string.IsNullOrEmpty(siteName) || siteName.Equals("root", StringComparison.OrdinalIgnoreCase))
 		{
-			string text3 = record.GetFieldValue("ID") as string;
-			if (string.IsNullOrEmpty(text3))
+			string id = record.GetFieldValue("ID") as string;
+			if (string.IsNullOrEmpty(id))
 			{
-				if (!string.IsNullOrEmpty(text2))
+				if (!string.IsNullOrEmpty(imageUid))
 				{
 					throw new ArgumentException("Specify Image_Uid if you don't use ID");
 				}
@@ -54,19 +54,19 @@ internal static class RecordStore
 				return null;
 			}
 			isEmpty = false;
-			stringBuilder.AppendFormat(" WHERE ID = '{0}'", DirectoryQuery.EscapeSqlLiteral(text3.Replace("ʾ", "\"")));
+			stringBuilder.AppendFormat(" WHERE ID = '{0}'", DirectoryQuery.EscapeSqlLiteral(id.Replace("ʾ", "\"")));
 			return LoadRecord(stringBuilder, record);
 		}
 		isEmpty = false;
-		if (string.IsNullOrEmpty(text2))
+		if (string.IsNullOrEmpty(imageUid))
 		{
 			throw new ArgumentException("It's not possible to use root Site_Name and Image_Uid field");
 		}
-		UserProfile user = LicenseStore.ResolveUser(text, text2);
-		string text4 = user.Id;
-		record.SetFieldValue("Site_Name", text4, true);
-		string arg = text4.Replace("ʾ", "\"");
-		stringBuilder.AppendFormat(" WHERE FK_SITE = (SELECT ID FROM bl_Sites WHERE Site_Name = '{0}') AND Regexp_REPLACE(Image_Uid, '[/\\\\:,_\\s]+', '_', 1, 0,'i') = '{1}'", DirectoryQuery.EscapeSqlLiteral(text), DirectoryQuery.EscapeSqlLiteral(arg));
+		UserProfile user = LicenseStore.ResolveUser(siteName, imageUid);
+		string userId = user.Id;
+		record.SetFieldValue("Site_Name", userId, true);
+		string arg = userId.Replace("ʾ", "\"");
+		stringBuilder.AppendFormat(" WHERE FK_SITE = (SELECT ID FROM bl_Sites WHERE Site_Name = '{0}') AND Regexp_REPLACE(Image_Uid, '[/\\\\:,_\\s]+', '_', 1, 0,'i') = '{1}'", DirectoryQuery.EscapeSqlLiteral(siteName), DirectoryQuery.EscapeSqlLiteral(arg));
 		return LoadRecord(stringBuilder, record);
 	}
 
