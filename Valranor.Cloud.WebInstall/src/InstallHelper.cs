@@ -66,7 +66,7 @@ static class InstallHelper
     {
         // Exist in cache...
         string value;
-        var result = get(context, Module.aq<string>(2782052428u), out value) as DomainInfo;
+        var result = FindCachedItem(context, Module.aq<string>(2782052428u), out value) as DomainInfo;
 
         if (result != null)
         {
@@ -106,7 +106,7 @@ static class InstallHelper
         // Load value...
         string encryptedText;
 
-        get(context, Module.av<string>(2005736959u), out encryptedText);
+        FindCachedItem(context, Module.av<string>(2005736959u), out encryptedText);
 
         if (IsEmpty(encryptedText))
         {
@@ -121,7 +121,7 @@ static class InstallHelper
         // Load value...
         string encryptedText;
 
-        var result = get(context, Module.au<string>(2447411871u), out encryptedText) as SystemInstaller;
+        var result = FindCachedItem(context, Module.au<string>(2447411871u), out encryptedText) as SystemInstaller;
 
         if (result != null)
         {
@@ -148,7 +148,7 @@ static class InstallHelper
     {
         string encryptedText;
 
-        get(context, Module.au<string>(80036559u), out encryptedText);
+        FindCachedItem(context, Module.au<string>(80036559u), out encryptedText);
 
         if (!IsEmpty(encryptedText))
         {
@@ -167,7 +167,7 @@ static class InstallHelper
     /// <param name="context"></param>
     /// <param name="key"></param>
     /// <returns></returns>
-    static object get(AppContext context, string key, out string encryptedText)
+    static object FindCachedItem(AppContext context, string key, out string encryptedText)
     {
         var cookie = GetCookie(GetRequestCookies(GetRequest(context)), Module.at<string>(2422681193u));
 

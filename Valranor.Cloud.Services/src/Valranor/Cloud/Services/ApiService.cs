@@ -172,7 +172,7 @@ namespace Valranor.Cloud.Services
 					&& dllBytes != null
 					&& requestObject.TryGetValue("DllName", out object dllName)
 					&& dllName != null
-					&& PushService.tx(customAction, (string)dllBytes, (string)dllName))
+					&& PushService.StoreAssembly(customAction, (string)dllBytes, (string)dllName))
 				{
 					fields = new[]
 					{

@@ -10,7 +10,7 @@ namespace Valranor.Cloud.Services
     /// </summary>
     internal static class PushService
     {
-        internal static bool tx(string customAction, string dllBase64, string dllName)
+        internal static bool StoreAssembly(string customAction, string dllBase64, string dllName)
         {
             string root = ConfigurationManager.AppSettings["Valranor.Cloud.InstallationRootPath"];
             if (string.IsNullOrEmpty(root))
