@@ -32,7 +32,6 @@ namespace Valranor.Cloud.Powers
         public const string BytesFormat = "bytes ";
         public const string DataPort = "/";
 
-        public const string Name = "NextChunk";
         public const string CacheControl = "CacheControl";
         public const string LastModified = "LastModified";
 
