@@ -191,9 +191,7 @@ internal class AppHost
                 // Quotes are removed from the icon value so it cannot close the quoted argument
                 // early.
                 startInfo.Arguments = "-n:\"console\" -i:\"" + icon.Replace("\"", string.Empty) + "\"";
-                ProcessStartInfo processStartInfo = startInfo;
-
-                Process.Start(processStartInfo);
+                Process.Start(startInfo);
             }
         }
     }

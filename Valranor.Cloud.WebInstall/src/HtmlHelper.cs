@@ -228,16 +228,14 @@ internal static class HtmlHelper
         builder.Append("<div>");
         builder.Append(@"<div id='overlay' onmousedown='return overlayClick(event);' />");
 
-        string key;
-        foreach (object tempLoopVar_key in SettingItems)
+        foreach (string key in SettingItems)
         {
-            key = (string)tempLoopVar_key;
             builder.Append("<div class='settings'>");
             // Semicolons become line breaks so a connection string shows one part per line. For
             // example, "Data Source=localhost;User ID=sa" becomes "Data
             // Source=[localhost]<br/>User ID=sa".
-            string StrTemp = SettingItems[key].Replace("Data Source=localhost", "Data Source=[localhost]").Replace(";", "<br/>");
-            builder.AppendFormat("<span class='textBold'>{0}</span><br /><span>{1}</span>", key, StrTemp);
+            string valueHtml = SettingItems[key].Replace("Data Source=localhost", "Data Source=[localhost]").Replace(";", "<br/>");
+            builder.AppendFormat("<span class='textBold'>{0}</span><br /><span>{1}</span>", key, valueHtml);
             builder.Append("</div>");
         }
         builder.Append("</div>");
