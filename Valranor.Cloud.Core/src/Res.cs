@@ -2,15 +2,14 @@
 /// Query text, cache keys and messages of RecordQueries. The model table holds one row per
 /// entity (ModelName) with its data source for each kind of access (a column per kind:
 /// GLOBAL applies the model's filters, DIRECT reads the rows as they are, DISABLED refuses);
-/// the filter table holds the filter expressions of each model and kind. A filter clause of
-/// SqlQueryBuilder (" OR ... AND") stands between "1 = 0" and "1 = 1".
+/// the filter table holds the filter expressions of each model and kind.
 /// </summary>
 // ReSharper disable once CheckNamespace
 internal static class Res
 {
 	public const string vQueryStart = "SELECT ";
 	public const string vRecordQueryEnd = ";";
-	public const string vFilterClauseStart = " WHERE 1 = 0";
+	public const string vFilterClauseStart = " WHERE ";
 	public const string vRowFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'";
 
 	public const string vValueMatchQuery = "SELECT COUNT(1) > 0 FROM System_Attribute";
@@ -41,7 +40,7 @@ internal static class Res
 	public const string vRelatedQueryMissingMessage = "No filter can be built for {0} ({1}).";
 	public const string vRelatedEntityFormat = "COUNT(1) FROM {0}";
 	public const string vRelatedRecordStart = " ";
-	public const string vRelatedQueryEnd = " 1 = 1;";
+	public const string vRelatedQueryEnd = ";";
 	public const string vJoinsFieldKey = "FTS-Joins";
 	public const string vGlobalDataisolatorKey = "FTS-Joins";
 
@@ -128,5 +127,5 @@ internal static class Res
 	public const string vAccessCheckQuery = "SELECT ";
 	public const string vAccessEntityFormat = "COUNT(1) FROM {0}";
 	public const string vAccessRecordStart = " ";
-	public const string vAccessCheckQueryEnd = " 1 = 1;";
+	public const string vAccessCheckQueryEnd = ";";
 }

@@ -95,7 +95,7 @@ static class SqlQueryBuilder
 
     public static StringBuilder BuildFilterClause ( StringBuilder table, Filter filter, IDictionary<string, string> columns )
     {
-        StringBuilder clause = new StringBuilder ( " OR " );
+        StringBuilder clause = new StringBuilder ();
         string logical = filter.Operator.ToString ().ToUpperInvariant ();
         StringBuilder part, subClause;
 
@@ -128,7 +128,6 @@ static class SqlQueryBuilder
         if ( clause.Length > 1 )
         {
             clause.Remove ( clause.Length - 1 - logical.Length, 1 + logical.Length );
-            clause.Append ( "AND" );
             return clause;
         }
         return null;
@@ -415,9 +414,9 @@ static class SqlQueryBuilder
                 case ConditionOperator.LessThan:
                     return sb.AppendFormat ( " < \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
                 case ConditionOperator.Like:
-                    return sb.AppendFormat ( " LIKE \"{0}\")", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
+                    return sb.AppendFormat ( " LIKE \"{0}\")", DecodeEntities ( cond.Values [ 0 ].ToString () ).Replace ( "\"", "\"\"" ) );
                 case ConditionOperator.Contains:
-                    return sb.AppendFormat ( " LIKE \"%{0}%\")", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
+                    return sb.AppendFormat ( " LIKE \"%{0}%\")", DecodeEntities ( cond.Values [ 0 ].ToString () ).Replace ( "\"", "\"\"" ) );
                 case ConditionOperator.Between:
                     return sb.AppendFormat ( " BETWEEN \"{0}\" AND \"{1}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ), cond.Values [ 1 ].ToString ().Replace ( "\"", "\"\"" ) );
                 case ConditionOperator.ChildOf:
@@ -455,9 +454,9 @@ static class SqlQueryBuilder
             case ConditionOperator.LessThan:
                 return sb.AppendFormat ( " >= \"{0}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) );
             case ConditionOperator.Like:
-                return sb.AppendFormat ( " NOT LIKE \"{0}\")", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
+                return sb.AppendFormat ( " NOT LIKE \"{0}\")", DecodeEntities ( cond.Values [ 0 ].ToString () ).Replace ( "\"", "\"\"" ) );
             case ConditionOperator.Contains:
-                return sb.AppendFormat ( " NOT LIKE \"%{0}%\")", DecodeEntities ( cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ) ) );
+                return sb.AppendFormat ( " NOT LIKE \"%{0}%\")", DecodeEntities ( cond.Values [ 0 ].ToString () ).Replace ( "\"", "\"\"" ) );
             case ConditionOperator.Between:
                 return sb.AppendFormat ( " NOT BETWEEN \"{0}\" AND \"{1}\")", cond.Values [ 0 ].ToString ().Replace ( "\"", "\"\"" ), cond.Values [ 1 ].ToString ().Replace ( "\"", "\"\"" ) );
             case ConditionOperator.ChildOf:
@@ -605,7 +604,7 @@ static class SqlQueryBuilder
     private static void CollectChildIds ( string entity, string field, string parentId, List<string> ids )
     {
         StringBuilder query = new StringBuilder ();
-        query.AppendFormat ( "SELECT [{0}].[Id] FROM [{0}] WHERE [{0}].[{1}] = '{2}'", entity, field, ( parentId ?? string.Empty ).Replace ( "'", "''" ) );
+        query.AppendFormat ( "SELECT [{0}].[Id] FROM [{0}] WHERE [{0}].[{1}] = '{2}'", entity.Replace ( "]", "]]" ), field.Replace ( "]", "]]" ), ( parentId ?? string.Empty ).Replace ( "'", "''" ) );
 
         foreach ( Record record in DataAccess.QueryRecords ( query, entity ) )
         {

@@ -101,6 +101,7 @@ namespace Valranor.Cloud.Tests
                 {
                     new Condition { FieldName = "Name", Operator = ConditionOperator.Equal, Values = new object[] { "a\"b" } },
                     new Condition { FieldName = "Code", Operator = ConditionOperator.Contains, IsNot = true, Values = new object[] { "x&amp;y" } },
+                    new Condition { FieldName = "Note", Operator = ConditionOperator.Like, Values = new object[] { "a&quot;b" } },
                     new Condition { FieldName = "Kind", Operator = ConditionOperator.In, Values = new object[] { "1", null, "2" } },
                     new Condition { FieldName = "l.Date", Operator = ConditionOperator.Between, Values = new object[] { "2026-01-01", "2026-02-01" } },
                     new Condition { FieldName = "[Closed]", Operator = ConditionOperator.IsNull },
@@ -108,8 +109,12 @@ namespace Valranor.Cloud.Tests
                 }
             };
             var clause = SqlQueryBuilder.BuildFilterClause(SqlQueryBuilder.QuoteIdentifierWithDot("Ledger"), filter, new System.Collections.Generic.Dictionary<string, string>());
-            Assert.Equal(" OR (\"Ledger\".Name = \"a\"\"b\") AND (\"Ledger\".Code NOT LIKE \"%x&y%\") AND (\"Ledger\".Kind IN (\"1\", \"2\")) AND "
-                + "(l.Date BETWEEN \"2026-01-01\" AND \"2026-02-01\") AND (\"Ledger\".Closed IS NULL) AND (\"Ledger\".DueDate >= \"" + DateTime.UtcNow.Date.AddDays(2) + "\") AND", clause.ToString());
+            Assert.Equal("(\"Ledger\".Name = \"a\"\"b\") AND (\"Ledger\".Code NOT LIKE \"%x&y%\") AND (\"Ledger\".Note LIKE \"a\"\"b\") AND (\"Ledger\".Kind IN (\"1\", \"2\")) AND "
+                + "(l.Date BETWEEN \"2026-01-01\" AND \"2026-02-01\") AND (\"Ledger\".Closed IS NULL) AND (\"Ledger\".DueDate >= \"" + DateTime.UtcNow.Date.AddDays(2) + "\") ", clause.ToString());
+            // A sub-filter stands in brackets; a filter with no conditions gives no clause.
+            var nested = new Filter { Operator = FilterOperator.Or, Conditions = new[] { filter.Conditions[0] }, SubFilters = new[] { new Filter { Operator = FilterOperator.And, Conditions = new[] { filter.Conditions[3] } } } };
+            Assert.Equal("(\"Ledger\".Name = \"a\"\"b\") OR ((\"Ledger\".Kind IN (\"1\", \"2\")) )", SqlQueryBuilder.BuildFilterClause(SqlQueryBuilder.QuoteIdentifierWithDot("Ledger"), nested, new System.Collections.Generic.Dictionary<string, string>()).ToString());
+            Assert.Null(SqlQueryBuilder.BuildFilterClause(SqlQueryBuilder.QuoteIdentifierWithDot("Ledger"), new Filter(), null));
 
             var child = new Filter { Conditions = new[] { new Condition { FieldName = "ParentId", Operator = ConditionOperator.ChildOf, Values = new object[] { "Account", "ParentId" } } } };
             Assert.Equal("A hierarchy condition needs an entity, a field and a record id",

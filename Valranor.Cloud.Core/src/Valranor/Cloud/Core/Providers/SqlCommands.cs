@@ -24,11 +24,8 @@ namespace Valranor.Cloud.Core.Providers
 
         public const string SelectWhere = "SELECT ";
         public const string WhereClause = " FROM ";
-        /// <summary>
-        /// A filter clause (" OR ... AND") stands between the two.
-        /// </summary>
-        public const string AndClause = " WHERE 1 = 0";
-        public const string OrderByClause = " 1 = 1 ORDER BY ";
+        public const string AndClause = " WHERE ";
+        public const string OrderByClause = " ORDER BY ";
         public const string SelectGroupEnd = ";";
 
         public const string SelectCountByRecord = "SELECT COUNT(1) FROM ";
