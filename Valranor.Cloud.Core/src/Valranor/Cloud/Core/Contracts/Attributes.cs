@@ -27,7 +27,7 @@ namespace Valranor.Cloud.Core.Contracts
         public const string csv = "xlsx";
         public const string invokeactor_applyto = "invokeactor_applyto";
         public const string mimetype = "mimetype";
-        public const string orderby = "Columns";
+        public const string orderby = "OrderBy";
         public const string pagenumber = "PageNumber";
         public const string cachepagesize = "PageSize";
         public const string cacheorderdirection = "OrderDirection";

@@ -41,7 +41,7 @@ namespace Valranor.Cloud.Core.Actors.RecordActors
 
         public static StringBuilder BuildSelectCommand(Record data)
         {
-            String entityName = data.GetFieldValue(Attributes.orderby) as String;
+            String entityName = data.GetFieldValue(Field.TableKey) as String;
 
             QueryBuilderState queryData = new QueryBuilderState
             {
