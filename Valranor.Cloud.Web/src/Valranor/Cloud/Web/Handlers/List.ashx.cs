@@ -216,7 +216,7 @@ namespace Valranor.Cloud.Web.Handlers
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileAnchorEnd);
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileDescriptionSectionStart, SectionPageDetailResourceAddins.FileDescriptionSectionClass);
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileDescriptionStart);
-					appContext.Response.Write(description);
+					appContext.Response.Write(HttpUtility.HtmlEncode(description));
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlSpanEnd);
 					appContext.Response.Write(SectionPageDetailResourceAddins.HtmlFileSizeStart);
 					appContext.Response.Write(size.HasValue ? string.Concat((object)(int)size.Value, SectionPageDetailResourceAddins.SizeUnit) : "");

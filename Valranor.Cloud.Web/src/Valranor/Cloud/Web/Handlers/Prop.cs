@@ -214,7 +214,7 @@ namespace Valranor.Cloud.Web.Handlers
                 {
                     if (ff[1].Equals(prop, StringComparison.OrdinalIgnoreCase))
                     {
-                        html.AppendFormat("<div data-field='{0}' data-dialog='{1}' data-read='{2}'></div>", ff[1], ff[4], ff[6]);
+                        html.AppendFormat("<div data-field='{0}' data-dialog='{1}' data-read='{2}'></div>", ff[1], ff[6], ff[4]);
                         break;
                     }
                 }
@@ -224,7 +224,7 @@ namespace Valranor.Cloud.Web.Handlers
                     {
                         if (ff[1].Equals(prop, StringComparison.OrdinalIgnoreCase))
                         {
-                            html.AppendFormat("<div data-field='{0}' data-dialog='{1}' data-read='{2}'></div>", ff[1], ff[7], ff[8]);
+                            html.AppendFormat("<div data-field='{0}' data-dialog='{1}' data-read='{2}'></div>", ff[1], ff[8], ff[7]);
                             break;
                         }
                     }
