@@ -74,6 +74,10 @@ namespace Valranor.Cloud.Tests
             Assert.Equal("success", response.Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.BadRequest, web.Get("Draw.ashx?turing=t2&mode=TuringCaptchaValidate&captchaText=ab12d", cookie).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, web.Get("Draw.ashx?turing=t2&mode=TuringCaptchaValidate&captchaText=ab12c").StatusCode);
+
+            // A size past the largest is drawn at the largest: the PNG header's width is 1024.
+            var png = web.Get("Draw.ashx?text=Ab&width=40000&height=40000").Content.ReadAsByteArrayAsync().Result;
+            Assert.Equal(new byte[] { 0, 0, 4, 0 }, png.Skip(16).Take(4).ToArray());
         }
 
         [Fact]

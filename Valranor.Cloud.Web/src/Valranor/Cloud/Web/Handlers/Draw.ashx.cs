@@ -18,6 +18,10 @@ namespace Valranor.Cloud.Web.Handlers
         static readonly HashAlgorithm s_hash = new SHA256CryptoServiceProvider();
         static readonly Random s_random = new Random();
         static readonly RandomNumberGenerator s_secureRandom = new RNGCryptoServiceProvider();
+        /// <summary>
+        /// Largest width or height drawn; a larger value asked for is drawn at this size.
+        /// </summary>
+        const float MaxImageSize = 1024;
 
         #region IHttpHandler Members
 
@@ -52,6 +56,9 @@ namespace Valranor.Cloud.Web.Handlers
             if (!float.TryParse(context.Request.QueryString["height"], out height))
 
             { height = @size; }
+
+            @size = Math.Min(@size, MaxImageSize);
+            height = Math.Min(height, MaxImageSize);
 
             //The text
             string text = context.Request.QueryString["text"];
