@@ -40,9 +40,9 @@ namespace Valranor.Cloud.Tests
         }
 
         /// <summary>
-        /// The captcha cookie for the text "AB12C", as Captcha.ashx sets it.
+        /// The captcha cookie for the text, as Captcha.ashx sets it.
         /// </summary>
-        public static readonly string CaptchaCookie = "CaptchaRequestId=" + BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("AB12C")));
+        public static string CaptchaCookie(string text) => "CaptchaRequestId=" + BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(text)));
 
         public HttpResponseMessage Post(string path, string cookie, params string[] form)
         {
@@ -90,7 +90,7 @@ namespace Valranor.Cloud.Tests
             Assert.Contains("<input name='txtActivationCode'", Text(install.Get("Activate.ashx")));
 
             // Activation goes to the licence server, which refuses it.
-            var activate = Text(install.Post("Activate.ashx", InstallInstance.CaptchaCookie, "txtEmail", "a@b.example", "txtActivationCode", "C1", "txtCaptcha", "ab12c"));
+            var activate = Text(install.Post("Activate.ashx", InstallInstance.CaptchaCookie("XY34Z"), "txtEmail", "a@b.example", "txtActivationCode", "C1", "txtCaptcha", "xy34z"));
             Assert.Contains("The Activation Code could not activate the system.", activate);
         }
 
@@ -99,15 +99,17 @@ namespace Valranor.Cloud.Tests
         {
             // A code not in the list, then a wrong captcha, are refused with the page's own
             // message; the form comes back filled, without the code and the captcha text.
-            var page = Text(install.Post("RegisterDomain.ashx", InstallInstance.CaptchaCookie, "txtEmail", "a@b.example", "txtDomainName", "acme", "txtInviteCode", "C3", "txtCaptcha", "ab12c"));
+            var page = Text(install.Post("RegisterDomain.ashx", InstallInstance.CaptchaCookie("AB12C"), "txtEmail", "a@b.example", "txtDomainName", "acme", "txtInviteCode", "C3", "txtCaptcha", "ab12c"));
             Assert.Contains("The Invite Code must be provided.", page);
             Assert.Contains("value = \"acme\"", page);
             Assert.DoesNotContain("\"txtInviteCode\"", page);
-            page = Text(install.Post("RegisterDomain.ashx", InstallInstance.CaptchaCookie, "txtDomainName", "acme", "txtInviteCode", "B2", "txtCaptcha", "ab12d"));
+            page = Text(install.Post("RegisterDomain.ashx", InstallInstance.CaptchaCookie("AB12C"), "txtDomainName", "acme", "txtInviteCode", "B2", "txtCaptcha", "ab12d"));
             Assert.Contains("CAPTCHA is incorrect.", page);
             Assert.Contains("CAPTCHA is incorrect.", Text(install.Post("RegisterDomain.ashx", null, "txtInviteCode", "B2", "txtCaptcha", "ab12c")));
             // With both right, the domain installer runs until its first hidden string.
-            Assert.Equal(HttpStatusCode.InternalServerError, install.Post("RegisterDomain.ashx", InstallInstance.CaptchaCookie, "txtDomainName", "acme", "txtInviteCode", "B2", "txtCaptcha", "ab12c").StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, install.Post("RegisterDomain.ashx", InstallInstance.CaptchaCookie("AB12C"), "txtDomainName", "acme", "txtInviteCode", "B2", "txtCaptcha", "ab12c").StatusCode);
+            // A solved captcha is used up: the same cookie and text again are refused.
+            Assert.Contains("CAPTCHA is incorrect.", Text(install.Post("RegisterDomain.ashx", InstallInstance.CaptchaCookie("AB12C"), "txtDomainName", "acme", "txtInviteCode", "B2", "txtCaptcha", "ab12c")));
         }
 
         [Fact]

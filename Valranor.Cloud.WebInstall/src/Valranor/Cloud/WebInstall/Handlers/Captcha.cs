@@ -62,7 +62,10 @@ namespace Valranor.Cloud.WebInstall.Handlers
                 hashedInputText = Captcha.CrptProvider.ComputeHash(encodedInputText);
             }
 
-            return string.Equals(cookie.Value, BitConverter.ToString(hashedInputText), StringComparison.Ordinal);
+            // A solved captcha is good for one check: its cookie value is then claimed in the cache,
+            // so a repost of the same cookie and text finds it claimed.
+            return string.Equals(cookie.Value, BitConverter.ToString(hashedInputText), StringComparison.Ordinal)
+                && context.Cache.Add(ResourceFiles.CaptchaRequestId + cookie.Value, true, null, System.Web.Caching.Cache.NoAbsoluteExpiration, System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.NotRemovable, null) == null;
         }
 
         /// <summary>
