@@ -478,8 +478,6 @@ internal static class DataExporter
 			{
 				Valranor.Cloud.IO.Csv.CsvWriter writer = CreateCsvWriter(stream);
 				WriteCsv(writer, table, true);
-				// The entry name is the given name plus a fixed suffix.
-				WriteEntry(archive, ConcatStrings(entryName, Module.dn<string>(3737378844u)), stream);
 				try
 				{
 					DisposeCsvWriter(writer);
@@ -489,6 +487,9 @@ internal static class DataExporter
 					DisposeStream(stream);
 					throw;
 				}
+				// The writer is disposed first, so all CSV output is in the stream when it is
+				// copied. The entry name is the given name plus a fixed suffix.
+				WriteEntry(archive, ConcatStrings(entryName, Module.dn<string>(3737378844u)), stream);
 			}
 			catch
 			{

@@ -5,7 +5,8 @@ using System.IO.Compression;
 namespace Valranor.Cloud.IO.Zip
 {
     /// <summary>
-    /// Writes files into a zip archive on the stream; the archive is complete once disposed.
+    /// Writes files into a zip archive on the stream; the archive is complete once disposed. Each
+    /// entry holds the whole content stream, read from its start.
     /// </summary>
     internal sealed class ZipStreamWriter : IDisposable
     {
@@ -20,6 +21,7 @@ namespace Valranor.Cloud.IO.Zip
         {
             using (var target = archive.CreateEntry(name).Open())
             {
+                content.Position = 0;
                 content.CopyTo(target);
             }
         }
