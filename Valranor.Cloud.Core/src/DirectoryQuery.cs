@@ -142,7 +142,7 @@ internal class DirectoryQuery
 		}
 		else
 		{
-			stringBuilder.AppendFormat(" AND ((a.FK_Site = '{0}' AND  (a.FK_Domain IS NULL OR a.FK_Domain = '{1}')) OR (a.Backoffice_Access = 1))", EscapeSqlLiteral(scope));
+			stringBuilder.AppendFormat(" AND ((a.FK_Site = '{0}' AND  (a.FK_Domain IS NULL OR a.FK_Domain = '{1}')) OR (a.Backoffice_Access = 1))", EscapeSqlLiteral(scope), EscapeSqlLiteral(role));
 		}
 		return QueryTable(script, arg, stringBuilder);
 	}
