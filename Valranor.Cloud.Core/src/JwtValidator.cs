@@ -82,8 +82,8 @@ internal class JwtValidator
             }
 
             // The client is picked by a dedicated claim when present, otherwise by the audience
-            // value.
-            string clientId = claims.ContainsKey(Module.dr<string>(657936109u)) ? claims[Module.dq<string>(444301000u)].ToString() : aud.ToString();
+            // value, the first one when the audience is an array.
+            string clientId = claims.ContainsKey(Module.dr<string>(657936109u)) ? claims[Module.dq<string>(444301000u)].ToString() : (!(aud is string) && aud is System.Collections.IEnumerable audValues ? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Cast<object>(audValues)) : aud)?.ToString();
 
             string expectedAudience = null, jwksuri = null;
             var expectedIssuer = LookupJwksUri(clientId, out expectedAudience, out jwksuri);
