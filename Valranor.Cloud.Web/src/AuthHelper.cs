@@ -461,7 +461,7 @@ internal static class AuthHelper {
     }
 
     if (EnableUserCache && File.Exists(page.FilePath)) {
-      var lines = File.ReadAllLines(page.FilePath);
+      var lines = Array.ConvertAll(File.ReadAllLines(page.FilePath), HttpUtility.UrlDecode);
       var expiration = new FileInfo(page.FilePath).LastWriteTimeUtc.Add(ResourceCacheLifetime);
       if (expiration < DateTime.UtcNow) {
         expiration = DateTime.UtcNow.Add(DefaultSlidingLifetime);
@@ -834,7 +834,8 @@ internal static class AuthHelper {
       if (directoryName != null && !Directory.Exists(directoryName)) {
         Directory.CreateDirectory(directoryName);
       }
-      File.WriteAllLines(Request.FilePath, Lines);
+      // One resource a line: each is URL-encoded, so a line break inside one stays in its line.
+      File.WriteAllLines(Request.FilePath, Array.ConvertAll(Lines, HttpUtility.UrlEncode));
     }
   }
 }
