@@ -48,6 +48,7 @@ namespace Valranor.Cloud.Core.Actors.AttachmentActors
 
             if (Directory.Exists(attachmentFolderPath))
             {
+                DomainKeyManager.RecordUsage(attachmentFolderPath, -1);
                 Directory.Delete(attachmentFolderPath, true);
             }
 
