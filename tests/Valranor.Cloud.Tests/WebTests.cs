@@ -78,6 +78,10 @@ namespace Valranor.Cloud.Tests
             // A size past the largest is drawn at the largest: the PNG header's width is 1024.
             var png = web.Get("Draw.ashx?text=Ab&width=40000&height=40000").Content.ReadAsByteArrayAsync().Result;
             Assert.Equal(new byte[] { 0, 0, 4, 0 }, png.Skip(16).Take(4).ToArray());
+
+            // A square captcha's text is fitted to its width, so its sky-blue glyphs stand in a band well below its height.
+            using (var square = new System.Drawing.Bitmap(web.Get("Draw.ashx?turing=t3&width=60&height=60").Content.ReadAsStreamAsync().Result))
+                Assert.InRange(Enumerable.Range(0, 60).Count(y => Enumerable.Range(0, 60).Any(x => square.GetPixel(x, y).B - square.GetPixel(x, y).R > 40)), 1, 20);
         }
 
         [Fact]

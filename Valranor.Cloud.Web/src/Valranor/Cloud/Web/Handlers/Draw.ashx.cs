@@ -483,7 +483,7 @@ namespace Valranor.Cloud.Web.Handlers
                 sf.Alignment = StringAlignment.Center;
                 sf.LineAlignment = StringAlignment.Center;
 
-                float fontSizeInEm = height > 75 ? 75 : height;
+                float fontSizeInEm = fontHeight > 75 ? 75 : fontHeight;
                 path.AddString(text, font.FontFamily, (int)font.Style, fontSizeInEm, r, sf);
 
                 //Sorurce points
