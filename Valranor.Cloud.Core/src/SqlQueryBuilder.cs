@@ -299,7 +299,7 @@ static class SqlQueryBuilder
         if ( !string.IsNullOrEmpty ( state.OffsetClause ) )
         {
             int pos = state.GroupClause.IndexOf ( " IS NOT NULL ", StringComparison.OrdinalIgnoreCase );
-            string fld = pos < 0 ? state.GroupClause : state.GroupClause.Substring ( 0, pos ) + state.GroupClause.Substring ( pos + 9 );
+            string fld = pos < 0 ? state.GroupClause : state.GroupClause.Substring ( 0, pos ) + state.GroupClause.Substring ( pos + 13 );
 
             Filter lf = QueryBuilder.BuildSingleConditionFilter ( fld, ConditionOperator.Like, new object[] { state.OffsetClause } );
             state.Filter = state.Filter != null
@@ -751,7 +751,7 @@ static class SqlQueryBuilder
             if ( !info.IsEnabled )
             {
                 if ( "TEXT".Equals ( type, StringComparison.OrdinalIgnoreCase ) || "LONG TEXT".Equals ( type, StringComparison.OrdinalIgnoreCase ) || "MEMO".Equals ( type, StringComparison.OrdinalIgnoreCase ) || "NOTE".Equals ( type, StringComparison.OrdinalIgnoreCase ) )
-                    name = "LCase(" + name;
+                    name = "LCase(" + name + ")";
 
                 if ( Convert.ToBoolean ( resource.GetFieldValue ( "FTS-IsDataKey" ) ) )
                 {
@@ -857,7 +857,7 @@ static class SqlQueryBuilder
         if ( rowLimit > total )
         {
             int missing = rowLimit - total;
-            if ( missing >= pageNo )
+            if ( missing >= pageSize + pageNo )
             {
                 countQuery.Clear ();
                 countQuery.Append ( "SELECT " );
@@ -1026,7 +1026,7 @@ static class SqlQueryBuilder
             }
         }
 
-        if ( !string.IsNullOrEmpty ( order ) ) rc.Append ( " " ).Append ( order );
+        if ( !string.IsNullOrEmpty ( order ) ) rc.Append ( " ORDER BY " ).Append ( order );
         rc.Append ( " AS Temp" );
 
         return DataAccess.QueryStringRows ( rc, "Temp" );
