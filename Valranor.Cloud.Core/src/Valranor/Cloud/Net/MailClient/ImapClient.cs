@@ -135,6 +135,12 @@ namespace Valranor.Cloud.Net.MailClient
             var messages = new List<Message>();
             foreach (var uid in uids)
             {
+                // A range ending in * also matches the highest UID when it is below the start.
+                if (uid.Id < uint.Parse(start))
+                {
+                    continue;
+                }
+
                 if (limit >= 0 && messages.Count >= limit)
                 {
                     break;

@@ -71,8 +71,7 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
                 }
 
                 string mailer = RequestContext.Current.CacheName;
-                // In IMAP a range ending in * is unordered, so the message with the highest UID
-                // always matches, even when its UID is below Town.
+                // Only messages from UID Town on are returned.
                 var messages = folder.Search("UID " + config.Town + ":*", MessageFetchMode.Full, -1);
                 foreach (var messageObject in messages)
                 {
@@ -262,9 +261,8 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
                     }
                 }
             }
-            catch (SystemException exception)
+            catch (Exception exception)
             {
-                // Only SystemException is caught here. Other exceptions leave the loop in Perform.
                 RequestContext.Current[ApplicationKeys.HAS_EMAIL_EXCEPTION] = true;
 
                 UploadToWebFolder(exception, timeUtc, subject, "unprocessed");
@@ -294,7 +292,7 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
             {
                 ActionDirector.Execute(_uploadAction, data, false);
             }
-            catch (SystemException exception)
+            catch (Exception exception)
             {
                 // A failed upload is written to the directory only when the data is a byte array.
                 // Otherwise the failure is dropped silently.
@@ -480,11 +478,11 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
                 {
                     new Field
                     {
-                        // The name comes from the mail date in "R" format. Two mails with the same
-                        // date to the second share a name, and the fallback file opens with
-                        // FileMode.Create, so the later one overwrites the earlier.
+                        // The name comes from the mail date, without slashes or colons. Two mails
+                        // with the same date to the second share a name, and the fallback file opens
+                        // with FileMode.Create, so the later one overwrites the earlier.
                         Key = FileKeys.FILE_NAME,
-                        Value = dateTime.ToString("R")
+                        Value = dateTime.ToString("yyyy-MM-dd HH-mm-ss")
                     },
                     new Field
                     {
@@ -503,7 +501,7 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
             UploadAttachement(webContent, directory);
         }
 
-        private static void UploadToWebFolder(SystemException ex, DateTime mailDate, string subject, string folderId)
+        private static void UploadToWebFolder(Exception ex, DateTime mailDate, string subject, string folderId)
         {
 
             var webContent = new Record
@@ -514,7 +512,7 @@ namespace Valranor.Cloud.Core.Actors.EmailActors
                     new Field
                     {
                         Key = FileKeys.FILE_NAME,
-                        Value = mailDate.ToLocalTime().ToString("G")
+                        Value = mailDate.ToLocalTime().ToString("yyyy-MM-dd HH-mm-ss")
                     },
                     new Field
                     {
