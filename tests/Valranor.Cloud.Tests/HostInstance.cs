@@ -27,7 +27,10 @@ namespace Valranor.Cloud.Tests
             Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
             listener.Stop();
             var setup = new AppDomainSetup { ApplicationBase = folder, ConfigurationFile = configFile, PrivateBinPath = "bin" };
-            var domain = AppDomain.CreateDomain(moduleType, null, setup);
+            AppDomain domain;
+            // Mono's first look-up of the default domain is not thread-safe, and fixtures start in parallel.
+            lock (Client)
+                domain = AppDomain.CreateDomain(moduleType, null, setup);
             Instance = (AppInstance)domain.CreateInstanceAndUnwrap(typeof(AppInstance).Assembly.FullName, typeof(AppInstance).FullName);
             Instance.Initialize(appType, moduleType);
             Instance.Start(Url, new NameValueCollection { { ".txt", "text/plain" }, { ".xml", "text/xml" } });
